@@ -1,0 +1,9 @@
+#pragma warning disable 1591
+
+namespace DevicesModule
+{
+	public static class DevModuleLoggingDiagnosticCategories {
+		
+		public const string VigilanteProgrammer = "vglnt_prg";
+	}
+}

@@ -1,0 +1,15 @@
+using System.Windows.Controls;
+
+namespace WebViewModule.Views
+{
+    public partial class StoreWebView : UserControl
+    {
+        /// <summary>
+        /// The view models look up the browser by its XAML name "Web".
+        /// </summary>
+        public StoreWebView()
+        {
+            
+        }
+    }
+}

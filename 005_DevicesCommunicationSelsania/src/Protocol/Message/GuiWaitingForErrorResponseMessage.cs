@@ -1,0 +1,25 @@
+using Devices.Communication.Selsania.Protocol.Parser.Factory;
+
+namespace Devices.Communication.Selsania.Protocol.Message
+{
+    /// <summary>
+    /// Shares subfunction 0x5a50 with the prompt message; the error category is what tells them
+    /// apart.
+    /// </summary>
+    [MatchOnSubfunction(0x5a50)]
+    [MatchOnCategory(GuiMessageCategory.ErrorMessage)]
+    class GuiWaitingForErrorResponseMessage : GuiMessage
+    {
+        public GuiWaitingForErrorResponseMessage() : base(new byte[12], 0)
+        {
+        }
+        public GuiWaitingForErrorResponseMessage(byte[] buffer) : base(buffer, 0)
+        {
+        }
+
+        public override bool IsWellFormed()
+        {
+            return Type2 == 0x5a50;
+        }
+    }
+}

@@ -1,0 +1,321 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using Common.Interfaces;
+using System.Xml.Serialization;
+using System;
+
+namespace Infrastructure.SettingsManager
+{
+	[XmlType]
+    public class SettingsGroup : ISettingsGroup
+    {
+        public SettingsGroup()
+        {
+            // Both lists start empty so that lookups and adds never meet a null list.
+            SettingsGroups = new List<SettingsGroup>();
+            Settings = new List<Setting>();
+        }
+
+        public SettingsGroup(string groupName) : this()
+        {
+            Name = groupName;
+        }
+
+        [XmlAttribute]
+        public string Name { get; set; }
+
+        [XmlElement("SettingsGroup")]
+        public List<SettingsGroup> SettingsGroups { get; set; }
+
+        [XmlElement("Setting")]
+        public List<Setting> Settings { get; set; }
+
+		/// <summary>
+		/// Not serialized; after loading from XML, Parent stays null until SetParent is called.
+		/// </summary>
+		[XmlIgnore]
+    	public SettingsGroup Parent { get; set; }
+
+    	public void SetParent(ISettingsGroup parent)
+    	{
+			// Parents of any other ISettingsGroup type are stored as null.
+			Parent = parent is SettingsGroup ? (SettingsGroup)parent : null;
+    	}
+
+		public ISettingsGroup GetParent()
+		{
+			return Parent;
+		}
+
+		public IEnumerable<ISettingsGroup> GetGroups()
+		{
+			return SettingsGroups;
+		}
+
+		public ISettingsGroup AddGroup(string groupName)
+		{
+			var subGroup = new SettingsGroup(groupName);
+			// No check for duplicate names; lookups return the first group whose name matches.
+			SettingsGroups.Add( subGroup);
+			return subGroup;
+		}
+
+        public bool DeleteGroup(string groupName)
+        {
+            // Removes every direct child with this name; returns true only if at least one was
+            // removed.
+            if (SettingsGroups.RemoveAll( group => group.Name == groupName) > 0)
+                return true;
+
+            return false;
+        }
+
+		/// <summary>
+		/// Walks a delimited path one segment at a time, e.g. "A/B/C" with '/' finds A, then B
+		/// inside it, then C. Without a delimiter the whole string is a single child name. Returns
+		/// null when any segment is missing.
+		/// </summary>
+		public ISettingsGroup GetGroup(string groupPath, char? delimiter = null)
+        {
+			if( !delimiter.HasValue)
+				return GetGroup(groupPath, string.Empty);
+
+			if( !groupPath.Contains( delimiter.Value))
+				return GetGroup(groupPath, string.Empty);
+
+			var ix = groupPath.IndexOf(delimiter.Value);
+
+			var currentGroupPath = groupPath.Substring(0, ix);
+			var subGroupPath = groupPath.Substring(ix + 1);
+
+			return GetGroup(currentGroupPath, subGroupPath, delimiter);
+        }
+
+		public ISettingsGroup FindSubGroup(string groupName)
+		{
+			// Depth-first search that also checks this group's own name, so searching for the
+			// root's name returns the root.
+			if (Name == groupName)
+				return this;
+
+			foreach (var subGroup in SettingsGroups)
+			{
+				var group = subGroup.FindSubGroup(groupName);
+				if (group != null)
+					return group;
+			}
+
+			return null;
+		}
+
+		public IEnumerable<ISetting> GetSettings()
+		{
+			return Settings;
+		}
+
+		public IEnumerable<ISetting> GetSettings(string settingName)
+		{
+			foreach (var setting in Settings)
+			{
+				if (setting.Name == settingName)
+					yield return setting;
+			}
+		}
+
+		public ISetting GetSetting(string settingPath, char? delimiter = null)
+		{
+			if (!delimiter.HasValue)
+				return GetSetting(settingPath);
+
+			if (!settingPath.Contains(delimiter.Value))
+				return GetSetting(settingPath);
+
+			// The last delimiter separates the setting name from the group path, e.g. "A/B/x"
+			// gives group "A/B" and setting "x".
+			var ix = settingPath.LastIndexOf(delimiter.Value);
+
+			var groupPath = settingPath.Substring(0, ix);
+			var settingName = settingPath.Substring(ix + 1);
+
+			var group = GetGroup(groupPath, delimiter);
+			
+			// Throws NullReferenceException when the group path does not exist.
+			return group.GetSetting(settingName);
+		}
+
+		public void ApplySetting(string settingPath, string value, char? delimiter = null)
+		{
+			if (!delimiter.HasValue)
+			{
+				ApplySetting(settingPath, value);
+				return;
+			}
+
+			if (!settingPath.Contains(delimiter.Value))
+			{
+				ApplySetting(settingPath, value);
+				return;
+			}
+
+			// An existing setting is overwritten in place.
+			var setting = GetSetting(settingPath, delimiter);
+			if (setting != null)
+			{
+				setting.Value = value;
+				return;
+			}
+
+			var ix = settingPath.LastIndexOf(delimiter.Value);
+
+			var groupNamePath = settingPath.Substring(0, ix);
+			var settingName = settingPath.Substring(ix + 1);
+
+			var group = GetGroup(groupNamePath, delimiter);
+			// A missing setting is created, but a missing group is not created; a missing group
+			// causes a NullReferenceException here.
+			group.ApplySetting(settingName, value);
+		}
+
+		/// <summary>
+		/// Copies the properties of value into settings. Properties that carry any attribute are
+		/// skipped. Nested objects become child groups, and everything else is stored as its
+		/// ToString() text.
+		/// </summary>
+		public void ApplyObject<T>(string settingPath, T value)
+		{
+			foreach (var obj in value.GetType().GetProperties())
+			{
+				if( obj.GetCustomAttributesData().Count() > 0)
+					continue;
+
+				// obj.GetType() is the PropertyInfo's own type, which always has properties, so
+				// the test effectively depends only on the PropertyType checks.
+				if (obj.GetType().GetProperties().Count() > 0 && typeof(string) != obj.PropertyType &&
+					typeof(ValueType) != obj.PropertyType.BaseType && typeof(Enum) != obj.PropertyType.BaseType)
+				{
+					// The child group is looked up and added only among direct children or under
+					// settingPath. The recursive call then resolves obj.Name against this group.
+					var subGroup = GetGroup(obj.Name);
+
+					if (subGroup == null)
+					{
+						if (!string.IsNullOrEmpty(settingPath))
+						{
+							var subGroupLevel1 = GetGroup(settingPath);
+							subGroup = subGroupLevel1.AddGroup(obj.Name);
+						}
+						else
+						{
+							subGroup = AddGroup(obj.Name);
+						}
+					}
+					
+					var method1 = GetType().GetMethod("ApplyObject");
+					var method2 = method1.MakeGenericMethod(new Type[] { obj.PropertyType });
+					var subValue = obj.GetValue(value, null);
+					// Null nested objects are skipped, but a null simple value throws when
+					// ToString() is called below.
+					if (subValue != null)
+						method2.Invoke(this, new object[] { obj.Name, subValue });
+				}
+				else
+				{
+					if (!string.IsNullOrEmpty(settingPath))
+					{
+						var subGroup = GetGroup(settingPath);
+
+						subGroup.ApplySetting(obj.Name, obj.GetValue(value, null).ToString());
+					}
+					else
+					{
+						ApplySetting(obj.Name, obj.GetValue(value, null).ToString());
+					}
+				}
+			}
+		}
+
+        public void ClearSettings(string groupPath, char? delimiter = null)
+        {
+            // A missing group is ignored rather than treated as an error.
+            var group = GetGroup(groupPath, delimiter);
+            if (group == null)
+                return;
+
+            group.ClearSettings();
+        }
+
+        public void ClearSettings()
+        {
+            Settings.Clear();
+        }
+        
+        public override bool Equals(object obj)
+        {
+            var group = obj as SettingsGroup;
+            if (group == null)
+                return false;
+
+            if (Name != group.Name)
+                return false;
+
+            // Comparison depends on order: the same children in a different order are not equal.
+            if (!SettingsGroups.SequenceEqual(group.SettingsGroups))
+                return false;
+
+            if (!Settings.SequenceEqual(group.Settings))
+                return false;
+
+            return true;
+        }
+
+        public override int GetHashCode()
+        {
+            return base.GetHashCode();
+        }
+
+		private ISettingsGroup GetGroup(string groupName, string subGroupPath, char? delimiter = null)
+		{
+			foreach (var subGroup in SettingsGroups)
+			{
+				if (subGroup.Name == groupName)
+				{
+					// An empty remainder means this child is the target.
+					if (string.IsNullOrEmpty(subGroupPath))
+						return subGroup;
+					else
+						return subGroup.GetGroup(subGroupPath, delimiter);
+				}
+			}
+
+			return null;
+		}
+
+		private ISetting GetSetting(string settingName)
+		{
+			foreach (var setting in Settings)
+			{
+				if (setting.Name == settingName)
+					return setting;
+			}
+
+			return null;
+		}
+
+		private void ApplySetting(string settingName, string value)
+		{
+			foreach (var setting in Settings)
+			{
+				if (setting.Name == settingName)
+				{
+					setting.Value = value;
+					return;
+				}
+			}
+
+			// Appended only when no setting with this name exists; otherwise the first match is
+			// updated.
+			Settings.Add(new Setting(settingName, value));
+		}
+	}
+}

@@ -1,0 +1,53 @@
+using System;
+using System.Linq;
+using System.Windows;
+using System.Windows.Input;
+using System.Drawing;
+using System.Windows.Controls;
+using System.Reactive.Linq;
+using System.Reactive;
+
+using System.ComponentModel.Composition;
+using System.ComponentModel.Composition.Hosting;
+
+namespace WindowsCommon
+{
+	public class RxMouseAttachment
+	{
+		
+		
+		public IObservable<EventPattern<MouseButtonEventArgs>> Downs;
+		public IObservable<EventPattern<MouseButtonEventArgs>> Ups;
+		public IObservable<EventPattern<MouseEventArgs>> Moves;
+		public IObservable<EventPattern<MouseEventArgs>> MouseDrags;
+		public IObservable<DragDelta> MouseDragDeltas;
+		
+		public RxMouseAttachment(FrameworkElement view)
+		{
+			
+			Downs = Observable.FromEventPattern<MouseButtonEventHandler, MouseButtonEventArgs>(h => view.MouseDown += h , h => view.MouseDown -= h );
+			Ups = Observable.FromEventPattern<MouseButtonEventHandler, MouseButtonEventArgs>(h => view.MouseUp += h, h => view.MouseUp -= h);
+			Moves = Observable.FromEventPattern<MouseEventHandler, MouseEventArgs>(h => view.MouseMove += h, h => view.MouseMove -= h);
+		
+			// Each repetition ignores moves until a press, passes moves until a release, then
+			// resubscribes, so only moves made while a button is held are emitted.
+			MouseDrags = Observable.Repeat(Moves.SkipUntil(Downs).TakeUntil(Ups));
+			
+			var es = MouseDrags.Select(d => new DragDelta() { X =(int)d.EventArgs.GetPosition(view).X, Y = (int)d.EventArgs.GetPosition(view).Y,
+				Buttons = (int)((d.EventArgs.LeftButton == MouseButtonState.Pressed ? MouseDragButtons.MouseDragLeft : 0) |
+						(d.EventArgs.RightButton == MouseButtonState.Pressed ? MouseDragButtons.MouseDragRight : 0 )| 
+						(d.EventArgs.MiddleButton == MouseButtonState.Pressed ? MouseDragButtons.MouseDragCenter : 0)  )} );
+			
+			// Buffer(2) pairs moves without overlap: moves 1-2, 3-4 and so on. For points (10,5)
+			// then (14,3) the delta is X=14, Y=3, DeltaX=4, DeltaY=-2; buttons come from the first
+			// move. A trailing single move makes a one-element buffer, which fails indexing.
+			MouseDragDeltas = es.Buffer(2).Select(pair => new { pair, array = pair.ToArray() }).Select(a => new { a, p2 = new System.Windows.Point(a.array[0].X, a.array[0].Y) }).Select(a =>
+				new { a, p1 = new System.Windows.Point(a.a.pair.ToArray()[1].X, a.a.pair.ToArray()[1].Y) }).Select(a => new DragDelta() {
+					X=(int)a.p1.X,Y=(int)a.p1.Y,DeltaX=(int)(a.p1.X-a.a.p2.X),DeltaY=(int)(a.p1.Y-a.a.p2.Y),
+					Buttons=a.a.a.array[0].Buttons});
+			
+		}
+		
+		
+	}
+}
