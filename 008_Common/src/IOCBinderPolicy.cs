@@ -5,5 +5,7 @@ namespace Common {
     public enum IOCBinderPolicy {
         SINGLETON = 0,
         FACTORY   = 1,
+        ReuseInstance = SINGLETON,
+        Constructor   = FACTORY,
     }
 }

@@ -84,13 +84,13 @@ namespace Common
 					T t = default(T);
 					try
 					{
-						// If deserialization fails, the warning is logged and the callback gets
-						// default(T) with the transport exception, which may be null.
 						t = serializer.Deserialize<T>(result);
 					}
 					catch(Exception ex)
 					{
+						// The callback gets default(T) with the deserialization failure.
 						this.Logger.Warn("Could not deserialize object of type {0} from string \"{1}\" with exception: {2}", typeof(T), result, ex);
+						exception = exception ?? ex;
 					}
 					responseCallback(t, exception);
 			});
@@ -164,50 +164,68 @@ namespace Common
 			// The response side sets these, and the update loop reads them to detect completion.
 			bool requestHasFinished = false;
 			string responseText = string.Empty;
+			Exception failure = null;
 
 			Action<IAsyncResult> actionTillResponse = null;
 			Action<IAsyncResult> actionFromRequest = null;
 
 			actionTillResponse = asyncRequest =>
 					{
-						var webRequest = (HttpWebRequest)asyncRequest.AsyncState;
-						var resp = (HttpWebResponse)webRequest.EndGetResponse(asyncRequest);
-						using (var responseStream = resp.GetResponseStream())
+						try
 						{
-							using (var reader = new StreamReader(responseStream))
+							var webRequest = (HttpWebRequest)asyncRequest.AsyncState;
+							var resp = (HttpWebResponse)webRequest.EndGetResponse(asyncRequest);
+							using (var responseStream = resp.GetResponseStream())
 							{
-								responseText = reader.ReadToEnd();
-								reader.Close();
+								using (var reader = new StreamReader(responseStream))
+								{
+									responseText = reader.ReadToEnd();
+									reader.Close();
+								}
+								if (responseStream != null)
+									responseStream.Close();
 							}
-							if (responseStream != null)
-								responseStream.Close();
-						}
 
-						// An existing login cookie for this address is never replaced. A new one
-						// is stored only when the jar has none.
-						if (resp.Cookies.Cast<Cookie>().Any(c => c.Name == "Auth") && this.CookieJar != null)
+							// An existing login cookie for this address is never replaced. A new one
+							// is stored only when the jar has none.
+							if (resp.Cookies.Cast<Cookie>().Any(c => c.Name == "Auth") && this.CookieJar != null)
+							{
+								if (this.CookieJar.GetCookies(request.RequestUri).Cast<Cookie>().All(c => c.Name != "Auth"))
+								{
+									this.PutAuthCookieInJar(resp.Cookies);
+								}
+							}
+
+							this.Logger.Diag("Common.Session", "Response from server {0}", responseText);
+
+							resp.Close();
+						}
+						catch (Exception ex)
 						{
-							if (this.CookieJar.GetCookies(request.RequestUri).Cast<Cookie>().All(c => c.Name != "Auth"))
-							{
-								this.PutAuthCookieInJar(resp.Cookies);
-							}
+							// A failed request (an HTTP error status or a network error) reaches the
+							// callback as its exception.
+							failure = ex;
 						}
-
-						this.Logger.Diag("Common.Session", "Response from server {0}", responseText);
-
 						requestHasFinished = true;
-						resp.Close();
 					};
 
 			actionFromRequest = asyncRequestFromMe =>
 					{
 						var webRequest = (HttpWebRequest) asyncRequestFromMe.AsyncState;
-						var stream = webRequest.EndGetRequestStream(asyncRequestFromMe);
-						populateRequest(webRequest, stream);
-						stream.Close();
-						// The body must be fully written and closed before the response is
-						// requested.
-						webRequest.BeginGetResponse(actionTillResponse.Invoke, webRequest);
+						try
+						{
+							var stream = webRequest.EndGetRequestStream(asyncRequestFromMe);
+							populateRequest(webRequest, stream);
+							stream.Close();
+							// The body must be fully written and closed before the response is
+							// requested.
+							webRequest.BeginGetResponse(actionTillResponse.Invoke, webRequest);
+						}
+						catch (Exception ex)
+						{
+							failure = ex;
+							requestHasFinished = true;
+						}
 					};
 
 
@@ -231,7 +249,7 @@ namespace Common
 							isActive = false;
 							if(responseCallback != null)
 							{
-								responseCallback(responseText, null);
+								responseCallback(responseText, failure);
 								// Clearing the callback keeps the timeout branch below from also
 								// invoking it.
 								responseCallback = null;
@@ -251,8 +269,8 @@ namespace Common
 			}
 			catch (Exception ex)
 			{
-				// This covers only starting the request and the loop, not failures inside the
-				// asynchronous callbacks.
+				// This covers starting the request and the loop; failures inside the asynchronous
+				// callbacks are passed on by the loop above.
 				if(responseCallback != null)
 					responseCallback(string.Empty, ex);
 			}

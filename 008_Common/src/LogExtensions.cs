@@ -12,11 +12,11 @@ namespace Common
 		public static void ExceptionReport(this ILog self, Exception ex, string warnMessage = null)
 		{
 			if(warnMessage != null)
-				self.Warn(warnMessage);
+				self.Warn("{0}", warnMessage);
 
 			// A null message or trace is logged as "Empty" rather than skipped.
-			self.Diag("Common.Exception" ,ex.Message ?? "Empty");
-			self.Diag("Common.StackTrace",ex.StackTrace ?? "Empty");
+			self.Diag("Common.Exception" , "{0}", ex.Message ?? "Empty");
+			self.Diag("Common.StackTrace", "{0}", ex.StackTrace ?? "Empty");
 
 			var inner = ex.InnerException;
 			int count = 1;

@@ -33,15 +33,15 @@ namespace WindowsCommon
 
                     if (keyValuePairs != null && keyValuePairs.Length > 0)
                     {
-                        var matchingName = keyValuePairs.Where(s => s.StartsWith(settingName)).FirstOrDefault();
+                        var matchingName = keyValuePairs.Where(s => s.StartsWith(settingName + "=")).FirstOrDefault();
 
                         if (matchingName != null)
                         {
-                            var valuePair = matchingName.Split(new[] { '=' });
+                            var valuePair = matchingName.Split(new[] { '=' }, 2);
 
                             if (valuePair != null && valuePair.Length >= 2)
                             {
-                                ret = valuePair[1];
+                                ret = valuePair[1].Replace(PIPE_KEY, "|");
                             }
                         }
                     }
@@ -62,9 +62,8 @@ namespace WindowsCommon
 
                 if (originalKeyValuePairs != null && originalKeyValuePairs.Length > 0)
                 {
-                    // Entries whose text starts with the setting name are dropped, so the new
-                    // entry takes their place.
-                    keyValuePairs = originalKeyValuePairs.Where(s => !s.StartsWith(settingName)).ToList(); 
+                    // The entry of the same name is dropped, so the new entry takes its place.
+                    keyValuePairs = originalKeyValuePairs.Where(s => !s.StartsWith(settingName + "=")).ToList(); 
                 }
 
             }

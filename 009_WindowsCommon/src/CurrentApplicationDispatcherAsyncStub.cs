@@ -82,11 +82,14 @@ namespace WindowsCommon
                     // The callbacks run on a snapshot, so the lock is not held while they run and
                     // new registrations can arrive meanwhile.
                     temp = new List<UpdateLoopDelegate>(ActiveUpdaters);
-                }
 
-                if (temp.Count == 0)
-                {
-                    break;
+                    // The thread clears its reference under the lock, so a new registration
+                    // either is seen here or starts a new thread.
+                    if (temp.Count == 0)
+                    {
+                        UpdateLoopThread = null;
+                        break;
+                    }
                 }
 
                 // Seconds since the previous pass, measured as ticks divided by the tick
@@ -114,14 +117,6 @@ namespace WindowsCommon
                 {
                     lock (ActiveUpdaters)
                     {
-                        // When temp matches every registered callback, the thread clears its
-                        // reference and ends.
-                        if (temp.Count == ActiveUpdaters.Count)
-                        {
-                            UpdateLoopThread = null;
-                            break;
-                        }
-
                         foreach (var d in temp)
                         {
                             ActiveUpdaters.Remove(d);
@@ -134,7 +129,6 @@ namespace WindowsCommon
             }
 
             Log.Diag("Common.ObjectTrace", "CurrentApplicationDispatcherAsyncStub: no more UpdateLoop delegates, terminating thread.");
-            UpdateLoopThread = null;
         }
     }
 }

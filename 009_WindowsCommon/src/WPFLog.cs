@@ -164,4 +164,8 @@ namespace WindowsCommon
 
     // Mouse Buttons enum
     public enum MouseButtons {LEFT = 1, RIGHT = 2, MIDDLE = 4}
+
+    // Buttons held during a mouse drag, OR-ed together
+    [Flags]
+    public enum MouseDragButtons {MouseDragLeft = MouseButtons.LEFT, MouseDragRight = MouseButtons.RIGHT, MouseDragCenter = MouseButtons.MIDDLE}
 }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Common.ExceptionUtil;
 using Devices.Communication.Protocol;
 using Devices.Communication.Selsania.Protocol;
 using Devices.Communication.Interfaces.Protocol;

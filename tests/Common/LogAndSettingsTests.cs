@@ -1,0 +1,53 @@
+using System;
+using Common;
+using Common.Interfaces;
+using WindowsCommon;
+using Xunit;
+
+namespace Tests.Common
+{
+    public class LogAndSettingsTests
+    {
+        [Fact]
+        public void BasicLogWritesWarningsAndOnlyTheDiagCategoriesTurnedOn()
+        {
+            var log = (BasicLog)TestContainer.DI.New<ILog>();
+            Assert.Equal("basiclog-test.log", log.ToFile);
+            log.DeleteLogFile();
+            log.Warn("warned {0}", 1);
+            log.Diag("Tests.On", "shown {0}", 2);
+            log.Diag("Tests.Zero", "hidden {0}", 3);
+            log.Diag("Tests.Missing", "hidden {0}", 4);
+            new LogAlias(log, "Alias").Diag("Tests.On", "aliased");
+            log.ExceptionReport(new Exception("bad {json}", new Exception("inner {")), "warn {x}");
+
+            var text = log.ReadLogFileText();
+            Assert.Contains("New log started", text);
+            Assert.Contains("<WARN>warned 1", text);
+            Assert.Contains("<Tests.On>shown 2", text);
+            Assert.DoesNotContain("hidden", text);
+            Assert.Contains("<Tests.On>(Alias) aliased", text);
+            Assert.Contains("<WARN>warn {x}", text);
+            Assert.Contains("<Common.Exception>bad {json}", text);
+            Assert.Contains("Inner exception #1: inner {", text);
+            Assert.True(log.IsDiagCategoryEnabled("Tests.On"));
+            Assert.False(log.IsDiagCategoryEnabled("Tests.Zero"));
+        }
+
+        [Fact]
+        public void SettingsReadTheAppConfigThenTheSavedValues()
+        {
+            var settings = TestContainer.DI.One<IApplicationSettingsWriter>();
+            Assert.Equal("app.config value", settings.GetSetting("FromAppConfig"));
+            settings.SaveSetting("FromAppConfig", "hidden by app.config");
+            Assert.Equal("app.config value", settings.GetSetting("FromAppConfig"));
+
+            settings.SaveSetting("SavedBar", "a|b=c");
+            settings.SaveSetting("Saved", "1");
+            settings.SaveSetting("Saved", "2");
+            Assert.Equal("2", settings.GetSetting("Saved"));
+            Assert.Equal("a|b=c", settings.GetSetting("SavedBar"));
+            Assert.Null(settings.GetSetting("Save"));
+        }
+    }
+}
