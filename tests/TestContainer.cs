@@ -20,6 +20,12 @@ namespace Tests
             typeof(refselector<>),
             Type.GetType("WindowsCommon.EventBlockingSignaller, WindowsCommon", true),
             Type.GetType("WindowsCommon.AppConfigSettingsReaderAndWriter, WindowsCommon", true),
+            typeof(Devices.Communication.Protocol.GuiPacketParser),
+            typeof(Devices.Communication.Selsania.Protocol.BootLoaderPacketParser),
+            Type.GetType("Devices.Communication.Selsania.Protocol.Parser.SerialPacketParser, Devices.Communication.Selsania", true),
+            Type.GetType("Devices.Communication.Selsania.Protocol.SelsaniaMessageCollector, Devices.Communication.Selsania", true),
+            Type.GetType("Devices.Communication.Selsania.Protocol.SelsaniaCommandStreamWriter, Devices.Communication.Selsania", true),
+            typeof(Devices.Communication.Selsania.Protocol.ToolkitLogging),
             typeof(Common.ContainerTests.Circle),
             typeof(Common.ContainerTests.Square))));
     }

@@ -122,6 +122,10 @@ namespace Devices.Communication.Selsania.Protocol
             }
             if (index == -1)
             {
+                index = boot.IndexOf(HARLEY_CORTEX_BOOT);
+            }
+            if (index == -1)
+            {
                 index = boot.IndexOf(NEW_DONGLE_BOOT);
             }
             if (index != -1)
@@ -135,7 +139,7 @@ namespace Devices.Communication.Selsania.Protocol
                 return new UnknownMessage(result);
             }
 
-            device.Seek(-(bytes - packetSize + 1), SeekOrigin.Current);//rollback so next Parse will have all the bytes available
+            device.Seek(-(packetSize - 1), SeekOrigin.Current);//rollback so next Parse will have all the bytes available
 
             // With no banner found, the first (bytes - 28) bytes are reported as unknown. With 58
             // bytes read, that gives a 30-byte message.

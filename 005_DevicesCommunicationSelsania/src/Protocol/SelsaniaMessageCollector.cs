@@ -1,10 +1,10 @@
 namespace Devices.Communication.Selsania.Protocol
 {
-    using Common;
-    using Common.Interfaces;
-    using Devices.Communication.Interfaces.Protocol;
-    using Devices.Communication.Protocol;
-    using Devices.Communication.Protocol.Message;
+    using global::Common;
+    using global::Common.Interfaces;
+    using global::Devices.Communication.Interfaces.Protocol;
+    using global::Devices.Communication.Protocol;
+    using global::Devices.Communication.Protocol.Message;
     using System;
     using System.Reflection;
 

@@ -1,6 +1,5 @@
 using System;
 using Devices.Communication.Protocol.Message;
-using Devices.Common;
 
 namespace Devices.Communication.Selsania.Protocol.Message
 {

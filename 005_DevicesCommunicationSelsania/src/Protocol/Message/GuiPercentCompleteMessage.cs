@@ -12,8 +12,8 @@ namespace Devices.Communication.Selsania.Protocol.Message
     {
         public double PercentComplete
         {
-            // An 8-byte big-endian double read from offset 6.
-            get { return BinaryHelper.ReadBigEndianDouble(RawContent, 6); }
+            // The progress is the subfunction value itself.
+            get { return Type2; }
         }
 
         public GuiPercentCompleteMessage() : base(new byte[12], 0)

@@ -180,6 +180,7 @@ namespace Devices.Communication.Protocol
                         device.Seek(-read, SeekOrigin.Current);
                         return true;
                     }
+                    device.Seek(-read, SeekOrigin.Current);
                 }
                 else
                 {
