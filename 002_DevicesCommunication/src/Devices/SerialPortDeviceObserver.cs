@@ -54,20 +54,24 @@ namespace Devices.Communication.Devices
           args =>
           {
             // data has arrived; cancel the pending no-activity notification
-            if (this.NoDataCounter != null)
+            lock (locker)
             {
-              this.NoDataCounter.Dispose();
-              this.NoDataCounter = null;
+              if (this.NoDataCounter != null)
+              {
+                this.NoDataCounter.Dispose();
+                this.NoDataCounter = null;
+              }
             }
 
             // Reuse the buffer unless it is too small for the bytes now waiting, so it only ever
             // grows to the largest burst seen.
-            if (LastBuffer == null || LastBuffer.Length < Port.BytesToRead)
-              LastBuffer = new byte[Port.BytesToRead];
+            int waiting = Port.BytesToRead;
+            if (LastBuffer == null || LastBuffer.Length < waiting)
+              LastBuffer = new byte[waiting];
 
             // Read can return fewer bytes than requested, so only size bytes are copied on to the
             // stream.
-            int size = this.Port.Read(LastBuffer, 0, Port.BytesToRead);
+            int size = this.Port.Read(LastBuffer, 0, waiting);
 
             BufferStream.Write(LastBuffer, 0, size);
 
@@ -98,7 +102,7 @@ namespace Devices.Communication.Devices
         
         // Rearm a one-shot timer so NoActivity fires if no further data arrives within
         // MAX_WAIT_BETWEEN_POLLS ms; the DataReceived handler disposes it when bytes come in.
-        this.NoDataCounter = Scheduler.Schedule(CurrentThreadScheduler.Instance, TimeSpan.FromMilliseconds(MAX_WAIT_BETWEEN_POLLS), this.RaiseNoActivity);
+        this.NoDataCounter = Scheduler.Schedule(DefaultScheduler.Instance, TimeSpan.FromMilliseconds(MAX_WAIT_BETWEEN_POLLS), this.RaiseNoActivity);
       }
     }
 
@@ -112,7 +116,7 @@ namespace Devices.Communication.Devices
 
         // Rescheduling from inside the callback makes NoActivity repeat every 50 ms until data
         // arrives, rather than firing once.
-        this.NoDataCounter = Scheduler.Schedule(CurrentThreadScheduler.Instance, TimeSpan.FromMilliseconds(MAX_WAIT_BETWEEN_POLLS), this.RaiseNoActivity);
+        this.NoDataCounter = Scheduler.Schedule(DefaultScheduler.Instance, TimeSpan.FromMilliseconds(MAX_WAIT_BETWEEN_POLLS), this.RaiseNoActivity);
       }
     }
 

@@ -51,7 +51,7 @@ namespace Devices.Communication.PC.Devices.USB
         /// <summary>
         /// Signals the polling thread to refresh the device list
         /// </summary>
-        private Common.Interfaces.IBlockingSignaller RefreshEvent;
+        private global::Common.Interfaces.IBlockingSignaller RefreshEvent;
         
         /// <summary>
         /// Polls for new USB devices
@@ -153,6 +153,7 @@ namespace Devices.Communication.PC.Devices.USB
 
             //Ensure the thread immediately picks up all the devices present at boot
             LazyRefresh = true;
+            RunningState = RunningStates.Running;
 
             //This thread is the polling thread.
             workerThread = new Thread(DetectDevicesThreadProc);
@@ -179,7 +180,7 @@ namespace Devices.Communication.PC.Devices.USB
             {
                 // Runs outside the lock so a listener that calls back into this manager cannot
                 // deadlock on lastKnownLock.
-                DisconnectCallback(dev);
+                DisconnectCallback?.Invoke(dev);
             }
         }
 
@@ -197,7 +198,7 @@ namespace Devices.Communication.PC.Devices.USB
             WpfDetector.Dispose();
 
             //Release the device graveyard (it holds references to devices so they can be resurrected)
-            Graveyard.Dispose();
+            Graveyard?.Dispose();
 
             // Stopping is set before the signal so the woken thread sees it at its post-wait check
             // and leaves the loop.
@@ -500,7 +501,7 @@ namespace Devices.Communication.PC.Devices.USB
                 if (Stopping) break;
 
                 // Age the graveyard
-                Graveyard.Tick();
+                Graveyard?.Tick();
 
                 if (signalled || LazyRefresh)
                 {
@@ -595,7 +596,7 @@ namespace Devices.Communication.PC.Devices.USB
         public bool IsFrozen(IProtocol proto)
         {
             // A protocol counts as frozen while the graveyard still holds it.
-            return Graveyard.Contains(proto);
+            return Graveyard != null && Graveyard.Contains(proto);
         }
 
 

@@ -1,0 +1,8 @@
+namespace Devices.Communication.Devices
+{
+    public enum RunningStates
+    {
+        Stopped,
+        Running,
+    }
+}

@@ -1,0 +1,10 @@
+namespace Devices.Communication.PC.Interfaces.Bluetooth
+{
+    /// <summary>
+    /// The program's Bluetooth provider; locked while the user picks a device.
+    /// </summary>
+    public interface IBluetoothClient
+    {
+        bool IsLocked { get; set; }
+    }
+}
