@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel.Composition;
 using System.ComponentModel.Composition.Hosting;
 using Common;
 using Common.Interfaces;
@@ -13,7 +14,7 @@ namespace Tests
     /// </summary>
     public static class TestContainer
     {
-        public static readonly IDI DI = MefDI.Initialize(new CompositionContainer(new TypeCatalog(
+        public static readonly IDI DI = MefDI.Initialize(WithItself(new CompositionContainer(new TypeCatalog(
             typeof(BasicLog),
             typeof(CurrentApplicationDispatcherAsyncStub),
             typeof(IxravoCloudSession),
@@ -21,6 +22,17 @@ namespace Tests
             Type.GetType("WindowsCommon.EventBlockingSignaller, WindowsCommon", true),
             Type.GetType("WindowsCommon.AppConfigSettingsReaderAndWriter, WindowsCommon", true),
             typeof(Common.ContainerTests.Circle),
-            typeof(Common.ContainerTests.Square))));
+            typeof(Common.ContainerTests.Square),
+            typeof(global::Infrastructure.SettingsManager.SettingsManager),
+            typeof(global::Infrastructure.FileManager.NotifyingStream),
+            typeof(Microsoft.Practices.Prism.MefExtensions.MefEventAggregator),
+            typeof(Microsoft.Practices.Prism.MefExtensions.MefServiceLocatorAdapter)))));
+
+        /// <summary>The container exports itself, for the service locator over it.</summary>
+        private static CompositionContainer WithItself(CompositionContainer container)
+        {
+            container.ComposeExportedValue(container);
+            return container;
+        }
     }
 }

@@ -9,7 +9,7 @@ using System.Windows;
 using Common;
 using Common.Interfaces;
 using Microsoft.Practices.Prism.Events;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using WindowsCommon.Interfaces;
 
 namespace Infrastructure.FileManager
@@ -41,9 +41,10 @@ namespace Infrastructure.FileManager
             get { return _MaxCount; }
             set
             {
+                // The oldest entries, at the end of the list, are dropped first.
                 if (value < _MaxCount && (RecentFiles.Count > value))
                     while (RecentFiles.Count > value)
-                        RecentFiles.RemoveAt(0);
+                        RecentFiles.RemoveAt(RecentFiles.Count - 1);
                 _MaxCount = value;
             }
         }
@@ -61,13 +62,19 @@ namespace Infrastructure.FileManager
             get
             {
                 // Builds a new collection on each read, so a returned collection does not follow
-                // later changes. The default pattern matches any non-empty path.
+                // later changes. Without a Filter the pattern matches any non-empty path.
                 return new ObservableCollection<string>(RecentFiles.Where(f => this.regex.IsMatch(f)));
             }
         }
 
         private ObservableCollection<string> _FilteredFiles;
-        public string Filter { get; set; }
+        private string filter;
+        /// <summary>A regular expression that FilteredFiles' paths match.</summary>
+        public string Filter
+        {
+            get { return filter; }
+            set { filter = value; regex = new Regex(string.IsNullOrEmpty(value) ? "." : value); }
+        }
 
         [ImportingConstructor]
         public FileManager(ISettingsManager manager, IEventAggregator eventAggregator, IServiceLocator serviceLocator, IAsyncStub async, ILog log) : this()
@@ -98,8 +105,12 @@ namespace Infrastructure.FileManager
             this._OpenFiles = new ObservableCollection<string>();
         }
 
+        /// <summary>
+        /// Returns null, after telling the user, when the file is already open.
+        /// </summary>
         public IFileHandle Open(string filepath, FileMode mode)
         {
+            bool alreadyOpen = false;
             Async.SyncExecute(() =>
             {
                 // A new path goes to the front. A known path that is not open moves to the front.
@@ -112,11 +123,16 @@ namespace Infrastructure.FileManager
                 }
                 else
                 {
-                    MessageBox.Show("That file is already open.");
+                    ShowAlreadyOpen();
+                    alreadyOpen = true;
                     return;
                 }
                 OpenFiles.Add(filepath);
+                while (RecentFiles.Count > MaxCount)
+                    RecentFiles.RemoveAt(RecentFiles.Count - 1);
             });
+            if (alreadyOpen)
+                return null;
 
             FileStream stream = System.IO.File.Open(filepath, mode);
             NotifyingStream notStream = ServiceLocator.GetInstance<NotifyingStream>();
@@ -126,6 +142,15 @@ namespace Infrastructure.FileManager
             this.StreamDictionary.Add(notStream, filepath);
 
             return new FileHandle(this, notStream, filepath);
+        }
+
+        /// <summary>
+        /// Kept apart from Open's lambda so that Open runs where WPF is missing (the tests, under
+        /// Mono), as long as no file is opened twice.
+        /// </summary>
+        private static void ShowAlreadyOpen()
+        {
+            MessageBox.Show("That file is already open.");
         }
         #endregion
 

@@ -168,7 +168,7 @@ namespace Infrastructure.SettingsManager
                 using (XmlWriter writer = XmlWriter.Create(output, xmlSettings))
                 {
                     var serializer = new XmlSerializer(typeof (Settings));
-                    serializer.Serialize(output, Settings);
+                    serializer.Serialize(writer, Settings);
                 }
             }
             catch (Exception ex)
@@ -261,7 +261,7 @@ namespace Infrastructure.SettingsManager
                 return new T();
 
 
-            var groupSettings = group.GetGroup(groupPath);
+            var groupSettings = group.GetGroup(groupPath, pathDelimiter);
 
             foreach (var setting in groupSettings.GetSettings())
             {
@@ -310,7 +310,17 @@ namespace Infrastructure.SettingsManager
 
             }
 
-
+            // ApplyObject stores nested objects as child groups, so each child group named after a
+            // property fills that property's object in place.
+            foreach (var subGroup in groupSettings.GetGroups())
+            {
+                var prop = value.GetType().GetProperty(subGroup.Name);
+                if (prop != null)
+                {
+                    var generic = GetType().GetMethod("GetSettingObjectGeneric").MakeGenericMethod(prop.PropertyType);
+                    generic.Invoke(this, new object[] {group, groupPath + "." + subGroup.Name, prop.GetValue(value, null)});
+                }
+            }
 
             return value;
         }

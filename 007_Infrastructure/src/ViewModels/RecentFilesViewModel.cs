@@ -60,7 +60,7 @@ namespace Infrastructure.ViewModels{
             RecentFilesManager = filesManager;
             // The file list is copied once at construction. Later changes in the file manager are
             // not picked up.
-            OriginalFiles = new Queue<string>(filesManager.OpenFiles);
+            OriginalFiles = new Queue<string>(filesManager.RecentFiles);
             TruncatedFiles = new ObservableCollection<string>();
 
             UpdateTruncatedFiles();
@@ -88,10 +88,10 @@ namespace Infrastructure.ViewModels{
 
         private string Truncate(string file)
         {
-            // While no limit is set (the default is 0), every entry shows as an empty string. This
-            // includes the initial build done in the constructor.
+            // While no limit is set (the default is 0), every entry shows in full. This includes
+            // the initial build done in the constructor.
             if (MaxFileLength == 0)
-                return string.Empty;
+                return file;
 
             //If no changes are needed just return the file
             if (file.Length <= MaxFileLength)
