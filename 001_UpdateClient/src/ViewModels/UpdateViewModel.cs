@@ -184,6 +184,7 @@ namespace UpdateClient.ViewModels
 
                 //Run download/install update
                 Aggregator.GetEvent<NotifySoftwareUpdateReady>().Publish(null);
+                Aggregator.GetEvent<NotifyRunSoftwareUpdate>().Publish(null);
             }
             else
             {

@@ -6,7 +6,7 @@ using Vigilante.Core.Events;
 namespace UpdateClient.ViewModels
 {
     /// <summary>
-    /// NonShared, so each import gets a new instance.
+    /// The shell's view model. NonShared, so each import gets a new instance.
     /// </summary>
     [Export]
     [PartCreationPolicy(System.ComponentModel.Composition.CreationPolicy.NonShared)]
@@ -14,9 +14,18 @@ namespace UpdateClient.ViewModels
     {
         private readonly IRegionManager RegionManager;
 
+        /// <summary>The software update check, shown in the shell's UpdateVM.</summary>
+        [Import]
+        public UpdateViewModel UpdateVM { get; set; }
+
+        /// <summary>The panel of the modules' regions, shown in the shell's DeviceInfo.</summary>
+        [Import]
+        public DeviceInfoViewModel DeviceInfo { get; set; }
+
         /// <summary>
         /// Keeps the region manager for region navigation; no region is used yet.
         /// </summary>
+        [ImportingConstructor]
         public UpdateWindowViewModel(IRegionManager regionManager)
         {
             RegionManager = regionManager;
