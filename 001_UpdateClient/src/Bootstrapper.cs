@@ -38,6 +38,7 @@ namespace UpdateClient
             typeof(PrismBurn).Assembly,
             typeof(MefDI).Assembly,
             typeof(DILocator).Assembly,
+            typeof(WebViewModule.ModuleInit).Assembly,
         };
 
         protected override void ConfigureAggregateCatalog()

@@ -6,6 +6,7 @@ using System.Configuration;
 using CefSharp.Wpf;
 
 using Microsoft.Practices.Prism.Events;
+using IEventAggregator = Microsoft.Practices.Prism.Events.IEventAggregator;
 using Microsoft.Practices.Prism.Regions;
 using Vigilante.Core.Events.WebView;
 
@@ -70,7 +71,7 @@ namespace WebViewModule.ViewModels
 		{
 			// The browser is looked up by its XAML name "Web" once the view is bound. Until then
 			// the event handlers have no browser to use.
-			Web = UIHelper.FindChild<WebView>(GetView(), "Web");
+			Web = UIHelper.FindChild<WebView>(View, "Web");
 
 			// Readiness is announced only when IsBrowserInitialized changes, so the published
 			// browser can already take loads and scripts.

@@ -7,6 +7,7 @@ using System.Configuration;
 using CefSharp.Wpf;
 
 using Microsoft.Practices.Prism.Events;
+using IEventAggregator = Microsoft.Practices.Prism.Events.IEventAggregator;
 using Microsoft.Practices.Prism.Regions;
 using Vigilante.Core.Events;
 using Vigilante.Core.Events.WebView;
@@ -38,7 +39,7 @@ namespace WebViewModule.ViewModels
 				// Finds the browser lazily in case it is used before the bound handler has stored
 				// it.
 				if (web == null)
-					web = UIHelper.FindChild<WebView>(GetView(), "Web");
+					web = UIHelper.FindChild<WebView>(View, "Web");
 
 				return web;
 			}
@@ -100,7 +101,7 @@ namespace WebViewModule.ViewModels
 
 		void StoreWebViewModel_ViewDatabound()
 		{
-			web = UIHelper.FindChild<WebView>(GetView(), "Web");
+			web = UIHelper.FindChild<WebView>(View, "Web");
 
 			web.PropertyChanged += (obj, args) =>
 			{
