@@ -47,11 +47,15 @@ namespace UpdateClient
                 AggregateCatalog.Catalogs.Add(new AssemblyCatalog(assembly));
         }
 
-        /// <summary>DILocator, IDI and Caliburn's IoC all reach this container.</summary>
+        /// <summary>
+        /// DILocator, IDI and Caliburn's IoC all reach this container; Caliburn's Execute runs on
+        /// this (the UI) thread's dispatcher.
+        /// </summary>
         protected override void ConfigureContainer()
         {
             base.ConfigureContainer();
             MefDI.Initialize(Container);
+            PlatformProvider.Current = new DispatcherPlatformProvider();
             IoC.GetInstance = (type, key) => ServiceLocator.Current.GetInstance(type, key);
             IoC.GetAllInstances = type => ServiceLocator.Current.GetAllInstances(type);
             IoC.BuildUp = instance => Container.SatisfyImportsOnce(instance);
