@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel.Composition;
 using System.ComponentModel.Composition.Hosting;
 using Common;
 using Common.Interfaces;
@@ -13,7 +14,7 @@ namespace Tests
     /// </summary>
     public static class TestContainer
     {
-        public static readonly IDI DI = MefDI.Initialize(new CompositionContainer(new TypeCatalog(
+        public static readonly IDI DI = MefDI.Initialize(WithItself(new CompositionContainer(new TypeCatalog(
             typeof(BasicLog),
             typeof(CurrentApplicationDispatcherAsyncStub),
             typeof(IxravoCloudSession),
@@ -28,6 +29,17 @@ namespace Tests
             typeof(Devices.Communication.Selsania.Protocol.ToolkitLogging),
             typeof(Devices.Communication.PC.Devices.USB.USBDeviceManager),
             typeof(Common.ContainerTests.Circle),
-            typeof(Common.ContainerTests.Square)), isThreadSafe: true));
+            typeof(Common.ContainerTests.Square),
+            typeof(global::Infrastructure.SettingsManager.SettingsManager),
+            typeof(global::Infrastructure.FileManager.NotifyingStream),
+            typeof(Microsoft.Practices.Prism.MefExtensions.MefEventAggregator),
+            typeof(Microsoft.Practices.Prism.MefExtensions.MefServiceLocatorAdapter)), isThreadSafe: true)));
+
+        /// <summary>The container exports itself, for the service locator over it.</summary>
+        private static CompositionContainer WithItself(CompositionContainer container)
+        {
+            container.ComposeExportedValue(container);
+            return container;
+        }
     }
 }
