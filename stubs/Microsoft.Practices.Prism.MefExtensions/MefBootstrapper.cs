@@ -21,7 +21,8 @@ namespace Microsoft.Practices.Prism.MefExtensions
             // This assembly's parts are the event aggregator, region manager and service locator.
             AggregateCatalog = new AggregateCatalog(new AssemblyCatalog(typeof(MefBootstrapper).Assembly));
             ConfigureAggregateCatalog();
-            Container = new CompositionContainer(AggregateCatalog);
+            // Thread-safe: the device discovery thread takes parts from the container too.
+            Container = new CompositionContainer(AggregateCatalog, true);
             ConfigureContainer();
             Shell = CreateShell();
             if (Shell != null)
