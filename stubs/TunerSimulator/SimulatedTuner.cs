@@ -134,7 +134,7 @@ namespace TunerSimulator
             Stop();
         }
 
-        private TunerMode PowerOnMode { get { return IsGuiDevice ? TunerMode.Gui : TunerMode.Serial; } }
+        private TunerMode PowerOnMode { get { return applicationErased ? TunerMode.Bootloader : IsGuiDevice ? TunerMode.Gui : TunerMode.Serial; } }
 
         /// <summary>
         /// Drops the host and leaves the device list for RebootMilliseconds, then comes back in

@@ -6,8 +6,9 @@
 // - GUI packets (B5, index, category, function, subfunction, length, payload, BE, CRC8 of all
 //   before it) are understood in GUI and serial mode; one whose tail is wrong is dropped. The
 //   table guiRequests answers them: Ping S/1/0 gets S/1/0x55AA; SecurityI F/7/1 gets F/7/0x55AA
-//   and switches to serial mode; any other F request gets only its ack F/func/0x55AA (the toolkit
-//   operations come with later issues); other packets are ignored.
+//   and switches to serial mode; RebootDongle F/11/5 reboots the tuner (TunerBootloader.cs); any
+//   other F request gets only its ack F/func/0x55AA (the toolkit operations come with later
+//   issues); other packets are ignored.
 // - GUI mode: bytes that are no GUI packet are dropped, and the tuner answers them with its idle
 //   status S/1/0x5A5A, which tells the host that it talks to the GUI main loop.
 // - Serial mode: the commands of the table serialCommands, ASCII letters and big-endian
@@ -16,9 +17,8 @@
 //   refused. EEPROM and file data travel encrypted with the session cipher, whose chain restarts
 //   at the start of each transfer ('V', 'R', 'W', 'MP', 'MG', 'F').
 // - Bootloader: shows its banner ("*****    DONGLE V2.50  ***** ", 29 bytes, the banner of its
-//   tuner id) when the host opens it, and once more for every input received; it understands
-//   nothing else yet (the S-record burn comes with a later issue), so it stays in the bootloader
-//   until it is unplugged (Stop and Start), and then powers on in its application.
+//   tuner id) when the host opens it, and takes a new firmware (TunerBootloader.cs); unplugged
+//   (Stop and Start) before it erased its application, it powers on in that application.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -37,7 +37,6 @@ namespace TunerSimulator
         /// <summary>The SecureRead id whose block opens the bootloader.</summary>
         private const ushort BootReadId = 64;
         private const int FileChunkSize = 4096;
-        private const string DongleBanner = "*****    DONGLE VX.XX  ***** ";
 
         private class SerialCommand
         {
@@ -104,6 +103,7 @@ namespace TunerSimulator
                 { "MT", Command(2, WriteFileChunk, a => input.ReadBigEndianShort(a) + 2) },
                 { "MJ", Command(2, EndFileWrite) },
                 { "F", Command(8, EnterBootloader) },
+                { "Z", Command(0, EndCom) },
             };
         }
 
@@ -113,6 +113,7 @@ namespace TunerSimulator
             {
                 { GuiKey('S', 1), r => { if (r.Subfunction == 0) SendGui('S', 1, AckSubfunction); } },
                 { GuiKey('F', 7), r => { SendGui('F', 7, AckSubfunction); if (r.Subfunction == 1) mode = TunerMode.Serial; } },
+                { GuiKey('F', 11), DongleRequest },
             };
         }
 
@@ -126,7 +127,7 @@ namespace TunerSimulator
             return category << 16 | function;
         }
 
-        private bool IsGuiDevice { get { return BootTemplate(TunerId) == DongleBanner; } }
+        private bool IsGuiDevice { get { return BootTemplate(TunerId) == FirmwareImage.DongleBanner; } }
 
         /// <summary>Power-on state: no session, no transfer, nothing received.</summary>
         private void PowerOn(TunerMode into)
@@ -144,7 +145,7 @@ namespace TunerSimulator
         {
             if (mode == TunerMode.Bootloader)
             {
-                SendBanner();
+                BootloaderReceive(data, count);
                 return;
             }
             if (inputLength + count > input.Length)
@@ -487,19 +488,7 @@ namespace TunerSimulator
         /// <summary>The boot banner of a tuner id, with VX.XX where its version goes.</summary>
         private static string BootTemplate(ushort id)
         {
-            int family = id & 0x6F00;
-            if (id == 0x1180 || id == 0x1280 || id == 0x1380 || id == 0x5600 || id == 0x5680 ||
-                id == 0x9891 || id == 0x9892 || id == 0x9893)
-                return DongleBanner;
-            if ((id >= 0x0001 && id <= 0x0004) || (id >= 0x2000 && id <= 0x2FFF) || (id >= 0x9000 && id <= 0x9FFF) || family == 0x6200)
-                return (id >= 0x2900 && id <= 0x29FF) || id == 0x2840 ? "*****    GM CRTX VX.XX ***** " : "*****    GM FUIL VX.XX ***** ";
-            if (id == 0x0005 || (id >= 0x3000 && id <= 0x3FFF) || family == 0x6300)
-                return (id >= 0x3900 && id <= 0x39FF) || id == 0x3840 ? "***** DODGE CRTX VX.XX ***** " : "***** DODGE FUIL VX.XX ***** ";
-            if ((id >= 0x1900 && id <= 0x19FF) || id == 0x1840 || id == 0x4950)
-                return "*****  FORD CRTX VX.XX ***** ";
-            if (id == 0x5840)
-                return "*****    HD CRTX VX.XX ***** ";
-            return "*****  FORD FUIL VX.XX ***** ";
+            return FirmwareImage.Banner(id);
         }
     }
 }

@@ -1,7 +1,7 @@
-// Stand-in for the update web service: HTTP on loopback (HttpListener). So far it serves what
-// the program's cipher (ICipher, as ServiceCrypto.ServiceCrypt) asks of it; the update endpoints
-// (Update/CheckForUpdates, Update/RecoverFromBootloader, ...) come with later issues, as entries of
-// the endpoints table below. It holds a catalogue of tuner id -> per-tuner secret, the same
+// Stand-in for the update web service: HTTP on loopback (HttpListener). It serves what the
+// program's cipher (ICipher, as ServiceCrypto.ServiceCrypt) asks of it, here, and the update
+// endpoints (Update/CheckForUpdates, Update/RecoverFromBootloader, ...), specified and kept in
+// UpdateEndpoints.cs. It holds a catalogue of tuner id -> per-tuner secret, the same
 // secret as the simulated tuner (stubs/TunerSimulator) holds, so a key exchange passes only when
 // they agree. Tests start it in-process:
 //     var service = new UpdateServiceHost(new Dictionary<ushort, string> { { 0x1180, "secret" } });
@@ -60,7 +60,7 @@ using TunerSimulator;
 
 namespace UpdateService
 {
-    public class UpdateServiceHost : IDisposable
+    public partial class UpdateServiceHost : IDisposable
     {
         /// <summary>A request the service refuses, with its HTTP status.</summary>
         private class Refusal : Exception
@@ -87,6 +87,7 @@ namespace UpdateService
                 { "Crypto/SenderEncryptionKey", form => BinaryHelper.Base64URLEncode(Material(form)) },
                 { "Crypto/SecureRead", SecureRead },
             };
+            AddUpdateEndpoints();
         }
 
         public TextWriter Log { get; set; }
