@@ -39,6 +39,9 @@ namespace UpdateClient
             typeof(MefDI).Assembly,
             typeof(DILocator).Assembly,
             typeof(WebViewModule.ModuleInit).Assembly,
+            typeof(DevicesModule.ModuleInit).Assembly,
+            typeof(Devices.Communication.CommunicationDriver).Assembly,
+            typeof(Devices.Communication.Selsania.Protocol.BootLoaderPacketParser).Assembly,
         };
 
         protected override void ConfigureAggregateCatalog()

@@ -5,7 +5,6 @@ using System.Reactive.Linq;
 using System.Threading;
 using Common;
 using Common.Interfaces;
-using Devices.Common.Events;
 using Devices.Common.Interfaces;
 
 using Devices.Common.Xml.Interfaces;
@@ -18,6 +17,7 @@ using Devices.Communication.Interfaces.Protocol;
 using Devices.Communication.Selsania.Protocol;
 using Devices.Communication.Selsania.Protocol.Message;
 using Devices.Communication.Selsania.Toolkit;
+using DeviceProgrammer = Devices.Communication.Selsania.Toolkit.DeviceProgrammer;
 
 using Devices.Common.Models;
 using Microsoft.Practices.Prism.Events;
@@ -331,7 +331,7 @@ namespace DevicesModule
 
         [IOCConstructor]
         public DeviceWrapper(IEventAggregator eventAgg,
-            IChoiceSupplier choiceSupplier,
+            [Import(AllowDefault = true)] IChoiceSupplier choiceSupplier,
             IAsyncStub asyncServices,
             ILog log,
             IApplicationSettingsReader settingsReader,
@@ -455,12 +455,12 @@ namespace DevicesModule
                         {
                             // Only a successful reset clears TunerID and closes the channel. On
                             // any other result the session still counts as open.
-                            if (result == DeviceProgrammer.ResetDeviceResult.Success)
+                            if (result == DeviceProgrammer.ResetDeviceResult.SUCCESS)
                             {
                                 TunerID = 0;
-                                Proto.CloseChannel();
+                                proto.CloseChannel();
                             }
-                            else if (result == DeviceProgrammer.ResetDeviceResult.Gui_Unknown)
+                            else if (result == DeviceProgrammer.ResetDeviceResult.BOOT_MODE_DETECTED)
                             {
                                 outcome = DeviceResult.DeviceIsInBootloader;
                             }
@@ -780,7 +780,7 @@ namespace DevicesModule
 
             // Proto is set to null so pending callbacks, such as the cipher callback in Identify,
             // can detect the loss.
-            Proto.Dispose();
+            proto.Dispose();
             Proto = null;
             TunerID = 0;
 

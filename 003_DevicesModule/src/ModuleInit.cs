@@ -1,5 +1,4 @@
 using System;
-using Caliburn.Micro;
 using Common;
 using Common.Interfaces;
 using Devices.Common.Interfaces;

@@ -1,5 +1,5 @@
 // Stand-in for the tuning device (see SimulatedTuner.cs): its bootloader, which takes a new
-// firmware, and the reboots that the PC asks for.
+// firmware, and the end of a session that the PC asks for.
 //
 // BOOTLOADER BURN, as the program's BurnFirmwareBuildStep and this bootloader agree. Every line
 // the bootloader sends is 29 ASCII bytes, as BootLoaderPacketParser reads them (mode 3).
@@ -18,9 +18,8 @@
 //    reboots (off the device list for RebootMilliseconds) into the new application: the banner and
 //    the EEPROM's version field (bytes 18..21) show the header's version.
 //
-// REBOOTS THE PC ASKS FOR (ResetAndCloseDeviceBuildStep). A GUI tuner takes RebootDongle F/11/5:
-// it acks F/11/0x55AA, reports the function complete S/0x0B/0x55DE, and 100 ms later reboots into
-// its application. Any tuner takes 'Z' (EndCom) in serial mode: it acks, and its session ends.
+// ENDING A SESSION (ResetAndCloseDeviceBuildStep). A GUI tuner reboots on RebootDongle F/11/5
+// (GuiOperations.cs); any tuner takes 'Z' (EndCom) in serial mode: it acks, and its session ends.
 using System;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -31,7 +30,6 @@ namespace TunerSimulator
     {
         private const string ReadyLine = "Ready to receive the S file..";
         private const string CompleteLine = "!!! Programming Complete !!! ";
-        private const ushort FunctionCompleteSubfunction = 0x55DE;
         private const int EepromVersionOffset = 18;
 
         private bool applicationErased;
@@ -125,17 +123,6 @@ namespace TunerSimulator
             Note("S file refused: {0}", reason);
             burnOf = -1;
             SendBanner();
-        }
-
-        /// <summary>F/11: acks; RebootDongle (subfunction 5) then completes and reboots.</summary>
-        private void DongleRequest(GuiRequest request)
-        {
-            SendGui('F', 11, AckSubfunction);
-            if (request.Subfunction != 5)
-                return;
-            SendGui('S', 0x0B, FunctionCompleteSubfunction);
-            Note("rebooting, as the host asked");
-            ScheduleReboot(false, DropDelayMilliseconds);
         }
 
         /// <summary>'Z': the session ends.</summary>
