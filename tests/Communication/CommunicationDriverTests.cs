@@ -1,62 +1,42 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Threading;
-using Common;
 using Devices.Communication;
-using Devices.Communication.Devices;
 using Devices.Communication.Interfaces.Protocol;
 using Devices.Communication.Protocol;
 using Devices.Communication.Protocol.Message;
 using Devices.Communication.Selsania.Protocol.Command;
 using Devices.Communication.Selsania.Protocol.Message;
-using TunerSimulator;
+using Tests.Tuners;
 using Xunit;
 
 namespace Tests.Communication
 {
+    [Collection(TunerCollection.Name)]
     public class CommunicationDriverTests
     {
+        private readonly TunerFixture Tuners;
+
+        public CommunicationDriverTests(TunerFixture tuners)
+        {
+            Tuners = tuners;
+        }
+
         [Fact]
         public void ATunerConnectsAnswersAndGetsItsProtocolBackWhenItReturns()
         {
-            var tuner = new SimulatedTuner(0x1180, "TS000001", "2.50", "secret");
-            tuner.Start();
-            Environment.SetEnvironmentVariable("FTDI_SIMULATOR", tuner.Endpoint);
-            var connected = new BlockingCollection<IProtocol>();
-            var disconnected = new BlockingCollection<IProtocol>();
-            // The callbacks do what DeviceWrapper's do with the protocol.
-            CommunicationDriver.Init(
-                proto => { proto.MaxMessagesPerCycle = 5; proto.ToggleLowLevelLogging(true, true); connected.Add(proto); },
-                proto => { proto.Cancel(); proto.Dispose(); disconnected.Add(proto); },
-                NullLog.Default, TestContainer.DI);
-            try
-            {
-                IProtocol protocol, gone, back;
-                Assert.True(connected.TryTake(out protocol, 5000));
-                Assert.Equal("TS000001", protocol.DeviceDetails.SerialNumber);
-                Assert.True(protocol.IsChannelOpen);
-                Assert.IsType<GuiAckMessage>(Ping(protocol));
+            var protocol = Tuners.Protocol("TS000001");
+            Assert.Equal("TS000001", protocol.DeviceDetails.SerialNumber);
+            Assert.True(protocol.IsChannelOpen);
+            Assert.IsType<GuiAckMessage>(Ping(protocol));
 
-                tuner.Stop();
-                CommunicationDriver.PromptToConnect(DeviceClasses.BT_SPP);
-                Assert.True(disconnected.TryTake(out gone, 5000));
-                Assert.Same(protocol, gone);
-                Assert.True(SpinWait.SpinUntil(() => CommunicationDriver.IsDeviceFrozen(protocol), 5000));
+            Tuners.Unplug("TS000001");
+            Assert.True(TunerFixture.Until(() => CommunicationDriver.IsDeviceFrozen(protocol)));
 
-                tuner.Start();
-                CommunicationDriver.PromptToConnect(DeviceClasses.BT_SPP);
-                Assert.True(connected.TryTake(out back, 5000));
-                Assert.Same(protocol, back);
-                Assert.False(CommunicationDriver.IsDeviceFrozen(protocol));
-                Assert.IsType<GuiAckMessage>(Ping(protocol));
-            }
-            finally
-            {
-                CommunicationDriver.Shutdown();
-                tuner.Stop();
-                Environment.SetEnvironmentVariable("FTDI_SIMULATOR", null);
-            }
+            Tuners.Tuner("TS000001").Start();
+            Assert.Same(protocol, Tuners.Protocol("TS000001"));
+            Assert.False(CommunicationDriver.IsDeviceFrozen(protocol));
+            Assert.IsType<GuiAckMessage>(Ping(protocol));
         }
 
         /// <summary>

@@ -1,13 +1,12 @@
 using Devices.Communication.Interfaces.Protocol;
 using Devices.Communication.Interfaces.Toolkit;
-using Devices.Communication.Port;
 using Devices.Communication.Protocol;
 using Devices.Communication.Protocol.Command;
 using Devices.Communication.Protocol.Message;
 using Devices.Communication.Selsania.Protocol;
 using Devices.Communication.Selsania.Protocol.Command;
 using Devices.Communication.Selsania.Protocol.Message;
-using Devices.Communication.Selsania.Protocol.ToolkitLogging;
+using static Devices.Communication.Selsania.Protocol.ToolkitLogging;
 using System;
 using System.Collections.Generic;
 using Common.Interfaces;
@@ -21,7 +20,7 @@ namespace Devices.Communication.Selsania.Toolkit
         /// getters go through Throws, which may raise a stored exception instead of returning the
         /// value.
         /// </summary>
-        public class BootModeResetContext : Devices.Communication.Protocol.ToolkitResult { 
+        public class BootModeResetContext : global::Devices.Communication.Protocol.ToolkitResult { 
             private ICipher _Decrypt;
             private IProtocol _Proto;
             private bool _InBootLoaderMode;
@@ -76,7 +75,7 @@ namespace Devices.Communication.Selsania.Toolkit
                 (msg) => true, 
                 (failedCmd, ex) => {
                     if (ex == null)
-                        ex = new Devices.Communication.Protocol.CommandBatchException(failedCmd, null);
+                        ex = new global::Devices.Communication.Protocol.CommandBatchException(failedCmd, null);
                     context.Ex = ex;
                     Callback(context);
                 });
@@ -91,16 +90,16 @@ namespace Devices.Communication.Selsania.Toolkit
             {
                 Command = (_) => SerialCommand.InitEncryption,
                 Result = ExpectedType.Is<SerialAckMessage>(),
-                DispositionOverride = (Devices.Communication.Protocol.CommandResult result, Devices.Communication.Protocol.Message.ProtocolMessage msg) =>
+                DispositionOverride = (global::Devices.Communication.Protocol.CommandResult result, global::Devices.Communication.Protocol.Message.ProtocolMessage msg) =>
                 {
                     // A BootLoaderMessage means the device is already in boot mode; the command is
                     // marked complete and the key exchange and EnterBootMode are skipped.
-                    if (result == Devices.Communication.Protocol.CommandResult.Processed && msg is BootLoaderMessage)
+                    if (result == global::Devices.Communication.Protocol.CommandResult.Processed && msg is BootLoaderMessage)
                     {
                         Context.InBootLoaderMode = true;
-                        return Devices.Communication.Protocol.CommandResult.Completed;
+                        return global::Devices.Communication.Protocol.CommandResult.Completed;
                     }
-                    if (result == Devices.Communication.Protocol.CommandResult.Completed)
+                    if (result == global::Devices.Communication.Protocol.CommandResult.Completed)
                         Context.Proto.ModeHint = 2;
                     return result;
                 },

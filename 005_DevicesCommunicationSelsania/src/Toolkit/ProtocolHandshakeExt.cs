@@ -3,15 +3,15 @@ namespace Devices.Communication.Selsania.Toolkit
     using System;
     using System.Collections.Generic;
     using global::Common.Interfaces;
-    using Devices.Communication;
-    using Devices.Communication.Interfaces.Protocol;
-    using Devices.Communication.Protocol;
-    using Devices.Communication.Protocol.Command;
-    using Devices.Communication.Protocol.Message;
-    using Devices.Communication.Selsania.Protocol;
-    using Devices.Communication.Selsania.Protocol.Command;
-    using Devices.Communication.Selsania.Protocol.Message;
-    using static Devices.Communication.Selsania.Protocol.ToolkitLogging;
+    using global::Devices.Communication;
+    using global::Devices.Communication.Interfaces.Protocol;
+    using global::Devices.Communication.Protocol;
+    using global::Devices.Communication.Protocol.Command;
+    using global::Devices.Communication.Protocol.Message;
+    using global::Devices.Communication.Selsania.Protocol;
+    using global::Devices.Communication.Selsania.Protocol.Command;
+    using global::Devices.Communication.Selsania.Protocol.Message;
+    using static global::Devices.Communication.Selsania.Protocol.ToolkitLogging;
     using ToolkitHelpers = global::ToolkitHelpers;
 
     public static class ProtocolHandshakeExt

@@ -1,0 +1,94 @@
+using System;
+using System.Threading;
+using Common;
+using Common.Interfaces;
+using Devices.Communication.Interfaces.Toolkit;
+
+namespace Devices.Communication.Toolkit.DeviceProgrammer
+{
+    /// <summary>
+    /// One step of a device update. A step implements its work blocking, and asynchronously if
+    /// it can, and ends it with ReportSuccess or ReportFailure (or, blocking, by throwing).
+    /// The programmer runs it with Execute or ExecuteAsync.
+    /// </summary>
+    public abstract class BuildStep
+    {
+        private Action<Exception> Reported;
+
+        public string Name { get; set; }
+
+        /// <summary>
+        /// The update waits for the user after this step.
+        /// </summary>
+        public bool PauseProgramming { get; set; }
+
+        /// <summary>
+        /// The result code reported when this step fails.
+        /// </summary>
+        public abstract int FailureCode { get; }
+
+        protected ILog Log
+        {
+            get { return DILocator.Instance.One<ILog>(); }
+        }
+
+        protected IApplicationSettingsReader SettingsReader
+        {
+            get { return DILocator.Instance.One<IApplicationSettingsReader>(); }
+        }
+
+        protected abstract void ImplementStepBlocking(IProgrammer programmer);
+
+        /// <summary>
+        /// Without an asynchronous implementation the blocking one runs, and what it throws goes
+        /// to errorCallback.
+        /// </summary>
+        protected virtual void ImplementStepAsync(IProgrammer programmer, Action<Exception> errorCallback)
+        {
+            try
+            {
+                ImplementStepBlocking(programmer);
+            }
+            catch (Exception ex)
+            {
+                errorCallback(ex);
+            }
+        }
+
+        protected void ReportSuccess()
+        {
+            Reported(null);
+        }
+
+        protected void ReportFailure(string message, Exception ex = null)
+        {
+            Reported(new BuildStepException(message, ex));
+        }
+
+        /// <summary>
+        /// Runs the step and returns once it has reported; throws the failure
+        /// (a BuildStepException) when it failed.
+        /// </summary>
+        public void Execute(IProgrammer programmer)
+        {
+            Exception failure = null;
+            var done = new ManualResetEventSlim();
+            Reported = ex => { failure = ex; done.Set(); };
+            ImplementStepBlocking(programmer);
+            done.Wait();
+            if (failure != null)
+            {
+                throw failure;
+            }
+        }
+
+        /// <summary>
+        /// Starts the step; whenDone gets null once it has succeeded, or its failure.
+        /// </summary>
+        public void ExecuteAsync(IProgrammer programmer, Action<Exception> whenDone)
+        {
+            Reported = whenDone;
+            ImplementStepAsync(programmer, whenDone);
+        }
+    }
+}

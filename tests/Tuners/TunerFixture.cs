@@ -1,0 +1,134 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using Common;
+using Common.Interfaces;
+using Devices.Communication;
+using Devices.Communication.Devices;
+using Devices.Communication.Interfaces.Protocol;
+using TunerSimulator;
+using UpdateService;
+using Xunit;
+
+namespace Tests.Tuners
+{
+    /// <summary>
+    /// The tests that talk to simulated tuners share one fixture and run one after another.
+    /// </summary>
+    [CollectionDefinition(Name)]
+    public class TunerCollection : ICollectionFixture<TunerFixture>
+    {
+        public const string Name = "Simulated tuners";
+    }
+
+    /// <summary>
+    /// The one driver session of the test run (CommunicationDriver allows one per process): the
+    /// update service stand-in, the simulated tuners the FTDI stand-in lists (FTDI_SIMULATOR),
+    /// and CommunicationDriver.Init, whose callbacks do with each protocol what DeviceWrapper
+    /// does. The program finds the service through its own settings reader: the fixture saves
+    /// DeviceProgrammer_UpdateServiceUrl (the service's port is free at start) with the
+    /// program's settings writer, and tests/App.config leaves that key out.
+    /// </summary>
+    public class TunerFixture : IDisposable
+    {
+        public const ushort TunerId = 0x1180;
+        public const string Secret = "secret";
+
+        public readonly UpdateServiceHost Service;
+        private readonly ConcurrentDictionary<string, SimulatedTuner> Tuners = new ConcurrentDictionary<string, SimulatedTuner>();
+        private readonly ConcurrentDictionary<string, IProtocol> Connected = new ConcurrentDictionary<string, IProtocol>();
+
+        public TunerFixture()
+        {
+            Service = new UpdateServiceHost(new Dictionary<ushort, string> { { TunerId, Secret } });
+            Service.Start();
+            TestContainer.DI.One<IApplicationSettingsWriter>().SaveSetting("DeviceProgrammer_UpdateServiceUrl", Service.BaseUrl);
+            CommunicationDriver.Init(
+                proto =>
+                {
+                    proto.MaxMessagesPerCycle = 5;
+                    Connected[proto.DeviceDetails.SerialNumber] = proto;
+                },
+                proto =>
+                {
+                    IProtocol gone;
+                    proto.Cancel();
+                    proto.Dispose();
+                    Connected.TryRemove(proto.DeviceDetails.SerialNumber, out gone);
+                },
+                NullLog.Default, TestContainer.DI);
+        }
+
+        /// <summary>
+        /// The tuner of this serial number, plugged in at its first use with tuner id 0x1180 and
+        /// the given secret (the service holds Secret), rebooting in 300 ms.
+        /// </summary>
+        public SimulatedTuner Tuner(string serial, string secret = Secret)
+        {
+            return Tuners.GetOrAdd(serial, _ =>
+            {
+                var tuner = new SimulatedTuner(TunerId, serial, "2.50", secret) { RebootMilliseconds = 300 };
+                tuner.Start();
+                Environment.SetEnvironmentVariable("FTDI_SIMULATOR", string.Join(";", Tuners.Values.Concat(new[] { tuner }).Select(t => t.Endpoint).Distinct()));
+                return tuner;
+            });
+        }
+
+        /// <summary>
+        /// The protocol of the tuner, once it is connected with its channel open.
+        /// </summary>
+        public IProtocol Protocol(string serial, string secret = Secret)
+        {
+            Tuner(serial, secret);
+            IProtocol proto = null;
+            Assert.True(Until(() => Connected.TryGetValue(serial, out proto)), "Tuner " + serial + " did not connect");
+            return proto;
+        }
+
+        /// <summary>
+        /// Unplugs the tuner and waits until the program has let its protocol go.
+        /// </summary>
+        public void Unplug(string serial)
+        {
+            Tuners[serial].Stop();
+            Assert.True(Until(() => !Connected.ContainsKey(serial)), "Tuner " + serial + " did not disconnect");
+        }
+
+        /// <summary>
+        /// Unplugs the tuner and plugs it in again: it powers on afresh, locked, and the program
+        /// gets its protocol back (the graveyard keeps it).
+        /// </summary>
+        public IProtocol Replug(string serial)
+        {
+            Unplug(serial);
+            Tuners[serial].Start();
+            return Protocol(serial);
+        }
+
+        /// <summary>
+        /// Waits up to 5 s for the condition, scanning for devices meanwhile.
+        /// </summary>
+        public static bool Until(Func<bool> condition, int milliseconds = 5000)
+        {
+            return SpinWait.SpinUntil(() =>
+            {
+                if (condition())
+                    return true;
+                CommunicationDriver.PromptToConnect(DeviceClasses.BT_SPP);
+                Thread.Sleep(20);
+                return false;
+            }, milliseconds);
+        }
+
+        public void Dispose()
+        {
+            CommunicationDriver.Shutdown();
+            foreach (var tuner in Tuners.Values)
+                tuner.Stop();
+            Service.Stop();
+            Environment.SetEnvironmentVariable("FTDI_SIMULATOR", null);
+        }
+    }
+}
