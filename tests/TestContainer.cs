@@ -27,6 +27,7 @@ namespace Tests
             Type.GetType("Devices.Communication.Selsania.Protocol.SelsaniaMessageCollector, Devices.Communication.Selsania", true),
             Type.GetType("Devices.Communication.Selsania.Protocol.SelsaniaCommandStreamWriter, Devices.Communication.Selsania", true),
             typeof(Devices.Communication.Selsania.Protocol.ToolkitLogging),
+            typeof(ServiceCrypto.ServiceCryptFactory),
             typeof(Devices.Communication.PC.Devices.USB.USBDeviceManager),
             typeof(Common.ContainerTests.Circle),
             typeof(Common.ContainerTests.Square),

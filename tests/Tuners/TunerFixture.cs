@@ -88,10 +88,11 @@ namespace Tests.Tuners
         }
 
         /// <summary>
-        /// Unplugs the tuner and waits until the program has let its protocol go.
+        /// Unplugs the tuner, once connected, and waits until the program has let its protocol go.
         /// </summary>
         public void Unplug(string serial)
         {
+            Protocol(serial);
             Tuners[serial].Stop();
             Assert.True(Until(() => !Connected.ContainsKey(serial)), "Tuner " + serial + " did not disconnect");
         }
