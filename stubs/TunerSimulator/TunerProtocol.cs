@@ -6,8 +6,8 @@
 // - GUI packets (B5, index, category, function, subfunction, length, payload, BE, CRC8 of all
 //   before it) are understood in GUI and serial mode; one whose tail is wrong is dropped. The
 //   table guiRequests answers them: Ping S/1/0 gets S/1/0x55AA; SecurityI F/7/1 gets F/7/0x55AA
-//   and switches to serial mode; any other F request gets only its ack F/func/0x55AA (the toolkit
-//   operations come with later issues); other packets are ignored.
+//   and switches to serial mode; GuiOperations.cs answers the toolkit's other operations; any
+//   other F request gets only its ack F/func/0x55AA; other packets are ignored.
 // - GUI mode: bytes that are no GUI packet are dropped, and the tuner answers them with its idle
 //   status S/1/0x5A5A, which tells the host that it talks to the GUI main loop.
 // - Serial mode: the commands of the table serialCommands, ASCII letters and big-endian
@@ -109,11 +109,11 @@ namespace TunerSimulator
 
         private Dictionary<int, Action<GuiRequest>> GuiRequests()
         {
-            return new Dictionary<int, Action<GuiRequest>>
+            return WithGuiOperations(new Dictionary<int, Action<GuiRequest>>
             {
                 { GuiKey('S', 1), r => { if (r.Subfunction == 0) SendGui('S', 1, AckSubfunction); } },
                 { GuiKey('F', 7), r => { SendGui('F', 7, AckSubfunction); if (r.Subfunction == 1) mode = TunerMode.Serial; } },
-            };
+            });
         }
 
         private static SerialCommand Command(int arguments, Action<int> answer, Func<int, int> payload = null)

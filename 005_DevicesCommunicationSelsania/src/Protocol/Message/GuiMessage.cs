@@ -12,6 +12,12 @@ namespace Devices.Communication.Selsania.Protocol.Message
     /// </summary>
     public class GuiMessage : ProtocolMessage
     {
+        /// <summary>
+        /// The function with which the toolkit acknowledges the device's sleep notice: that of
+        /// PutDongleIntoSleepMode.
+        /// </summary>
+        public const ushort GUI_MESSAGE_CODE_SLEEP = 0x000B;
+
         public string Category { get { return lt(4) ? string.Empty : Encoding.UTF8.GetString(RawContent, GuiHelper.PACKET_CATEGORY_OFFSET, 1); } }
         public ushort Type1 { get { return lt(6) ? (ushort)0 : RawContent.ReadBigEndianShort(GuiHelper.PACKET_TYPE1_OFFSET); } }
         public ushort Type2 { get { return lt(8) ? (ushort)0 : RawContent.ReadBigEndianShort(GuiHelper.PACKET_TYPE2_OFFSET); } }

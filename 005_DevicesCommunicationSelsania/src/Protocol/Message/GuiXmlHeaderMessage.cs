@@ -8,6 +8,12 @@ namespace Devices.Communication.Selsania.Protocol.Message
     [MatchOnHasPayload]
     public class GuiXmlHeaderMessage : GuiMessage
     {
+        /// <summary>
+        /// The function with which the toolkit acknowledges a menu wizard screen's header and
+        /// pages: that of CustomMenuWizardMode.
+        /// </summary>
+        public const ushort GUI_MESSAGE_CODE = 0x000F;
+
         public uint XmlLength
         {
             // Each field reads as 0 unless all 20 bytes have arrived: length at 10, page count at
