@@ -34,7 +34,9 @@ namespace Tests
             typeof(global::Infrastructure.SettingsManager.SettingsManager),
             typeof(global::Infrastructure.FileManager.NotifyingStream),
             typeof(Microsoft.Practices.Prism.MefExtensions.MefEventAggregator),
-            typeof(Microsoft.Practices.Prism.MefExtensions.MefServiceLocatorAdapter)), isThreadSafe: true)));
+            typeof(Microsoft.Practices.Prism.MefExtensions.MefServiceLocatorAdapter),
+            typeof(WindowsCommon.ApplicationProcess),
+            typeof(DevicesModule.DeviceWrapper)), isThreadSafe: true)));
 
         /// <summary>The container exports itself, for the service locator over it.</summary>
         private static CompositionContainer WithItself(CompositionContainer container)

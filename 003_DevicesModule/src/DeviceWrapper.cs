@@ -734,6 +734,8 @@ namespace DevicesModule
             Proto = proto;
             Proto.MaxMessagesPerCycle = 5;
             TunerID = 0;
+            Name = proto.DeviceDetails.PrettyName;
+            SerialNumber = proto.DeviceDetails.SerialNumber;
 
             if (!IsConnected)
             {

@@ -1,7 +1,7 @@
 // Stand-in for the update web service, run as its own program (the API and the cipher are
 // specified in UpdateServiceHost.cs and UpdateEndpoints.cs):
 //     UpdateService.exe --tuner 0x1180=<secret> [--tuner <id>=<secret> ...]
-//                       [--release 0x1180=<newest firmware, d.dd> ...] [--port <port, 5180>]
+//                       [--release 0x1180=<newest firmware, d.dd> ...] [--port <port, 8085>]
 // It prints the base URL for the setting DeviceProgrammer_UpdateServiceUrl, and runs until Ctrl+C.
 using System;
 using System.Collections.Generic;
@@ -16,7 +16,7 @@ namespace UpdateService
         {
             var secrets = new Dictionary<ushort, string>();
             var releases = new Dictionary<ushort, string>();
-            int port = 5180;
+            int port = 8085;
             bool usage = args.Length % 2 != 0;
             for (int i = 0; i + 1 < args.Length && !usage; i += 2)
             {

@@ -2,9 +2,11 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using Common;
 using Common.Interfaces;
+using Devices.Common.Interfaces;
 using Devices.Communication;
 using Devices.Communication.Devices;
 using Devices.Communication.Interfaces.Protocol;
@@ -45,20 +47,67 @@ namespace Tests.Tuners
             Service = new UpdateServiceHost(new Dictionary<ushort, string> { { TunerId, Secret } });
             Service.Start();
             TestContainer.DI.One<IApplicationSettingsWriter>().SaveSetting("DeviceProgrammer_UpdateServiceUrl", Service.BaseUrl);
+            Listen();
+        }
+
+        private void Listen()
+        {
             CommunicationDriver.Init(
                 proto =>
                 {
-                    proto.MaxMessagesPerCycle = 5;
+                    if (proto.DeviceDetails.SerialNumber == DeviceSerial && DeviceConnect != null)
+                        DeviceConnect(proto);
+                    else
+                        proto.MaxMessagesPerCycle = 5;
                     Connected[proto.DeviceDetails.SerialNumber] = proto;
                 },
                 proto =>
                 {
                     IProtocol gone;
-                    proto.Cancel();
-                    proto.Dispose();
+                    if (proto.DeviceDetails.SerialNumber == DeviceSerial && DeviceDisconnect != null)
+                        DeviceDisconnect(proto);
+                    else
+                    {
+                        proto.Cancel();
+                        proto.Dispose();
+                    }
                     Connected.TryRemove(proto.DeviceDetails.SerialNumber, out gone);
                 },
                 NullLog.Default, TestContainer.DI);
+        }
+
+        /// <summary>The tuner that the program's device, DeviceWrapper, is given.</summary>
+        public const string DeviceSerial = "TS000090";
+        private IDevice device;
+        private Action<IProtocol> DeviceConnect, DeviceDisconnect;
+
+        /// <summary>
+        /// DeviceWrapper, as ModuleInit takes it from the container, with the tuner DeviceSerial
+        /// connected. Its constructor starts the driver session with its hooks DeviceConnect and
+        /// DeviceDisconnect; the fixture keeps the session for all its tuners, and hands those
+        /// hooks the protocol of that tuner as the driver makes it (the program has one device).
+        /// </summary>
+        public IDevice Device()
+        {
+            lock (Tuners)
+                if (device == null)
+                {
+                    var selector = TestContainer.DI.One<refselector<IDevice>>();
+                    selector.Selector = "DeviceWrapper";
+                    device = +selector;
+                    DeviceConnect = Hook("DeviceConnect");
+                    DeviceDisconnect = Hook("DeviceDisconnect");
+                    Listen();
+                    Tuner(DeviceSerial);
+                }
+            Assert.True(Until(() => device.IsConnected), "The device did not connect");
+            return device;
+        }
+
+        private Action<IProtocol> Hook(string name)
+        {
+            var method = device.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic);
+            return (Action<IProtocol>)Delegate.CreateDelegate(typeof(Action<IProtocol>), device, method);
         }
 
         /// <summary>

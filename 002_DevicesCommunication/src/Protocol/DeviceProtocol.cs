@@ -169,12 +169,12 @@ namespace Devices.Communication.Protocol
         }
 
         /// <summary>
-        /// Cancels the command lists and stops reading the device. The protocol keeps its
-        /// details, so it can be attached again when the device comes back.
+        /// Stops reading the device; a command list under way goes on (Cancel stops it), as
+        /// through a planned disconnect. The protocol keeps its details, so it can be attached
+        /// again when the device comes back.
         /// </summary>
         public void Dispose()
         {
-            Cancel();
             Collector.Follow(null, null);
         }
 

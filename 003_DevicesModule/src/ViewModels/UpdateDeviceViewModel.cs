@@ -159,7 +159,7 @@ namespace DevicesModule.ViewModels
 
         private string email;
         [Required]
-        [RegularExpression(@"[a-z0-9!#$%&'*+/=?^_`{|}~-]+(?:\.[a-z0-9!#$%&'*+/=?^_`{|}~-]+)*@(?:[a-z0-9](?:[a-z0-9-]*[a-z0-9])?\.)+[a-z0-9](?:[a-z0-9-]*[a-z0-9])?", ErrorMessage = "Email is not valid")]
+        [RegularExpression(@"(?i)[a-z0-9!#$%&'*+/=?^_`{|}~-]+(?:\.[a-z0-9!#$%&'*+/=?^_`{|}~-]+)*@(?:[a-z0-9](?:[a-z0-9-]*[a-z0-9])?\.)+[a-z0-9](?:[a-z0-9-]*[a-z0-9])?", ErrorMessage = "Email is not valid")]
         public string Email
         {
             get { return this.email; }
@@ -813,7 +813,10 @@ namespace DevicesModule.ViewModels
                                               postString,
                                               Common.Interfaces.IxravoCloudSessionMimes.URLENCODED,
                                               ex =>
-                                              MessageBox.Show("Unable to upload the log file to the cloud. Make sure you are connected to the internet when running Spark.", "Upload failed."));
+                                              {
+                                                  if (ex != null)
+                                                      MessageBox.Show("Unable to upload the log file to the cloud. Make sure you are connected to the internet when running Spark.", "Upload failed.");
+                                              });
 
                     }
                     catch
@@ -853,6 +856,7 @@ namespace DevicesModule.ViewModels
 
             ResetUIDialogs();
             ProgrammingSucceeded = true;
+            this.IsCurrentlyProgramming = false;
 
             Application.Current.Dispatcher.BeginInvoke(new Action(Programmer.Dispose), null);
             
