@@ -88,12 +88,11 @@ namespace Tests.Tuners
         }
 
         /// <summary>
-        /// Unplugs the tuner, once connected, and waits until the program has let its protocol go.
+        /// Unplugs the tuner and waits until the program has let its protocol go.
         /// </summary>
         public void Unplug(string serial)
         {
-            Protocol(serial);
-            Tuners[serial].Stop();
+            Tuner(serial).Stop();
             Assert.True(Until(() => !Connected.ContainsKey(serial)), "Tuner " + serial + " did not disconnect");
         }
 
@@ -104,7 +103,7 @@ namespace Tests.Tuners
         public IProtocol Replug(string serial)
         {
             Unplug(serial);
-            Tuners[serial].Start();
+            Tuner(serial).Start();
             return Protocol(serial);
         }
 

@@ -129,11 +129,15 @@ namespace Devices.Communication.Selsania.Toolkit
                     else
                         encrypted = bytes;
                 });
-                // If SecureRead fails, encrypted stays null and this wait never ends by itself;
-                // the error is held only in Context.Ex.
-                var waitFor = AtomicCommand.WaitFor(()=>encrypted != null);
+                // If SecureRead fails, encrypted stays null and the error in Context.Ex ends the
+                // wait and the reset.
+                var waitFor = AtomicCommand.WaitFor(()=>encrypted != null || Context.Ex != null);
                 while (waitFor.MoveNext())
                     yield return waitFor.Current;
+                if (Context.Ex != null) {
+                    Context.Callback(Context);
+                    yield break;
+                }
                 yield return new AtomicCommand()
                 {
                     Command = (_) => SerialCommand.EnterBootMode.AndChunk(encrypted, 0, 8),

@@ -92,13 +92,14 @@ namespace Devices.Communication.Selsania.Toolkit
             };
 
             // Every command ends the batch on its first result. Any abort stores an exception in
-            // Ex before calling back, wrapping the failed command when the runner passes none.
+            // Ex before calling back: the runner's, else one a step stored, else one wrapping the
+            // failed command.
             Proto.RunCommandList(Handshake, context,
                 TerminatePredicate: _ => true,
                 Abort: (failedCmd, ex) =>
                 {
                     if (ex == null)
-                        ex = new CommandBatchException(failedCmd);
+                        ex = context.Ex ?? new CommandBatchException(failedCmd);
                     context.Ex = ex;
                     Callback(context);
                 });
@@ -365,7 +366,7 @@ namespace Devices.Communication.Selsania.Toolkit
             }
 
             // Zero means the keys have not arrived yet. The wait ends once the callback stores a
-            // non-zero value.
+            // non-zero value, or an error, which ends the handshake.
             int interimKeys = 0;
             context.Decrypt.GetKeys((keys, exception) =>
             {
@@ -374,7 +375,12 @@ namespace Devices.Communication.Selsania.Toolkit
                 else
                     interimKeys = keys;
             });
-            yield return AtomicCommand.WaitFor(() => !(interimKeys == 0));
+            yield return AtomicCommand.WaitFor(() => !(interimKeys == 0) || context.Ex != null);
+            if (context.Ex != null)
+            {
+                context.Callback(context);
+                yield break;
+            }
 
 
             // Resetting ComKey to 0 makes the wait below block until this exchange has produced a

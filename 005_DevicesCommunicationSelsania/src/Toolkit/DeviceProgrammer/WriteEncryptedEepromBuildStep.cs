@@ -38,7 +38,7 @@ namespace Devices.Communication.Selsania.Toolkit.DeviceProgrammer
             ushort tunerID,
             byte[] eeprom,
             IBlockingSignaller waitEvent = null,
-            ushort checkSum = 0
+            ushort? checkSum = null
             )
         {
             // A signaller is created only when the caller supplies none, and only one created here
