@@ -64,7 +64,7 @@ namespace Devices.Communication.Selsania.Toolkit
 					// A step can fail without an exception; a batch exception naming the failed
 					// command is built so the callback always sees a non-null Ex.
 					if (ex == null)
-						ex = new CommandBatchException(failedCmd);
+						ex = context.Ex ?? new CommandBatchException(failedCmd);
 					context.Ex = ex;
 					callback(context);
 				});
@@ -86,7 +86,7 @@ namespace Devices.Communication.Selsania.Toolkit
 			{
 				yield return new AtomicCommand
 				{
-					Command = _ => new Devices.Communication.Protocol.Command.NopCommand().Timeout(20000),
+					Command = _ => new global::Devices.Communication.Protocol.Command.NopCommand().Timeout(20000),
 					JunkMessageTolerance = 4,
 					Result = ExpectedType.Is<GuiPercentCompleteMessage>(),
 					OnExpectedResult = (result, msg) =>
@@ -101,12 +101,12 @@ namespace Devices.Communication.Selsania.Toolkit
 					{
 						// If we got an Error, we need to abort. 
 						GuiMessage GuiMsg = msg as GuiMessage;
-						// Only the first character of the category is checked; the original result
-						// is still returned, so the step's outcome is not changed here.
+						// Only the first character of the category is checked; the step fails, and
+						// the failure handler calls back once with this Ex.
 						if (GuiMsg != null && GuiMsg.Category[0] == 'E' && Context.Callback != null)
 						{
 							Context.Ex = new Exception("Error state");
-							Context.Callback(Context);
+							return CommandResult.Failed;
 						}
 						return result;
 					}

@@ -6,7 +6,6 @@ using Devices.Communication.Protocol.Command;
 using Devices.Communication.Protocol.Message;
 using Devices.Communication.Selsania.Protocol.Command;
 using Devices.Communication.Selsania.Protocol.Message;
-using Devices.Communication.Selsania.Protocol.Native;
 using Devices.Communication.Interfaces.Protocol;
 
 namespace Devices.Communication.Selsania.Toolkit

@@ -90,12 +90,12 @@ namespace Devices.Communication.Selsania.Toolkit
                                        },
                     RecoverOnFailure = (a, msg) =>
                                        {
-                                           GuiMessage message = ((GuiMessage)msg);
+                                           GuiMessage message = msg as GuiMessage;
                                            // An error-category reply is acknowledged and recorded
                                            // on the context. Returning true lets the sequence
                                            // continue, so the callback still runs once at the end
                                            // with Ex set.
-                                           if (message.Category[0] == 'E')
+                                           if (message != null && message.Category[0] == 'E')
                                            {
                                                _context.Proto.SendQuick(
                                                    GuiCommand.Ack('E', 0));
@@ -184,12 +184,12 @@ namespace Devices.Communication.Selsania.Toolkit
                                                        (GuiMessageCategory)GuiMessageCategory.PAS, 15)),
                                 RecoverOnFailure = (a, msg) =>
                                                    {
-                                                       GuiMessage message = ((GuiMessage)msg);
+                                                       GuiMessage message = msg as GuiMessage;
                                                        // A pass-category reply in place of
                                                        // function-complete still gets acknowledged.
                                                        // Returning false does not let the sequence recover,
                                                        // so the failure handler reports the error instead.
-                                                       if (message.Category[0] == 'P')
+                                                       if (message != null && message.Category[0] == 'P')
                                                            _context.Proto.SendQuick(
                                                                 GuiCommand.Ack('P', 0));
                                                        return false;

@@ -5,7 +5,6 @@ using Devices.Communication.Interfaces.Protocol;
 using Devices.Communication.Protocol;
 using Devices.Communication.Protocol.Command;
 using Devices.Communication.Protocol.Message;
-using Devices.Communication.Selsania.CommandResult;
 using Devices.Communication.Selsania.Protocol;
 using Devices.Communication.Selsania.Protocol.Command;
 using Devices.Communication.Selsania.Protocol.Message;
@@ -50,7 +49,11 @@ namespace Devices.Communication.Selsania.Toolkit
 				ReadDTCsIterator,
 				ctx,
 				delegate(ProtocolMessage _){ return true; },
-				delegate(AtomicCommand failedCmd, Exception ex) { if(ex == null) ex = new CommandBatchException(failedCmd, null); ctx.Ex = ex; callback(ctx); }
+				delegate(AtomicCommand failedCmd, Exception ex) {
+					// A device error keeps its own Ex; "no DTCs" is no error.
+					if(ex == null) ex = ctx.Ex;
+					if(ex == null && !ctx.NoDTCsFound) ex = new CommandBatchException(failedCmd, null);
+					ctx.Ex = ex; callback(ctx); }
 			);
 		}
 
@@ -87,7 +90,7 @@ namespace Devices.Communication.Selsania.Toolkit
 							
 							// Category "P" is taken to mean no stored codes. NoDTCsFound is set
 							// and the step fails, so the list's failure delegate calls back, with
-							// Ex set as well.
+							// no Ex.
 							return CommandResult.Failed;
 						}					
 					}
@@ -114,15 +117,13 @@ namespace Devices.Communication.Selsania.Toolkit
 				DispositionOverride = delegate( CommandResult result, ProtocolMessage msg ) {
 					GuiMessage rs = msg as GuiMessage;
 					if (rs!=null && !rs.IsPartial) {
-						// Here the callback is invoked directly, with Ex holding the Type2 value
-						// in hex, before Failed is returned. The failure delegate in ReadDTCs may
-						// then call back a second time, so a caller can be notified twice.
+						// Ex holds the Type2 value in hex, and Failed ends the list: the failure
+						// delegate in ReadDTCs calls back once, with that Ex.
 						if ((rs.Type2&0x0E00)==0x0E00) {
 							// this is a failure, so send another ack to clear...
 							((GUICommReadDTCsContext)context).Proto.SendQuick(GuiCommand.Ack(GuiMessageCategory.XML,GuiMessageType.HistoryDTCs));
 							// abort the entire command list here...
 							((GUICommReadDTCsContext)context).Ex = new Exception(string.Format("Error: {0:X}",rs.Type2));
-							((GUICommReadDTCsContext)context).Callback(((GUICommReadDTCsContext)context));
 							return CommandResult.Failed;
 						}
 						
@@ -130,10 +131,9 @@ namespace Devices.Communication.Selsania.Toolkit
 						if (rs.Category .CompareTo ("P" ) == 0)
 						{
 							((GUICommReadDTCsContext)context).NoDTCsFound = true;
-							((GUICommReadDTCsContext)context).Callback(((GUICommReadDTCsContext)context));
 							
-							// As with the request step, a "P" category means no DTCs. The callback
-							// fires here, before Failed is returned.
+							// As with the request step, a "P" category means no DTCs, and the
+							// failure delegate calls back.
 							return CommandResult.Failed;
 						}
 						

@@ -5,7 +5,6 @@ using Devices.Communication.Interfaces.Protocol;
 using Devices.Communication.Protocol;
 using Devices.Communication.Protocol.Command;
 using Devices.Communication.Protocol.Message;
-using Devices.Communication.Selsania.CommandResult;
 using Devices.Communication.Selsania.Protocol;
 using Devices.Communication.Selsania.Protocol.Command;
 using Devices.Communication.Selsania.Protocol.Message;

@@ -22,16 +22,16 @@ namespace Devices.Communication.Selsania.Toolkit
 		/// Carries the protocol, the XML and the callback through the command iterator. Ex is set
 		/// on any failure, so the callback sees either success or the error.
 		/// </summary>
-		public class GUICommSetFileSlotsContext : Devices.Communication.Protocol.ToolkitResult
+		public class GUICommSetFileSlotsContext : global::Devices.Communication.Protocol.ToolkitResult
 		{		
 
-			private Devices.Communication.Interfaces.Protocol.IProtocol _Proto;
+			private global::Devices.Communication.Interfaces.Protocol.IProtocol _Proto;
 			private System.Action<ProtocolGUICommSetFileSlotsExt.GUICommSetFileSlotsContext> _Callback;
 
 			/// <summary>
 			/// The calling protocol, inherits all calling protocol properties
 			/// </summary>
-			public Devices.Communication.Interfaces.Protocol.IProtocol Proto { get { return Throws(this._Proto); } internal set { this._Proto = value; } }
+			public global::Devices.Communication.Interfaces.Protocol.IProtocol Proto { get { return Throws(this._Proto); } internal set { this._Proto = value; } }
 			internal System.Action<ProtocolGUICommSetFileSlotsExt.GUICommSetFileSlotsContext> Callback { get { return this._Callback; } set { this._Callback = value; } }
 			
 			/// <summary>
@@ -56,7 +56,7 @@ namespace Devices.Communication.Selsania.Toolkit
 		/// <param name="proto">A protocol handle</param>
 		/// <param name="fileslotsxml">The file slot XML</param>
 		/// <param name="callback">A delegate</param>
-		public static void SetFileSlots(this Devices.Communication.Interfaces.Protocol.IProtocol proto, string fileslotsxml, System.Action<GUICommSetFileSlotsContext> callback)
+		public static void SetFileSlots(this global::Devices.Communication.Interfaces.Protocol.IProtocol proto, string fileslotsxml, System.Action<GUICommSetFileSlotsContext> callback)
 		{	
 			var context = new GUICommSetFileSlotsContext() { Proto = proto, Callback = callback };
 			context.Xml = fileslotsxml;
@@ -69,23 +69,23 @@ namespace Devices.Communication.Selsania.Toolkit
 			    (failedCmd, ex) =>
 			    {
 			        // A null ex means the failure came from a command rather than from the
-			        // iterator itself. Wrapping failedCmd guarantees the callback always receives
-			        // a non-null Ex.
+			        // iterator itself: the device error a step kept, else a wrap of failedCmd, so
+			        // the callback always receives a non-null Ex.
 			        if(ex == null)
-				        ex = new Devices.Communication.Protocol.CommandBatchException(failedCmd, null);
+				        ex = context.Ex ?? new global::Devices.Communication.Protocol.CommandBatchException(failedCmd, null);
 			        context.Ex = ex;
 			        // On failure this is the only callback call, because the iterator stops before
 			        // reaching its own call.
 			        callback(context);
 			    });        }
 		
-		static System.Collections.Generic.IEnumerator<Devices.Communication.Protocol.AtomicCommand> SetFileSlotsIterator(object context)
+		static System.Collections.Generic.IEnumerator<global::Devices.Communication.Protocol.AtomicCommand> SetFileSlotsIterator(object context)
 		{
-			Devices.Communication.Protocol.AtomicCommand resultGuiErrorCode;
-		    Devices.Communication.Protocol.AtomicCommand resultWriteFileSlotsResponse;
-		    Devices.Communication.Protocol.AtomicCommand resultXMLHeaderResponse;
-		    Devices.Communication.Protocol.AtomicCommand resultXMLPageResponse;
-		    Devices.Communication.Protocol.AtomicCommand resultGuiFunctionComplete;
+			global::Devices.Communication.Protocol.AtomicCommand resultGuiErrorCode;
+		    global::Devices.Communication.Protocol.AtomicCommand resultWriteFileSlotsResponse;
+		    global::Devices.Communication.Protocol.AtomicCommand resultXMLHeaderResponse;
+		    global::Devices.Communication.Protocol.AtomicCommand resultXMLPageResponse;
+		    global::Devices.Communication.Protocol.AtomicCommand resultGuiFunctionComplete;
 
 			// Cached on the first page so that every page command shares one recovery delegate
 			// instead of allocating a new one per page.
@@ -119,15 +119,15 @@ namespace Devices.Communication.Selsania.Toolkit
 			            , Result = ExpectedType.Is<GuiAckMessage>()
 			            , RecoverOnFailure = (result, msg) =>
 			            {
-			                var req = (GuiMessage)msg;
+			                var req = msg as GuiMessage;
 			                // An 'S' message whose high byte of Type2 is 0x0E is treated as a
 			                // device error. It is acked so the tool can continue, and its code is
 			                // kept in Ex. Returning false lets the batch fail.
-			                if (req.Category[0] == 'S' && 
+			                if (req != null && req.Category[0] == 'S' && 
 			                    (req.Type2 & 0xFF00) == 0x0E00)
 			                {
 			                    Context.Proto.SendQuick(GuiCommand.Ack(req.Category[0], req.Type1));
-			                    Context.Ex = new Exception(string.Format("Error: {0:X4}", req.Type2 & 0xFF00));
+			                    Context.Ex = new Exception(string.Format("Error: {0:X4}", req.Type2));
 			                }
 			                return false;
 			            }
@@ -147,12 +147,12 @@ namespace Devices.Communication.Selsania.Toolkit
 			            , Result = ExpectedType.Is<GuiAckMessage>()
 			            , RecoverOnFailure = (result, msg) =>
 			            {
-			                var req = (GuiMessage)msg;
-			                if (req.Category[0] == 'S' && 
+			                var req = msg as GuiMessage;
+			                if (req != null && req.Category[0] == 'S' && 
 			                    (req.Type2 & 0xFF00) == 0x0E00)
 			                {
 			                    Context.Proto.SendQuick(GuiCommand.Ack(req.Category[0], req.Type1));
-			                    Context.Ex = new Exception(string.Format("Error: {0:X4}", req.Type2 & 0xFF00));
+			                    Context.Ex = new Exception(string.Format("Error: {0:X4}", req.Type2));
 			                }
 			                return false;
 			            }
@@ -182,12 +182,12 @@ namespace Devices.Communication.Selsania.Toolkit
 				            , RecoverOnFailure = _onResult
 				                     ?? (_onResult = (result,msg) =>
                                         {
-                                            var req = (GuiMessage)msg;
-                                            if (req.Category[0] == 'S' && 
+                                            var req = msg as GuiMessage;
+                                            if (req != null && req.Category[0] == 'S' && 
                                                 (req.Type2 & 0xFF00) == 0x0E00)
                                             {
                                                 Context.Proto.SendQuick(GuiCommand.Ack(req.Category[0], req.Type1));
-                                                Context.Ex = new Exception(string.Format("Error: {0:X4}", req.Type2 & 0xFF00));
+                                                Context.Ex = new Exception(string.Format("Error: {0:X4}", req.Type2));
                                             }
                                             return false;
                                         })
@@ -209,12 +209,12 @@ namespace Devices.Communication.Selsania.Toolkit
 				                }
 				            , RecoverOnFailure = (result, msg) =>
                                 {
-                                    var req = (GuiMessage)msg;
-                                    if (req.Category[0] == 'S' && 
+                                    var req = msg as GuiMessage;
+                                    if (req != null && req.Category[0] == 'S' && 
                                         (req.Type2 & 0xFF00) == 0x0E00)
                                     {
                                         Context.Proto.SendQuick(GuiCommand.Ack(req.Category[0], req.Type1));
-                                        Context.Ex = new Exception(string.Format("Error: {0:X4}", req.Type2 & 0xFF00));
+                                        Context.Ex = new Exception(string.Format("Error: {0:X4}", req.Type2));
                                     }
                                     return false;
                                 }

@@ -19,16 +19,16 @@ namespace Devices.Communication.Selsania.Toolkit
     public static class ProtocolGUICommSetOptionsExt
     {
 	    
-		public class GUICommSetOptionsContext : Devices.Communication.Protocol.ToolkitResult
+		public class GUICommSetOptionsContext : global::Devices.Communication.Protocol.ToolkitResult
 		{		
 
-			private Devices.Communication.Interfaces.Protocol.IProtocol _Proto;
+			private global::Devices.Communication.Interfaces.Protocol.IProtocol _Proto;
 			private System.Action<ProtocolGUICommSetOptionsExt.GUICommSetOptionsContext> _Callback;
 
 			/// <summary>
 			/// The calling protocol, inherits all calling protocol properties
 			/// </summary>
-			public Devices.Communication.Interfaces.Protocol.IProtocol Proto { get { return Throws(this._Proto); } internal set { this._Proto = value; } }
+			public global::Devices.Communication.Interfaces.Protocol.IProtocol Proto { get { return Throws(this._Proto); } internal set { this._Proto = value; } }
 			internal System.Action<ProtocolGUICommSetOptionsExt.GUICommSetOptionsContext> Callback { get { return this._Callback; } set { this._Callback = value; } }
 			
 			/// <summary>
@@ -51,7 +51,7 @@ namespace Devices.Communication.Selsania.Toolkit
 		/// <param name="proto">A protocol handle</param>
 		/// <param name="optionsxml">The vehicle option settings XML</param>
 		/// <param name="callback">A delegate</param>
-		public static void SetOptions(this Devices.Communication.Interfaces.Protocol.IProtocol proto, string optionsxml, System.Action<GUICommSetOptionsContext> callback)
+		public static void SetOptions(this global::Devices.Communication.Interfaces.Protocol.IProtocol proto, string optionsxml, System.Action<GUICommSetOptionsContext> callback)
 		{	
 			var context = new GUICommSetOptionsContext() { Proto = proto, Callback = callback };
 			context.Xml = optionsxml;
@@ -65,17 +65,17 @@ namespace Devices.Communication.Selsania.Toolkit
 			        // Without this, a command-side failure would reach the callback with a null
 			        // Ex.
 			        if(ex == null)
-				        ex = new Devices.Communication.Protocol.CommandBatchException(failedCmd, null);
+				        ex = new global::Devices.Communication.Protocol.CommandBatchException(failedCmd, null);
 			        context.Ex = ex;
 			        callback(context);
 			    });        }
 		
-		static System.Collections.Generic.IEnumerator<Devices.Communication.Protocol.AtomicCommand> SetOptionsIterator(object context)
+		static System.Collections.Generic.IEnumerator<global::Devices.Communication.Protocol.AtomicCommand> SetOptionsIterator(object context)
 		{
-			Devices.Communication.Protocol.AtomicCommand resultGuiErrorCode;
-		    Devices.Communication.Protocol.AtomicCommand resultXMLHeaderResponse;
-		    Devices.Communication.Protocol.AtomicCommand resultXMLPageResponse;
-		    Devices.Communication.Protocol.AtomicCommand resultGuiAck;
+			global::Devices.Communication.Protocol.AtomicCommand resultGuiErrorCode;
+		    global::Devices.Communication.Protocol.AtomicCommand resultXMLHeaderResponse;
+		    global::Devices.Communication.Protocol.AtomicCommand resultXMLPageResponse;
+		    global::Devices.Communication.Protocol.AtomicCommand resultGuiAck;
 
 			var Context = (GUICommSetOptionsContext)context;
 			var length = new byte[4];

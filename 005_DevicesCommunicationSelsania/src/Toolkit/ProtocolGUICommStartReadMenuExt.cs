@@ -6,7 +6,6 @@ using Devices.Communication.Selsania.Protocol.Message;
 using Devices.Communication.Protocol;
 using Devices.Communication.Protocol.Command;
 using Devices.Communication.Protocol.Message;
-using Devices.Communication.Helpers;
 using StringBuilder = System.Text.StringBuilder;
 using System.Xml;
 using System.IO;

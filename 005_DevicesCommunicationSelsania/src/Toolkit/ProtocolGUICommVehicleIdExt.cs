@@ -5,7 +5,7 @@ using Devices.Communication.Selsania.Protocol;
 using Devices.Communication.Selsania.Protocol.Message;
 using Devices.Communication.Protocol;
 using Devices.Communication.Selsania.Protocol.Command;
-using Devices.Communication.Selsania.Protocol.ToolkitLogging;
+using static Devices.Communication.Selsania.Protocol.ToolkitLogging;
 using System.Xml;
 using System.IO;
 using Devices.Communication.Interfaces.Protocol;
@@ -127,7 +127,7 @@ namespace Devices.Communication.Selsania.Toolkit
                     {
                         // The override below calls IsTheXmlHeader again, so the page count can
                         // still be set when this handler does not run.
-                        if (r == CommandResult.Okay)
+                        if (r == CommandResult.Okay && msg is GuiXmlHeaderMessage)
                             numXmlPages = ((GuiXmlHeaderMessage)msg).XmlPageCount;
                     },
                     DispositionOverride = (r, m) =>

@@ -1,7 +1,7 @@
 namespace Devices.Communication.Selsania.Toolkit.DataAcquisition
 {
     using System.Collections.Generic;
-    using Devices.Communication.Interfaces.Protocol;
+    using global::Devices.Communication.Interfaces.Protocol;
     using System;
 
     /// <summary>

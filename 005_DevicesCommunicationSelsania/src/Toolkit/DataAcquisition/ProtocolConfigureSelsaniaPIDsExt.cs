@@ -39,7 +39,7 @@ namespace Devices.Communication.Selsania.Toolkit.DataAcquisition
             proto.RunCommandList(ConfigureSelsaniaPidsStator, procedureInfo, null,
                     (cmd, ex) =>
                     {
-                        errorCallback(ex);
+                        errorCallback(ex ?? new CommandBatchException(cmd));
                         return;
                     });
         }

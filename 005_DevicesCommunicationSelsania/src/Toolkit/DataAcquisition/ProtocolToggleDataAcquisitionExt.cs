@@ -23,7 +23,7 @@ namespace Devices.Communication.Selsania.Toolkit.DataAcquisition
             proto.RunCommandList(ToggleDataAcquisitionStator, toggleInfo, null,
                     (cmd, ex) =>
                     {
-                        errorCallback(ex);
+                        errorCallback(ex ?? new CommandBatchException(cmd));
                         return;
                     });
         }

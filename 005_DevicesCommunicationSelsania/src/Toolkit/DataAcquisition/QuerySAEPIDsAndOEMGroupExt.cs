@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.InteropServices;
 using Common;
 using Common.Interfaces;
@@ -155,7 +156,7 @@ namespace Devices.Communication.Selsania.Toolkit.DataAcquisition
                     },
                     OnExpectedResult = (result, msg) =>
                     {
-                        c.PidsRaw = new ArraySegment<byte>(msg.RawContent, 0x0A, 12).Array;
+                        c.PidsRaw = new ArraySegment<byte>(msg.RawContent, 0x0A, 12).ToArray();
 
                         uint SAEPids1, SAEPids2, SAEPids3, OEMGroupId;
                         // Fields are read big-endian from RawContent: three uints at 0x0A, 0x0E

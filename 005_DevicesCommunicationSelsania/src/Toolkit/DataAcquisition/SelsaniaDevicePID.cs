@@ -1,8 +1,8 @@
 namespace Devices.Communication.Selsania.Toolkit.DataAcquisition
 {
     using System;
-    using Devices.Communication.Interfaces.Protocol;
-    using Interfaces = Common.Interfaces;
+    using global::Devices.Communication.Interfaces.Protocol;
+    using Interfaces = global::Common.Interfaces;
 
     /// <summary>
     /// Represents a Selsania device PID in Dash toolkit. Keeps track of
