@@ -407,7 +407,8 @@ namespace TunerSimulator
             daqClock.Restart();
             foreach (var pid in daqPids)
                 pid.Due = 0;
-            daqTimer = new Timer(_ => { lock (sync) if (of == generation && daqTimer != null) SendSamples(); },
+            // After a reboot or unplug the first tick ends the stream.
+            daqTimer = new Timer(_ => { lock (sync) if (of != generation) AfterReboot(); else if (daqTimer != null) SendSamples(); },
                 null, DaqTickMilliseconds, DaqTickMilliseconds);
         }
 
