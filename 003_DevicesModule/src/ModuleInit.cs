@@ -52,6 +52,7 @@ namespace DevicesModule
             var device = +DeviceFactory;
 
             RegionManager.RegisterViewWithRegion(RegionNames.RibbonRegion, () => PrismBurn.NewView<IdentifyDeviceButtonViewModel>());
+            RegionManager.RegisterViewWithRegion(RegionNames.RibbonRegion, () => PrismBurn.NewView<ConnectionButtonViewModel>());
             // The view model is created synchronously on the current dispatcher, so it exists
             // before the view factory below or any event handler uses it.
             System.Windows.Threading.Dispatcher.CurrentDispatcher.Invoke((Action)(() => {

@@ -21,7 +21,7 @@
 //       each such model; else [].
 //   Update/GetRecoveryFUILID      body: partNumber      reply: its tuner id, 4 hex digits (404 unknown)
 //   Update/GetSku                 body: partNumber      reply: its SKU, or "" when unknown
-//   Update/NeedsUpdateEmail       body: email           (logged: a request to be told of coverage)
+//   Update/NeedsUpdateEmail       body: email           (kept in CoverageRequests: to be told of coverage)
 //   DataCapture/EmailLog          body: fileContents (Base64URL), serial   (logged)
 using System;
 using System.Collections.Concurrent;
@@ -83,13 +83,22 @@ namespace UpdateService
         /// <summary>The catalogue: tuner id -> its newest release.</summary>
         public IDictionary<ushort, FirmwareRelease> Releases { get { return releases; } }
 
+        private readonly ConcurrentQueue<string> coverageRequests = new ConcurrentQueue<string>();
+
+        /// <summary>The e-mail addresses left to be told when coverage is ready.</summary>
+        public IEnumerable<string> CoverageRequests { get { return coverageRequests; } }
+
         private void AddUpdateEndpoints()
         {
             endpoints.Add("Update/CheckForUpdates", CheckForUpdates);
             endpoints.Add("Update/RecoverFromBootloader", RecoverFromBootloader);
             endpoints.Add("Update/GetRecoveryFUILID", form => Model(form).Key.ToString("X4"));
             endpoints.Add("Update/GetSku", form => releases.Values.Where(r => r.PartNumber == Text(form, "partNumber")).Select(r => r.Sku).FirstOrDefault() ?? "");
-            endpoints.Add("Update/NeedsUpdateEmail", form => Logged("{0} asks to be told when coverage is ready", Text(form, "email")));
+            endpoints.Add("Update/NeedsUpdateEmail", form =>
+            {
+                coverageRequests.Enqueue(Text(form, "email"));
+                return Logged("{0} asks to be told when coverage is ready", Text(form, "email"));
+            });
             endpoints.Add("DataCapture/EmailLog", form => Logged("log of {0}: {1} bytes", Text(form, "serial"), BinaryHelper.Base64URLDecode(Text(form, "fileContents")).Length));
         }
 

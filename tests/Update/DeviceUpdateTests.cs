@@ -123,6 +123,17 @@ namespace Tests.Update
             Assert.Empty(update.Added);
         }
 
+        [Fact]
+        public void ANewUsersEmailAddressReachesTheServiceWhole()
+        {
+            const string email = "New.User+coverage@Example.com";
+            using (var programmer = new VigilanteProgrammer(Device, "", "", 0, TestContainer.DI.One<IAsyncStub>(), TestContainer.DI.One<IApplicationSettingsReader>()))
+            {
+                programmer.SetNotificationEmail(email);
+                Assert.True(TunerFixture.Until(() => Tuners.Service.CoverageRequests.Contains(email)));
+            }
+        }
+
         /// <summary>
         /// A release in the service's catalogue newer than the tuner's firmware, with a file and
         /// a calibration of its own.
