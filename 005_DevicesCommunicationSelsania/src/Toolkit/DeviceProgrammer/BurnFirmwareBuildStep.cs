@@ -129,7 +129,7 @@ namespace Devices.Communication.Selsania.Toolkit.DeviceProgrammer
         }
 
         /// <summary>Starts a toolkit operation and waits for its callback.</summary>
-        internal static T Await<T>(Action<Action<T>> operation)
+        private static T Await<T>(Action<Action<T>> operation)
         {
             var result = default(T);
             using (var done = new ManualResetEventSlim())
