@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
 using System.Security.Cryptography;
-using System.Threading;
 using Common;
 using Common.Interfaces;
 using Devices.Communication.Toolkit.DeviceProgrammer;
@@ -83,22 +82,22 @@ namespace ServiceCrypto
 
         public int GetKeys()
         {
-            return Wait<int>(GetKeys);
+            return WaitTo.Get<int>((token, closure) => GetKeys((keys, ex) => WaitTo.GetCleanup(keys, ex, token, closure, null)));
         }
 
         public int CalcComKey(int uByteSeed, int lByteSeed, int tunerId)
         {
-            return Wait<int>(done => CalcComKey(uByteSeed, lByteSeed, tunerId, done));
+            return WaitTo.Get<int>((token, closure) => CalcComKey(uByteSeed, lByteSeed, tunerId, (key, ex) => WaitTo.GetCleanup(key, ex, token, closure, null)));
         }
 
         public void SenderEncryptionKey(int interim)
         {
-            Wait<object>(done => SenderEncryptionKey(interim, ex => done(null, ex)));
+            WaitTo.Get<object>((token, closure) => SenderEncryptionKey(interim, ex => WaitTo.GetCleanup<object>(null, ex, token, closure, null)));
         }
 
         public byte[] SecureRead(int readId)
         {
-            return Wait<byte[]>(done => SecureRead(readId, done));
+            return WaitTo.Get<byte[]>((token, closure) => SecureRead(readId, (bytes, ex) => WaitTo.GetCleanup(bytes, ex, token, closure, null)));
         }
 
         public void Synchronize()
@@ -143,18 +142,6 @@ namespace ServiceCrypto
         {
             return string.Format(CultureInfo.InvariantCulture, "tunerid={0}&interim={1}&seedhi={2}&seedlo={3}{4}",
                 TunerId, Interim, SeedHigh, SeedLow, more);
-        }
-
-        private static T Wait<T>(Action<Action<T, Exception>> call)
-        {
-            var done = new ManualResetEventSlim();
-            T result = default(T);
-            Exception error = null;
-            call((r, ex) => { result = r; error = ex; done.Set(); });
-            done.Wait();
-            if (error != null)
-                throw new CryptoKeyException(error.Message);
-            return result;
         }
     }
 

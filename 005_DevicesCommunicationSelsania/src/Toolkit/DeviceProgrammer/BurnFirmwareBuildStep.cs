@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Text;
 using System.Threading;
+using Common;
 using Devices.Communication.Interfaces.Protocol;
 using Devices.Communication.Interfaces.Toolkit;
 using Devices.Communication.Protocol;
@@ -57,7 +58,8 @@ namespace Devices.Communication.Selsania.Toolkit.DeviceProgrammer
             var proto = programmer.Protocol;
             if (!programmer.IsBootloaderRecovery)
             {
-                var reset = Await<ProtocolBootModeResetExt.BootModeResetContext>(done => proto.BootModeReset(null, done, programmer));
+                var reset = WaitTo.Get<ProtocolBootModeResetExt.BootModeResetContext>((token, closure) =>
+                    proto.BootModeReset(null, done => WaitTo.GetCleanup(done, null, token, closure, null), programmer));
                 if (reset.Ex != null)
                     throw new BuildStepException("The device did not go into its bootloader", reset.Ex);
                 if (!Rebooted(proto))
@@ -68,14 +70,19 @@ namespace Devices.Communication.Selsania.Toolkit.DeviceProgrammer
 
             // The bootloader reboots once it is programmed.
             programmer.PlannedDisconnect = true;
-            var refused = Await<Exception>(done =>
+            try
             {
-                proto.ModeHint = 3;
-                proto.RunCommandList(_ => Burn(() => done(null)), this, m => true,
-                    (failedCommand, ex) => done(ex ?? new CommandBatchException(failedCommand)));
-            });
-            if (refused != null)
+                WaitTo.Get<object>((token, closure) =>
+                {
+                    proto.ModeHint = 3;
+                    proto.RunCommandList(_ => Burn(() => WaitTo.GetCleanup<object>(null, null, token, closure, null)), this, m => true,
+                        (failedCommand, ex) => WaitTo.GetCleanup<object>(null, ex ?? new CommandBatchException(failedCommand), token, closure, null));
+                });
+            }
+            catch (Exception refused)
+            {
                 throw new BuildStepException("The bootloader did not take the firmware", refused);
+            }
             if (!Rebooted(proto) || WaitForReadinessBuildStep.Execute(proto, 0, RebootMilliseconds, 250, Log) != WaitForReadinessBuildStep.Readiness.SUCCESS)
                 throw new BuildStepException("The device did not come back with its new firmware", null);
             ReportSuccess();
@@ -126,18 +133,6 @@ namespace Devices.Communication.Selsania.Toolkit.DeviceProgrammer
         {
             Thread.Sleep(20);
             return clock.ElapsedMilliseconds < RebootMilliseconds;
-        }
-
-        /// <summary>Starts a toolkit operation and waits for its callback.</summary>
-        private static T Await<T>(Action<Action<T>> operation)
-        {
-            var result = default(T);
-            using (var done = new ManualResetEventSlim())
-            {
-                operation(r => { result = r; done.Set(); });
-                done.Wait();
-            }
-            return result;
         }
     }
 }
