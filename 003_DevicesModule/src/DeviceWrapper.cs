@@ -535,8 +535,8 @@ namespace DevicesModule
             // be non-null here.
             cloud.JSON<System.Collections.Generic.List<DeviceUpdateItem>>(
                 Devices.Communication.Toolkit.DeviceProgrammer.Configuration.UpdateServiceUrl(SettingsReader) + "Update/RecoverFromBootloader",
-                "serial=" + System.Web.HttpUtility.UrlEncode(Proto.DeviceDetails.SerialNumber) +
-                               "&bootmessage=" + System.Web.HttpUtility.UrlEncode(bootloaderMessage),
+                "serial=" + System.Net.WebUtility.UrlEncode(Proto.DeviceDetails.SerialNumber) +
+                               "&bootmessage=" + System.Net.WebUtility.UrlEncode(bootloaderMessage),
                             IxravoCloudSessionMimes.URLENCODED,
                             updateHandler);
         }
@@ -589,15 +589,20 @@ namespace DevicesModule
             Identify(dr =>
             {
                 bool succeeded = false;
+                // A device that went away during the handshake (DeviceDisconnect cleared Proto) is
+                // waited for as one that was not connected.
+                var proto = Proto;
+                if (dr == DeviceResult.CommError && proto == null)
+                    dr = DeviceResult.NotConnected;
                 // A comm error may mean the device is answering from its bootloader. Switch the
                 // mode hint, wait one second for a message, and use it as the bootloader message
                 // if it is a BootLoaderMessage.
                 if (dr == DeviceResult.CommError)
                 {
-                    Proto.ModeHint = 3;
+                    proto.ModeHint = 3;
                     // This blocks the thread that delivered the Identify result for a full second.
                     System.Threading.Thread.Sleep(1000);
-                    var m = Proto.MostRecentMessage;
+                    var m = proto.MostRecentMessage;
 
                     if (m != null && m is BootLoaderMessage)
                         bootloaderMessage = System.Text.Encoding.UTF8.GetString(m.RawContent);

@@ -48,7 +48,7 @@ namespace DevicesModule.Models
             // Posts the address as an url-encoded form body "email=...". The callback only logs a
             // failure, and nothing is reported back to the caller.
             svc.SendOnly($"{Devices.Communication.Toolkit.DeviceProgrammer.Configuration.UpdateServiceUrl(SettingsReader)}Update/NeedsUpdateEmail",
-                $"email={System.Web.HttpUtility.UrlEncode(email)}",
+                $"email={System.Net.WebUtility.UrlEncode(email)}",
                 IxravoCloudSessionMimes.URLENCODED,
                 ex =>
                 {
