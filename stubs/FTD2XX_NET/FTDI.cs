@@ -48,7 +48,6 @@ namespace FTD2XX_NET
         }
 
         private const string SimulatorVariable = "FTDI_SIMULATOR";
-        private const int ConnectTimeoutMilliseconds = 500;
         private const int LineTimeoutMilliseconds = 2000;
         /// <summary>Longest wait of a Read that finds nothing queued.</summary>
         private const int ReadWaitMilliseconds = 20;
@@ -233,15 +232,12 @@ namespace FTD2XX_NET
             int port;
             if (colon <= 0 || !int.TryParse(endpoint.Substring(colon + 1), out port))
                 return null;
+            // A plain connect: on loopback it is answered at once, and it needs no pool thread.
             var client = new TcpClient();
             try
             {
-                var pending = client.BeginConnect(endpoint.Substring(0, colon), port, null, null);
-                if (pending.AsyncWaitHandle.WaitOne(ConnectTimeoutMilliseconds))
-                {
-                    client.EndConnect(pending);
-                    return client;
-                }
+                client.Connect(endpoint.Substring(0, colon), port);
+                return client;
             }
             catch (Exception)
             {

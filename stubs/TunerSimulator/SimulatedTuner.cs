@@ -11,6 +11,7 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -86,6 +87,38 @@ namespace TunerSimulator
         public bool IsPresent { get { lock (sync) return present; } }
 
         /// <summary>
+        /// Raised when the tuner appears on the device list or leaves it, as the system announces
+        /// a USB device's arrival and removal. On Windows the tuner also broadcasts that notice
+        /// (WM_DEVICECHANGE), which the program's device detector hears.
+        /// </summary>
+        public event Action PresenceChanged;
+
+        /// <summary>
+        /// Called under sync; the notice goes out on a thread of its own once the tuner is settled
+        /// (the caller has let go of sync).
+        /// </summary>
+        private void Present(bool listed)
+        {
+            present = listed;
+            new Thread(() =>
+            {
+                lock (sync) { }
+                var changed = PresenceChanged;
+                if (changed != null)
+                    changed();
+                if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                {
+                    UIntPtr result;
+                    SendMessageTimeout(new IntPtr(0xFFFF), 0x0219 /* WM_DEVICECHANGE */, new UIntPtr(7) /* DBT_DEVNODES_CHANGED */,
+                        IntPtr.Zero, 2 /* SMTO_ABORTIFHUNG */, 1000, out result);
+                }
+            }) { IsBackground = true }.Start();
+        }
+
+        [DllImport("user32.dll")]
+        private static extern IntPtr SendMessageTimeout(IntPtr hWnd, uint msg, UIntPtr wParam, IntPtr lParam, uint flags, uint timeout, out UIntPtr result);
+
+        /// <summary>
         /// Plugs the tuner in: it powers on and listens on the given port, else on the port of its
         /// last start, else on a free one.
         /// </summary>
@@ -102,7 +135,7 @@ namespace TunerSimulator
                 Port = ((IPEndPoint)l.LocalEndpoint).Port;
                 generation++;
                 PowerOn(PowerOnMode);
-                present = true;
+                Present(true);
                 acceptThread = new Thread(() => AcceptLoop(l)) { IsBackground = true, Name = "Tuner " + SerialNumber };
                 acceptThread.Start();
                 Note("started on {0}, tuner id 0x{1:X4}, {2} mode", Endpoint, TunerId, mode);
@@ -121,7 +154,7 @@ namespace TunerSimulator
                 CancelTimer();
                 listener.Stop();
                 listener = null;
-                present = false;
+                Present(false);
                 DropHost();
                 accepting = acceptThread;
                 Note("stopped");
@@ -148,7 +181,7 @@ namespace TunerSimulator
                 if (rebootOf != generation)
                     return;
                 generation++;
-                present = false;
+                Present(false);
                 DropHost();
                 PowerOn(intoBootloader ? TunerMode.Bootloader : PowerOnMode);
                 Note("rebooting into {0} mode", mode);
@@ -157,7 +190,7 @@ namespace TunerSimulator
                 {
                     if (backOf != generation)
                         return;
-                    present = true;
+                    Present(true);
                     Note("back on the device list");
                 });
             });

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using Common;
@@ -119,8 +121,15 @@ namespace Tests.Tuners
             return Tuners.GetOrAdd(serial, _ =>
             {
                 var tuner = new SimulatedTuner(TunerId, serial, "2.50", secret) { RebootMilliseconds = 300 };
-                tuner.Start();
-                Environment.SetEnvironmentVariable("FTDI_SIMULATOR", string.Join(";", Tuners.Values.Concat(new[] { tuner }).Select(t => t.Endpoint).Distinct()));
+                var probe = new TcpListener(IPAddress.Loopback, 0);
+                probe.Start();
+                var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+                probe.Stop();
+                Environment.SetEnvironmentVariable("FTDI_SIMULATOR", string.Join(";", Tuners.Values.Select(t => t.Endpoint).Concat(new[] { "127.0.0.1:" + port })));
+                // The system's notice of a device change, which the program's device detector
+                // passes on as a scan (the detector has no window to hear it under Mono).
+                tuner.PresenceChanged += () => CommunicationDriver.PromptToConnect(DeviceClasses.BT_SPP);
+                tuner.Start(port);
                 return tuner;
             });
         }
@@ -157,7 +166,7 @@ namespace Tests.Tuners
         }
 
         /// <summary>
-        /// Waits up to 5 s for the condition, scanning for devices meanwhile.
+        /// Waits up to 5 s for the condition.
         /// </summary>
         public static bool Until(Func<bool> condition, int milliseconds = 5000)
         {
@@ -165,7 +174,6 @@ namespace Tests.Tuners
             {
                 if (condition())
                     return true;
-                CommunicationDriver.PromptToConnect(DeviceClasses.BT_SPP);
                 Thread.Sleep(20);
                 return false;
             }, milliseconds);
