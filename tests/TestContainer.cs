@@ -5,6 +5,10 @@ using Common;
 using Common.Interfaces;
 using WindowsCommon;
 
+// The tests share one container, one device driver session and the program's saved settings:
+// they run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Tests
 {
     /// <summary>
