@@ -100,7 +100,9 @@ namespace Tests.Tuners
                     DeviceConnect = Hook("DeviceConnect");
                     DeviceDisconnect = Hook("DeviceDisconnect");
                     Listen();
-                    Tuner(DeviceSerial);
+                    // The program's device takes as long as a real one to reboot (2 s, the
+                    // stand-in's default): DeviceWrapper's jobs run across those reboots.
+                    Tuner(DeviceSerial).RebootMilliseconds = 2000;
                 }
             Assert.True(Until(() => device.IsConnected), "The device did not connect");
             return device;

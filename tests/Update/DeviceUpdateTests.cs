@@ -64,6 +64,9 @@ namespace Tests.Update
                 Assert.Equal(release.Version, update.Programmer.FirmwareVersion);
                 Assert.Equal(TunerFixture.DeviceSerial, update.Programmer.Serial);
 
+                // The pause ended the session, and the tuner reboots; the user takes longer to read
+                // the offer and press Update.
+                Assert.True(TunerFixture.Until(() => !Tuner.IsPresent) && TunerFixture.Until(() => Tuner.IsPresent && Device.IsConnected));
                 update.Programmer.ResumeUpdate();
                 Assert.Null(update.Outcome());
             }
