@@ -22,15 +22,6 @@ namespace Common
             return ((uint)b[offset] << 24) | ReadBigEndian3B(b, offset + 1);
         }
 
-        public static double ReadBigEndianDouble(this byte[] b, int offset)
-        {
-            var bytes = new byte[8];
-            Array.Copy(b, offset, bytes, 0, 8);
-            if (BitConverter.IsLittleEndian)
-                Array.Reverse(bytes);
-            return BitConverter.ToDouble(bytes, 0);
-        }
-
         public static void WriteBigEndianShort(this byte[] b, int offset, ushort value)
         {
             b[offset] = (byte)(value >> 8);

@@ -92,7 +92,6 @@ namespace Tests.Common
             Assert.Equal(0x1234, b.ReadBigEndianShort(0));
             Assert.Equal(256u, b.ReadBigEndian3B(2));
             Assert.Equal(0xDEADBEEF, b.ReadBigEndianUInt(5));
-            Assert.Equal(1.5, new byte[] { 0x3F, 0xF8, 0, 0, 0, 0, 0, 0 }.ReadBigEndianDouble(0));
         }
 
         [Fact]
