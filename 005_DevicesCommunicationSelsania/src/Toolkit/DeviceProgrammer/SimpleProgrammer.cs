@@ -50,8 +50,6 @@ namespace Devices.Communication.Selsania.Toolkit.DeviceProgrammer
             Sku = sku;
             Model = model;
             FuilID = tunerId;
-            SessionsRequired = sessionsRequired;
-            AsyncServices = asyncServices;
             SettingsReader = settingsReader;
             Log = DILocator.Instance.One<ILog>();
             Status = new ProgrammerStatus();
@@ -67,7 +65,6 @@ namespace Devices.Communication.Selsania.Toolkit.DeviceProgrammer
         public bool IsOneShot { get; set; }
         public bool IsBootloaderRecovery { get; set; }
         public ProgrammerStatus Status { get; private set; }
-        public IxravoCloudSessionsRequired SessionsRequired { get; private set; }
         public BuildStep CurrentStep { get; private set; }
 
         public event Action<BuildStep> OnSuccess;
@@ -75,7 +72,6 @@ namespace Devices.Communication.Selsania.Toolkit.DeviceProgrammer
 
         protected ILog Log { get; private set; }
         protected IApplicationSettingsReader SettingsReader { get; private set; }
-        protected IAsyncStub AsyncServices { get; private set; }
 
         /// <summary>The steps, those run and those to come; guarded by itself.</summary>
         protected List<BuildStep> Steps { get; private set; }
