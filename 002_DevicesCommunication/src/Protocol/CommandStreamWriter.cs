@@ -6,15 +6,14 @@ using Devices.Communication.Protocol.Command;
 namespace Devices.Communication.Protocol
 {
     /// <summary>
-    /// Holds what a writer needs of one device: its stream, configurator, observer, the collector
-    /// to report failures to, and the running message index.
+    /// Holds what a writer needs of one device: its stream, configurator, the collector to report
+    /// failures to, and the running message index.
     /// </summary>
     public abstract class CommandStreamWriter : ICommandStreamWriter
     {
         protected Stream PlainStream { get; private set; }
         protected IMessageCollector Reader { get; private set; }
         protected IDeviceConfigurator DeviceConfigurator { get; private set; }
-        protected IDeviceObserver DeviceObserver { get; private set; }
         protected ushort MessageIndex { get; set; }
 
         public virtual void Attach(Stream stream, IMessageCollector streamReader, IDeviceConfigurator deviceConfigurator, IDeviceObserver deviceObserver)
@@ -22,7 +21,6 @@ namespace Devices.Communication.Protocol
             PlainStream = stream;
             Reader = streamReader;
             DeviceConfigurator = deviceConfigurator;
-            DeviceObserver = deviceObserver;
         }
 
         public abstract void Write(ProtocolCommand command);
