@@ -9,7 +9,7 @@ namespace Devices.Communication.Toolkit.DeviceProgrammer
     /// <summary>
     /// One step of a device update. A step implements its work blocking, and asynchronously if
     /// it can, and ends it with ReportSuccess or ReportFailure (or, blocking, by throwing).
-    /// The programmer runs it with Execute or ExecuteAsync.
+    /// The programmer runs it blocking, with Execute.
     /// </summary>
     public abstract class BuildStep
     {
@@ -40,19 +40,11 @@ namespace Devices.Communication.Toolkit.DeviceProgrammer
         protected abstract void ImplementStepBlocking(IProgrammer programmer);
 
         /// <summary>
-        /// Without an asynchronous implementation the blocking one runs, and what it throws goes
-        /// to errorCallback.
+        /// The asynchronous form that some steps implement as well; the programmer does not call
+        /// it.
         /// </summary>
         protected virtual void ImplementStepAsync(IProgrammer programmer, Action<Exception> errorCallback)
         {
-            try
-            {
-                ImplementStepBlocking(programmer);
-            }
-            catch (Exception ex)
-            {
-                errorCallback(ex);
-            }
         }
 
         protected void ReportSuccess()
@@ -80,15 +72,6 @@ namespace Devices.Communication.Toolkit.DeviceProgrammer
             {
                 throw failure;
             }
-        }
-
-        /// <summary>
-        /// Starts the step; whenDone gets null once it has succeeded, or its failure.
-        /// </summary>
-        public void ExecuteAsync(IProgrammer programmer, Action<Exception> whenDone)
-        {
-            Reported = whenDone;
-            ImplementStepAsync(programmer, whenDone);
         }
     }
 }
