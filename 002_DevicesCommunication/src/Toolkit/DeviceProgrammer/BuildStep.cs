@@ -1,5 +1,4 @@
 using System;
-using System.Threading;
 using Common;
 using Common.Interfaces;
 using Devices.Communication.Interfaces.Toolkit;
@@ -58,20 +57,16 @@ namespace Devices.Communication.Toolkit.DeviceProgrammer
         }
 
         /// <summary>
-        /// Runs the step and returns once it has reported; throws the failure
-        /// (a BuildStepException) when it failed.
+        /// Runs the step and returns once it has reported; when it failed, throws WaitTo.Get's
+        /// exception around the failure (a BuildStepException).
         /// </summary>
         public void Execute(IProgrammer programmer)
         {
-            Exception failure = null;
-            var done = new ManualResetEventSlim();
-            Reported = ex => { failure = ex; done.Set(); };
-            ImplementStepBlocking(programmer);
-            done.Wait();
-            if (failure != null)
+            WaitTo.Get<object>((token, closure) =>
             {
-                throw failure;
-            }
+                Reported = ex => WaitTo.GetCleanup<object>(null, ex, token, closure, null);
+                ImplementStepBlocking(programmer);
+            });
         }
     }
 }
