@@ -401,45 +401,41 @@ namespace Devices.Communication.Protocol
         /// </summary>
         private ProtocolMessage Take(long milliseconds, long cancels)
         {
-            var clock = Stopwatch.StartNew();
             lock (InboxLock)
             {
-                while (Inbox.Count == 0)
-                {
-                    if (cancels != Cancels)
-                    {
-                        throw new OperationCanceledException("The command list was cancelled.");
-                    }
-                    var left = milliseconds - clock.ElapsedMilliseconds;
-                    if (left <= 0)
-                    {
-                        return null;
-                    }
-                    Monitor.Wait(InboxLock, (int)left);
-                }
-                return Inbox.Dequeue();
+                return WaitUntil(milliseconds, cancels, () => Inbox.Count > 0) ? Inbox.Dequeue() : null;
             }
         }
 
         private void Pause(int milliseconds, long cancels)
         {
-            var clock = Stopwatch.StartNew();
             lock (InboxLock)
             {
-                while (true)
-                {
-                    if (cancels != Cancels)
-                    {
-                        throw new OperationCanceledException("The command list was cancelled.");
-                    }
-                    var left = milliseconds - clock.ElapsedMilliseconds;
-                    if (left <= 0)
-                    {
-                        return;
-                    }
-                    Monitor.Wait(InboxLock, (int)left);
-                }
+                WaitUntil(milliseconds, cancels, () => false);
             }
+        }
+
+        /// <summary>
+        /// Waits, holding InboxLock, until ready() or the time is up (false); a Cancel ends the
+        /// wait by throwing.
+        /// </summary>
+        private bool WaitUntil(long milliseconds, long cancels, Func<bool> ready)
+        {
+            var clock = Stopwatch.StartNew();
+            while (!ready())
+            {
+                if (cancels != Cancels)
+                {
+                    throw new OperationCanceledException("The command list was cancelled.");
+                }
+                var left = milliseconds - clock.ElapsedMilliseconds;
+                if (left <= 0)
+                {
+                    return false;
+                }
+                Monitor.Wait(InboxLock, (int)left);
+            }
+            return true;
         }
     }
 }
