@@ -149,13 +149,16 @@ namespace Devices.Communication.PC.Devices.USB
             {
                 return 0;
             }
-            var bytes = new byte[waiting];
+            var bytes = offset == 0 ? buffer : new byte[waiting];
             uint read = 0;
             if (Ftdi.Read(bytes, (uint)waiting, ref read) != FTDI.FT_STATUS.FT_OK)
             {
                 Fail(FailTypes.ReadFailed);
             }
-            Buffer.BlockCopy(bytes, 0, buffer, offset, (int)read);
+            if (bytes != buffer)
+            {
+                Buffer.BlockCopy(bytes, 0, buffer, offset, (int)read);
+            }
             return (int)read;
         }
 
