@@ -1,3 +1,5 @@
+using Devices.Communication.Selsania.Protocol.Command;
+
 namespace Devices.Communication.Selsania.Protocol
 {
     /// <summary>
@@ -6,7 +8,7 @@ namespace Devices.Communication.Selsania.Protocol
     /// </summary>
     public static class GuiMessageType
     {
-        public const ushort ReadDeviceStatus = 0x000B;
-        public const ushort HistoryDTCs = 0x000C;
+        public static readonly ushort ReadDeviceStatus = GuiCommand.ReadDongleAndVehicleStatus.Function;
+        public static readonly ushort HistoryDTCs = GuiCommand.ReadVehicleDTCs.Function;
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Text;
 using Devices.Communication.Protocol.Message;
+using Devices.Communication.Selsania.Protocol.Command;
 using Common;
 
 namespace Devices.Communication.Selsania.Protocol.Message
@@ -13,10 +14,9 @@ namespace Devices.Communication.Selsania.Protocol.Message
     public class GuiMessage : ProtocolMessage
     {
         /// <summary>
-        /// The function with which the toolkit acknowledges the device's sleep notice: that of
-        /// PutDongleIntoSleepMode.
+        /// The function with which the toolkit acknowledges the device's sleep notice.
         /// </summary>
-        public const ushort GUI_MESSAGE_CODE_SLEEP = 0x000B;
+        public static readonly ushort GUI_MESSAGE_CODE_SLEEP = GuiCommand.PutDongleIntoSleepMode.Function;
 
         public string Category { get { return lt(4) ? string.Empty : Encoding.UTF8.GetString(RawContent, GuiHelper.PACKET_CATEGORY_OFFSET, 1); } }
         public ushort Type1 { get { return lt(6) ? (ushort)0 : RawContent.ReadBigEndianShort(GuiHelper.PACKET_TYPE1_OFFSET); } }

@@ -1,4 +1,5 @@
 using Common;
+using Devices.Communication.Selsania.Protocol.Command;
 using Devices.Communication.Selsania.Protocol.Parser.Factory;
 
 namespace Devices.Communication.Selsania.Protocol.Message
@@ -10,9 +11,9 @@ namespace Devices.Communication.Selsania.Protocol.Message
     {
         /// <summary>
         /// The function with which the toolkit acknowledges a menu wizard screen's header and
-        /// pages: that of CustomMenuWizardMode.
+        /// pages.
         /// </summary>
-        public const ushort GUI_MESSAGE_CODE = 0x000F;
+        public static readonly ushort GUI_MESSAGE_CODE = GuiCommand.CustomMenuWizardMode.Function;
 
         public uint XmlLength
         {
