@@ -180,7 +180,7 @@ namespace Devices.Communication.PC.Devices.USB
             {
                 // Runs outside the lock so a listener that calls back into this manager cannot
                 // deadlock on lastKnownLock.
-                DisconnectCallback(dev);
+                DisconnectCallback?.Invoke(dev);
             }
         }
 
@@ -198,7 +198,7 @@ namespace Devices.Communication.PC.Devices.USB
             WpfDetector.Dispose();
 
             //Release the device graveyard (it holds references to devices so they can be resurrected)
-            Graveyard.Dispose();
+            Graveyard?.Dispose();
 
             // Stopping is set before the signal so the woken thread sees it at its post-wait check
             // and leaves the loop.
@@ -501,7 +501,7 @@ namespace Devices.Communication.PC.Devices.USB
                 if (Stopping) break;
 
                 // Age the graveyard
-                Graveyard.Tick();
+                Graveyard?.Tick();
 
                 if (signalled || LazyRefresh)
                 {
