@@ -103,6 +103,17 @@ namespace Tests.Communication
         }
 
         [Fact]
+        public void StrayBytesBeforeAGuiPacketAreSkippedInGuiMode()
+        {
+            var device = new FakeDevice();
+            var messages = new List<ProtocolMessage>();
+            Collect(device, 1, messages);
+            device.Send(Join(new byte[] { 0x01, 0x02, 0x03 }, Gui('S', 7, 0x55AA)));
+            device.Send(Gui('S', 12, 0x55DE));
+            Assert.Equal(new[] { typeof(GuiAckMessage), typeof(GuiFunctionCompleteMessage) }, messages.Select(m => m.GetType()));
+        }
+
+        [Fact]
         public void GuiUnderstoodLeavesABadCategoryUnread()
         {
             var stream = Stream(new byte[] { 0xB5, 0, 1, (byte)'X', 0, 1, 0, 0, 0, 0, 0xBE, 0 });

@@ -122,7 +122,7 @@ namespace Devices.Communication.Protocol
                 do
                 {
                     CollectAgain = false;
-                    if (!CollectOne(ref count))
+                    if (!CollectOne(ref count, modeHint))
                     {
                         break;
                     }
@@ -137,9 +137,10 @@ namespace Devices.Communication.Protocol
         }
 
         /// <summary>
-        /// Parses at most one message; false when no byte was consumed and nothing came out.
+        /// Parses at most one message with the mode's parser; false when no byte was consumed and
+        /// nothing came out.
         /// </summary>
-        private bool CollectOne(ref int count)
+        private bool CollectOne(ref int count, long mode)
         {
             var data = Data;
             if (data == null || data.Length <= 0)
@@ -147,7 +148,7 @@ namespace Devices.Communication.Protocol
                 return false;
             }
             var position = data.Position;
-            var parser = partialMessage != null ? (PartialParser ?? ParserFor(modeHint)) : (ParserFor(modeHint) ?? Understanding(data));
+            var parser = partialMessage != null ? (PartialParser ?? ParserFor(mode)) : (ParserFor(mode) ?? Understanding(data));
             if (parser == null)
             {
                 // Bytes that no parser understands, more than any parser needs to recognise its
@@ -175,6 +176,12 @@ namespace Devices.Communication.Protocol
             {
                 count++;
                 Dispatch(message, parser);
+            }
+            if (message == null && data.Position == position && partialMessage == null && mode != MessageStreamReader.MODE_INDETERMINATE)
+            {
+                // The mode's parser can make nothing of the bytes in front: they are realigned or
+                // skipped as with no mode.
+                return CollectOne(ref count, MessageStreamReader.MODE_INDETERMINATE);
             }
             return message != null || data.Position != position;
         }
