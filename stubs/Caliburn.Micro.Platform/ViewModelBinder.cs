@@ -1,8 +1,9 @@
 // Stand-in for Caliburn.Micro's WPF binding conventions (BindingScope, ViewModelBinder), which no
 // registry serves. A named element binds to the view model member of the same name: a Button
 // named X calls method X, enabled by property CanX when there is one; a TextBox or TextBlock
-// named X shows property X; a ContentControl named X shows the view of the model in property X;
-// any other element named X is visible while the bool property X is true.
+// named X shows property X; a ContentControl named X shows the view of the model in property X,
+// unless its content is already an element (a UserControl's own tree), which is left alone; any
+// other element named X is visible while the bool property X is true.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -79,6 +80,8 @@ namespace Caliburn.Micro
                     });
                 else if (element is TextBlock)
                     element.SetBinding(TextBlock.TextProperty, new Binding(element.Name) { Mode = BindingMode.OneWay });
+                else if (element is ContentControl && ((ContentControl)element).Content is DependencyObject)
+                    unbound.Add(element);
                 else if (element is ContentControl)
                     element.SetBinding(ContentControl.ContentProperty, new Binding(element.Name) { Mode = BindingMode.OneWay, Converter = new ViewOfModel() });
                 else if (property.PropertyType == typeof(bool))
