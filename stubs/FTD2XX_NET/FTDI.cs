@@ -38,7 +38,6 @@ namespace FTD2XX_NET
 
         public class FT_DEVICE_INFO_NODE
         {
-            public uint Flags;
             public FT_DEVICE Type;
             /// <summary>VID in the high 16 bits, PID in the low 16 bits.</summary>
             public uint ID;
@@ -179,7 +178,8 @@ namespace FTD2XX_NET
         }
 
         /// <summary>
-        /// Only records the rate: the channel to the simulator has no line speed.
+        /// Sets nothing: the channel to the simulator has no line speed. Fails, as the other calls do,
+        /// when the device is not open or is lost.
         /// </summary>
         public FT_STATUS SetBaudRate(uint BaudRate)
         {

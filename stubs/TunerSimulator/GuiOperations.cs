@@ -313,7 +313,7 @@ namespace TunerSimulator
                     SendXml(function, DeviceInfoDocument(), Completed(function));
                     break;
                 case 3:
-                    SendGui('S', function, 0, BigEndian(lastFunction, lastSubfunction, lastResult));
+                    SendGui('S', function, 0, SessionCipher.BigEndian(lastFunction, lastSubfunction, lastResult));
                     next = OnAck(Completed(function));
                     break;
                 case 4:

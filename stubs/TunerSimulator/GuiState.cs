@@ -38,7 +38,6 @@ namespace TunerSimulator
         // Data acquisition: the configured PIDs, and the stream while it runs.
         private List<DaqPid> daqPids = new List<DaqPid>();
         private Timer daqTimer;
-        private long daqStarted;
 
         // Under way: what the host's next packet continues, the notice on the screen, and the
         // generation they belong to.

@@ -4,6 +4,7 @@
 using System;
 using System.Security.Cryptography;
 using System.Text;
+using Common;
 
 namespace TunerSimulator
 {
@@ -101,14 +102,12 @@ namespace TunerSimulator
                 return hmac.ComputeHash(data);
         }
 
-        private static byte[] BigEndian(params ushort[] values)
+        /// <summary>The values as big-endian 16-bit words, as the wire carries them.</summary>
+        internal static byte[] BigEndian(params ushort[] values)
         {
-            var bytes = new byte[values.Length * 2];
+            var bytes = new byte[2 * values.Length];
             for (int i = 0; i < values.Length; i++)
-            {
-                bytes[2 * i] = (byte)(values[i] >> 8);
-                bytes[2 * i + 1] = (byte)values[i];
-            }
+                bytes.WriteBigEndianShort(2 * i, values[i]);
             return bytes;
         }
     }

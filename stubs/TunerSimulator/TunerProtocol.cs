@@ -82,7 +82,7 @@ namespace TunerSimulator
             return new Dictionary<string, SerialCommand>
             {
                 { "S", Command(0, a => Send(Ack)) },
-                { "?", Command(0, a => Send(BigEndian(TunerId))) },
+                { "?", Command(0, a => Send(SessionCipher.BigEndian(TunerId))) },
                 // Baud rate choice 0..4, then 'b' at the new rate; the loopback channel has no rate.
                 { "B", Command(1, a => Send(input[a] <= 4 ? Ack : Refused)) },
                 { "b", Command(0, a => Send(Ack)) },
@@ -97,7 +97,7 @@ namespace TunerSimulator
                 { "x", Command(0, a => SendFileChunk()) },
                 // The host's refusal of the EEPROM sum.
                 { "\u0082", Command(0, a => { }) },
-                { "MH", Command(0, a => Send(BigEndian(readSum))) },
+                { "MH", Command(0, a => Send(SessionCipher.BigEndian(readSum))) },
                 { "MG", Command(5, BeginFileWrite) },
                 { "MT", Command(2, WriteFileChunk, a => input.ReadBigEndianShort(a) + 2) },
                 { "MJ", Command(2, EndFileWrite) },
@@ -244,7 +244,7 @@ namespace TunerSimulator
             rInterim = (ushort)random.Next(0, 0x10000);
             seedIssued = true;
             cipher = null;
-            Send(BigEndian(seed, rInterim));
+            Send(SessionCipher.BigEndian(seed, rInterim));
         }
 
         /// <summary>'K': the key must be the ComKey of the seed just issued; each seed serves once.</summary>
@@ -459,14 +459,6 @@ namespace TunerSimulator
         private void SendBanner()
         {
             Send(Encoding.ASCII.GetBytes(BootTemplate(TunerId).Replace("X.XX", FirmwareVersion)));
-        }
-
-        private static byte[] BigEndian(params ushort[] values)
-        {
-            var bytes = new byte[2 * values.Length];
-            for (int i = 0; i < values.Length; i++)
-                bytes.WriteBigEndianShort(2 * i, values[i]);
-            return bytes;
         }
 
         /// <summary>The EEPROM at power-on: tuner id, serial number and firmware version, then erased bytes.</summary>

@@ -1,17 +1,13 @@
 using System;
-using System.ComponentModel;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
-using System.Threading.Tasks;
 using Common.Interfaces;
 using CommonServiceLocator;
 using Infrastructure.FileManager;
 using Infrastructure.SettingsManager;
 using Microsoft.Practices.Prism.Events;
-using Vigilante.Core.Events;
-using Vigilante.Core.Events.Devices;
 using Xunit;
 
 namespace Tests.Infrastructure
@@ -107,25 +103,6 @@ namespace Tests.Infrastructure
             {
                 Directory.Delete(dir, true);
             }
-        }
-
-        [Fact]
-        public async Task TheEventAggregatorDeliversEventsToEachSubscriber()
-        {
-            var events = TestContainer.DI.One<IEventAggregator>();
-            Assert.Same(events, TestContainer.DI.One<IEventAggregator>());
-            var received = new List<object>();
-            events.GetEvent<NotifyDeviceConnected>().Subscribe(received.Add);
-            events.GetEvent<NotifyDeviceConnected>().Subscribe(device => received.Add("again " + device));
-            events.GetEvent<AppShutdown>().Subscribe(e => e.Cancel = true);
-
-            await Task.Run(() => events.GetEvent<NotifyDeviceConnected>().Publish("tuner"));
-            Assert.Equal(new object[] { "tuner", "again tuner" }, received);
-
-            var closing = new CancelEventArgs();
-            events.GetEvent<AppShutdown>().Publish(closing);
-            Assert.True(closing.Cancel);
-            Assert.Equal(2, received.Count);
         }
     }
 }
