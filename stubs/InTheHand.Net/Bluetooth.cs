@@ -1,29 +1,7 @@
 // Stand-in for the Bluetooth classes of InTheHand.Net (32feet.NET), holding only what the program
-// calls. This machine has no Bluetooth radio behind it: discovery finds no device, and connecting
-// fails.
-using System;
-
-namespace InTheHand.Net
-{
-    /// <summary>
-    /// A Bluetooth device address.
-    /// </summary>
-    public class BluetoothAddress
-    {
-    }
-}
-
-namespace InTheHand.Net.Bluetooth
-{
-    public static class BluetoothService
-    {
-        /// <summary>
-        /// The serial port profile's service class id.
-        /// </summary>
-        public static readonly Guid SerialPort = new Guid("00001101-0000-1000-8000-00805F9B34FB");
-    }
-}
-
+// calls: discovery of the devices in range, each with its name and the serial port that the system
+// gives its serial port service. This machine has no Bluetooth radio behind it: discovery finds no
+// device.
 namespace InTheHand.Net.Sockets
 {
     /// <summary>
@@ -31,8 +9,12 @@ namespace InTheHand.Net.Sockets
     /// </summary>
     public class BluetoothDeviceInfo
     {
-        public BluetoothAddress DeviceAddress { get; private set; }
         public string DeviceName { get; private set; }
+
+        /// <summary>
+        /// The serial port (COM5, say) through which the device's serial port service is reached.
+        /// </summary>
+        public string PortName { get; private set; }
     }
 
     public class BluetoothClient
@@ -43,11 +25,6 @@ namespace InTheHand.Net.Sockets
         public BluetoothDeviceInfo[] DiscoverDevices()
         {
             return new BluetoothDeviceInfo[0];
-        }
-
-        public void Connect(BluetoothAddress address, Guid service)
-        {
-            throw new InvalidOperationException("No Bluetooth radio is available.");
         }
     }
 }

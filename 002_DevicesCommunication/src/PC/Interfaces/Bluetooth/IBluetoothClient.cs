@@ -1,3 +1,5 @@
+using InTheHand.Net.Sockets;
+
 namespace Devices.Communication.PC.Interfaces.Bluetooth
 {
     /// <summary>
@@ -6,5 +8,10 @@ namespace Devices.Communication.PC.Interfaces.Bluetooth
     public interface IBluetoothClient
     {
         bool IsLocked { get; set; }
+
+        /// <summary>
+        /// Connects the device the user picked, on its serial port.
+        /// </summary>
+        void Connect(BluetoothDeviceInfo device);
     }
 }
