@@ -1,7 +1,20 @@
 // Stand-in for the Bluetooth classes of InTheHand.Net (32feet.NET), holding only what the program
-// calls: discovery of the devices in range, each with its name and the serial port that the system
-// gives its serial port service. This machine has no Bluetooth radio behind it: discovery finds no
-// device.
+// calls: discovery of the devices in range, and turning on a device's serial port service, for
+// which Windows gives the device a serial port. This machine has no Bluetooth radio behind it:
+// discovery finds no device, and a service cannot be turned on.
+using System;
+
+namespace InTheHand.Net.Bluetooth
+{
+    public static class BluetoothService
+    {
+        /// <summary>
+        /// The serial port profile's service class id.
+        /// </summary>
+        public static readonly Guid SerialPort = new Guid("00001101-0000-1000-8000-00805F9B34FB");
+    }
+}
+
 namespace InTheHand.Net.Sockets
 {
     /// <summary>
@@ -12,9 +25,12 @@ namespace InTheHand.Net.Sockets
         public string DeviceName { get; private set; }
 
         /// <summary>
-        /// The serial port (COM5, say) through which the device's serial port service is reached.
+        /// Turns one of the device's services on or off.
         /// </summary>
-        public string PortName { get; private set; }
+        public void SetServiceState(Guid service, bool state)
+        {
+            throw new InvalidOperationException("No Bluetooth radio is available.");
+        }
     }
 
     public class BluetoothClient

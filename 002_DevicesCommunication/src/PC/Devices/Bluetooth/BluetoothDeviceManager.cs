@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel.Composition;
 using System.IO.Ports;
 using System.Linq;
+using Common;
 using Common.Interfaces;
 using Devices.Communication.Devices;
 using Devices.Communication.Interfaces.Devices;
@@ -10,6 +11,7 @@ using Devices.Communication.Interfaces.Protocol;
 using Devices.Communication.PC.Devices.Serial;
 using Devices.Communication.PC.Devices.USB;
 using Devices.Communication.PC.Interfaces.Bluetooth;
+using InTheHand.Net.Bluetooth;
 using InTheHand.Net.Sockets;
 
 namespace Devices.Communication.PC.Devices.Bluetooth
@@ -58,14 +60,27 @@ namespace Devices.Communication.PC.Devices.Bluetooth
 
         public void Connect(BluetoothDeviceInfo device)
         {
-            var port = new SerialPort(device.PortName);
+            // Windows gives a device whose serial port service is on a serial port of its own: the
+            // port that appears when the service is turned on again.
+            device.SetServiceState(BluetoothService.SerialPort, false);
+            var before = SerialPort.GetPortNames();
+            device.SetServiceState(BluetoothService.SerialPort, true);
+            var portName = SerialPort.GetPortNames().Except(before).FirstOrDefault();
+            if (portName == null)
+            {
+                Log.Warn("No serial port came for {0}", device.DeviceName);
+                return;
+            }
+            var port = new SerialPort(portName);
             var buffer = new TypewriterMemoryStream();
             var observer = new SerialPortDeviceObserver(port, buffer, Log);
             var details = (SerialPortDeviceDetails)observer.Details;
             details.PrettyName = device.DeviceName;
-            details.DeviceID = device.PortName;
-            var strm = new SerialPortDeviceStream(port, buffer, observer, Log);
-            var cont = new DeviceContainer(strm, observer, strm);
+            details.DeviceID = portName;
+            var data = (LambdaStream)LambdaStream.CreatePassthrough(buffer,
+                LambdaStream.Passthrough.READ | LambdaStream.Passthrough.SEEK | LambdaStream.Passthrough.GET_LENGTH | LambdaStream.Passthrough.GET_POSITION);
+            data.WriteOverride = port.Write;
+            var cont = new DeviceContainer(data, observer, new SerialPortConfigurator(port, observer, Log));
             lock (Opened)
             {
                 Opened.Add(cont);
@@ -87,18 +102,19 @@ namespace Devices.Communication.PC.Devices.Bluetooth
             }
             foreach (var cont in gone)
             {
-                cont.Data.Close();
+                cont.Configurator.Close();
                 DisconnectCallback(cont);
             }
         }
 
         public bool Stop()
         {
-            WpfDetector?.Dispose();
+            if (WpfDetector != null)
+                WpfDetector.Dispose();
             WpfDetector = null;
             lock (Opened)
             {
-                Opened.ForEach(cont => cont.Data.Close());
+                Opened.ForEach(cont => cont.Configurator.Close());
                 Opened.Clear();
             }
             return true;
