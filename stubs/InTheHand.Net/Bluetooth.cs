@@ -1,17 +1,8 @@
 // Stand-in for the Bluetooth classes of InTheHand.Net (32feet.NET), holding only what the program
-// calls. This machine has no Bluetooth radio behind it: discovery finds no device, and connecting
-// fails.
+// calls: discovery of the devices in range, and turning on a device's serial port service, for
+// which Windows gives the device a serial port. This machine has no Bluetooth radio behind it:
+// discovery finds no device, and a service cannot be turned on.
 using System;
-
-namespace InTheHand.Net
-{
-    /// <summary>
-    /// A Bluetooth device address.
-    /// </summary>
-    public class BluetoothAddress
-    {
-    }
-}
 
 namespace InTheHand.Net.Bluetooth
 {
@@ -31,8 +22,15 @@ namespace InTheHand.Net.Sockets
     /// </summary>
     public class BluetoothDeviceInfo
     {
-        public BluetoothAddress DeviceAddress { get; private set; }
         public string DeviceName { get; private set; }
+
+        /// <summary>
+        /// Turns one of the device's services on or off.
+        /// </summary>
+        public void SetServiceState(Guid service, bool state)
+        {
+            throw new InvalidOperationException("No Bluetooth radio is available.");
+        }
     }
 
     public class BluetoothClient
@@ -43,11 +41,6 @@ namespace InTheHand.Net.Sockets
         public BluetoothDeviceInfo[] DiscoverDevices()
         {
             return new BluetoothDeviceInfo[0];
-        }
-
-        public void Connect(BluetoothAddress address, Guid service)
-        {
-            throw new InvalidOperationException("No Bluetooth radio is available.");
         }
     }
 }
