@@ -78,6 +78,30 @@ namespace Tests.Update
         }
 
         [Fact]
+        public void ACancelDuringTheFirmwareStepLeavesTheFirmwareUnchanged()
+        {
+            var firmware = Tuner.FirmwareVersion;
+            // The release offers the firmware alone.
+            var release = NewRelease();
+            release.Calibration = null;
+            release.Files.Clear();
+            using (var update = new Update(Device))
+            {
+                Assert.True(update.AwaitPause(), "The update did not wait for the user's consent");
+                Assert.True(TunerFixture.Until(() => !Tuner.IsPresent) && TunerFixture.Until(() => Tuner.IsPresent && Device.IsConnected));
+                update.Programmer.ResumeUpdate();
+                // The user cancels while the tuner reboots into its bootloader for the burn.
+                Assert.True(TunerFixture.Until(() => update.Programmer.CurrentStep is BurnFirmwareBuildStep && Tuner.Mode == TunerMode.Bootloader, 30000));
+                update.Programmer.Interrupt("Programming cancelled by user");
+                Assert.NotNull(update.Outcome());
+            }
+            // The tuner, still in its bootloader, is plugged in again for the tests that follow.
+            Tuners.Replug(TunerFixture.DeviceSerial);
+            Assert.Equal(firmware, Tuner.FirmwareVersion);
+            Assert.False(Tuner.ApplicationErased);
+        }
+
+        [Fact]
         public void ADeviceInItsBootloaderIsRecovered()
         {
             var release = NewRelease();

@@ -58,15 +58,18 @@ namespace Devices.Communication.Selsania.Toolkit.DeviceProgrammer
             var proto = programmer.Protocol;
             if (!programmer.IsBootloaderRecovery)
             {
+                EndIfStopped(programmer);
                 var reset = WaitTo.Get<ProtocolBootModeResetExt.BootModeResetContext>((token, closure) =>
                     proto.BootModeReset(null, done => WaitTo.GetCleanup(done, null, token, closure, null), programmer));
                 if (reset.Ex != null)
                     throw new BuildStepException("The device did not go into its bootloader", reset.Ex);
                 if (!Rebooted(proto))
                     throw new BuildStepException("The device did not come back in its bootloader", null);
+                EndIfStopped(programmer);
             }
             if (WaitForReadinessBuildStep.Execute(proto, 0, RebootMilliseconds, 250, Log) != WaitForReadinessBuildStep.Readiness.SUCCESS)
                 throw new BuildStepException("The bootloader did not answer", null);
+            EndIfStopped(programmer);
 
             // The bootloader reboots once it is programmed.
             programmer.PlannedDisconnect = true;
@@ -112,6 +115,16 @@ namespace Devices.Communication.Selsania.Toolkit.DeviceProgrammer
                 Result = ExpectedType.Is<BootLoaderProgrammingCompleteMessage>(),
             };
             whenDone();
+        }
+
+        /// <summary>
+        /// Ends the step, before it does more to the device, once the update has been stopped
+        /// (a cancel, an unplug).
+        /// </summary>
+        private static void EndIfStopped(IProgrammer programmer)
+        {
+            if (((SimpleProgrammer)programmer).StopSignaled)
+                throw new BuildStepException("The update was stopped", null);
         }
 
         /// <summary>

@@ -76,7 +76,7 @@ namespace Devices.Communication.Selsania.Toolkit.DeviceProgrammer
         /// <summary>The steps, those run and those to come; guarded by itself.</summary>
         protected List<BuildStep> Steps { get; private set; }
         protected int CurrentStepIndex { get; private set; }
-        protected volatile bool StopSignaled;
+        protected internal volatile bool StopSignaled;
 
         public bool PlannedDisconnect
         {
