@@ -9,6 +9,7 @@ using Devices.Common.Interfaces;
 using Devices.Common.Models;
 using Devices.Communication.Selsania.Toolkit.DeviceProgrammer;
 using Devices.Communication.Toolkit.DeviceProgrammer;
+using DevicesModule;
 using DevicesModule.Models;
 using Tests.Tuners;
 using TunerSimulator;
@@ -99,6 +100,24 @@ namespace Tests.Update
             Tuners.Replug(TunerFixture.DeviceSerial);
             Assert.Equal(firmware, Tuner.FirmwareVersion);
             Assert.False(Tuner.ApplicationErased);
+        }
+
+        [Fact]
+        public void AnInterruptedProgrammerDoesNotResumeWhenTheDeviceConnectsAgain()
+        {
+            NewRelease();
+            var resumed = false;
+            using (var update = new Update(Device))
+            {
+                update.Programmer.UpdatePaused += running => resumed |= running;
+                Assert.True(update.AwaitPause(), "The update did not wait for the user's consent");
+                // The user presses Update while the tuner reboots after the pause, then Cancel.
+                Assert.True(TunerFixture.Until(() => ((DeviceWrapper)Device).Proto == null));
+                update.Programmer.ResumeUpdate();
+                update.Programmer.Interrupt("Programming cancelled by user");
+                Assert.True(TunerFixture.Until(() => Device.IsConnected));
+                Assert.False(TunerFixture.Until(() => resumed, 3000), "The interrupted programmer resumed");
+            }
         }
 
         [Fact]

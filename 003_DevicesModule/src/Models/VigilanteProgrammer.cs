@@ -41,6 +41,7 @@ namespace DevicesModule.Models
         public event UpdatePause UpdatePaused;
         bool DoReConnect;
         bool Initing;
+        DeviceEventDelegate ReconnectHandler;
 
         public void SetNotificationEmail(string email)
         {
@@ -80,12 +81,13 @@ namespace DevicesModule.Models
 
         protected override void Dispose(bool disposing)
         {
-            // The base class is disposed first, then the connection subscription and the scheduler
-            // slot.
+            // The base class is disposed first, then the connection subscription, PauseUpdate's
+            // reconnect handler and the scheduler slot.
             base.Dispose(disposing);
             if (disposing)
             {
                 OnConnectedEventDisposable.Dispose();
+                Device.OnConnected -= ReconnectHandler;
                 SchedulerDisposable.Dispose();
             }
         }
@@ -179,8 +181,6 @@ namespace DevicesModule.Models
 
         public void PauseUpdate()
         {
-            DeviceEventDelegate handler = null;
-
             IsPaused = true;
             // GUI devices drop off the bus when the session ends. PlannedDisconnect keeps
             // ModuleInit's disconnect handler from cancelling the update, and the next connect
@@ -189,12 +189,13 @@ namespace DevicesModule.Models
             {
                 PlannedDisconnect = true;
                 DoReConnect = false;
-                Device.OnConnected += handler = (state) => {
+                Device.OnConnected += ReconnectHandler = (state) => {
                     PlannedDisconnect = false;
                     // Reconnects here only if ResumeUpdate was called while no channel object was
-                    // available.
-                    if (DoReConnect)
+                    // available and the programmer has not stopped; then the handler goes.
+                    if (DoReConnect && !StopSignaled)
                     {
+                        Device.OnConnected -= ReconnectHandler;
                         Execute.OnUIThread(() => {
                             ReconnectDevice();
                         });
@@ -205,10 +206,10 @@ namespace DevicesModule.Models
             Device.EndSession(result =>
             {
                 // A packet timeout counts as a successful end of session. UpdatePaused gets
-                // !IsPaused, which is false while the pause holds.
+                // !IsPaused, which is false while the pause holds; a stopped programmer raises none.
                 if (result == DeviceResult.Success || result == DeviceResult.Fail_PacketToProcessTimeout)
                 {
-                    if (UpdatePaused != null)
+                    if (UpdatePaused != null && !StopSignaled)
                         UpdatePaused(!IsPaused);
                     return;
                 }
@@ -253,10 +254,10 @@ namespace DevicesModule.Models
 
             wrapper.Proto.OpenChannel();
             // The pause ends only after the device has identified itself again. UpdatePaused then
-            // gets true.
+            // gets true, unless the programmer has stopped meanwhile.
             Device.Identify(_ => {
                 IsPaused = false;
-                if (UpdatePaused != null)
+                if (UpdatePaused != null && !StopSignaled)
                     UpdatePaused(!IsPaused);
             });
         }
