@@ -38,7 +38,6 @@ namespace DevicesModule.Models
                 Device.CheckForUpdates((list, ex) => WaitTo.GetCleanup(list, ex, token, clos, Log));
             });
             var update = (SimpleProgrammer)programmer;
-            update.Serial = Device.SerialNumber;
             if (Device.TunerID != 0)
                 update.FuilID = (ushort)Device.TunerID;
 

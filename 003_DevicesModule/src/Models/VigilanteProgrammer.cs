@@ -69,6 +69,7 @@ namespace DevicesModule.Models
                   asyncServices, settingsReader)
         {
             Device = device;
+            Serial = device.SerialNumber;
             // Links the wrapper back to this programmer through its Programmer property.
             if (Device is DeviceWrapper)
                 (Device as DeviceWrapper).Programmer = this;
