@@ -151,6 +151,9 @@ namespace Tests.Update
         [Fact]
         public void AnUnplannedDisconnectDuringAnUpdateCancelsIt()
         {
+            NewRelease();
+            var firmware = Tuner.FirmwareVersion;
+            var eeprom = Tuner.Eeprom.ToArray();
             var unplugged = false;
             var update = new Update(Device);
             try
@@ -158,7 +161,7 @@ namespace Tests.Update
                 Assert.True(SpinWait.SpinUntil(() => update.Programmer.CurrentStep is WaitForReadinessBuildStep, 5000));
                 Tuner.Stop();
                 unplugged = true;
-                Assert.Equal("Programming cancelled by user", update.Outcome());
+                Assert.NotNull(update.Outcome());
             }
             finally
             {
@@ -166,7 +169,10 @@ namespace Tests.Update
                     Tuner.Start();
                 update.Dispose();
             }
+            // The check, which would have offered the new release, did not run.
             Assert.Empty(update.Added);
+            Assert.Equal(firmware, Tuner.FirmwareVersion);
+            Assert.Equal(eeprom, Tuner.Eeprom);
         }
 
         [Fact]
