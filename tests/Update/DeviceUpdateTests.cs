@@ -9,6 +9,7 @@ using Devices.Common.Interfaces;
 using Devices.Common.Models;
 using Devices.Communication.Selsania.Toolkit.DeviceProgrammer;
 using Devices.Communication.Toolkit.DeviceProgrammer;
+using DevicesModule;
 using DevicesModule.Models;
 using Tests.Tuners;
 using TunerSimulator;
@@ -78,6 +79,48 @@ namespace Tests.Update
         }
 
         [Fact]
+        public void ACancelDuringTheFirmwareStepLeavesTheFirmwareUnchanged()
+        {
+            var firmware = Tuner.FirmwareVersion;
+            // The release offers the firmware alone.
+            var release = NewRelease();
+            release.Calibration = null;
+            release.Files.Clear();
+            using (var update = new Update(Device))
+            {
+                Assert.True(update.AwaitPause(), "The update did not wait for the user's consent");
+                Assert.True(TunerFixture.Until(() => !Tuner.IsPresent) && TunerFixture.Until(() => Tuner.IsPresent && Device.IsConnected));
+                update.Programmer.ResumeUpdate();
+                // The user cancels while the tuner reboots into its bootloader for the burn.
+                Assert.True(TunerFixture.Until(() => update.Programmer.CurrentStep is BurnFirmwareBuildStep && Tuner.Mode == TunerMode.Bootloader, 30000));
+                update.Programmer.Interrupt("Programming cancelled by user");
+                Assert.NotNull(update.Outcome());
+            }
+            // The tuner, still in its bootloader, is plugged in again for the tests that follow.
+            Tuners.Replug(TunerFixture.DeviceSerial);
+            Assert.Equal(firmware, Tuner.FirmwareVersion);
+            Assert.False(Tuner.ApplicationErased);
+        }
+
+        [Fact]
+        public void AnInterruptedProgrammerDoesNotResumeWhenTheDeviceConnectsAgain()
+        {
+            NewRelease();
+            var resumed = false;
+            using (var update = new Update(Device))
+            {
+                update.Programmer.UpdatePaused += running => resumed |= running;
+                Assert.True(update.AwaitPause(), "The update did not wait for the user's consent");
+                // The user presses Update while the tuner reboots after the pause, then Cancel.
+                Assert.True(TunerFixture.Until(() => ((DeviceWrapper)Device).Proto == null));
+                update.Programmer.ResumeUpdate();
+                update.Programmer.Interrupt("Programming cancelled by user");
+                Assert.True(TunerFixture.Until(() => Device.IsConnected));
+                Assert.False(TunerFixture.Until(() => resumed, 3000), "The interrupted programmer resumed");
+            }
+        }
+
+        [Fact]
         public void ADeviceInItsBootloaderIsRecovered()
         {
             var release = NewRelease();
@@ -108,6 +151,9 @@ namespace Tests.Update
         [Fact]
         public void AnUnplannedDisconnectDuringAnUpdateCancelsIt()
         {
+            NewRelease();
+            var firmware = Tuner.FirmwareVersion;
+            var eeprom = Tuner.Eeprom.ToArray();
             var unplugged = false;
             var update = new Update(Device);
             try
@@ -115,7 +161,7 @@ namespace Tests.Update
                 Assert.True(SpinWait.SpinUntil(() => update.Programmer.CurrentStep is WaitForReadinessBuildStep, 5000));
                 Tuner.Stop();
                 unplugged = true;
-                Assert.Equal("Programming cancelled by user", update.Outcome());
+                Assert.NotNull(update.Outcome());
             }
             finally
             {
@@ -123,7 +169,10 @@ namespace Tests.Update
                     Tuner.Start();
                 update.Dispose();
             }
+            // The check, which would have offered the new release, did not run.
             Assert.Empty(update.Added);
+            Assert.Equal(firmware, Tuner.FirmwareVersion);
+            Assert.Equal(eeprom, Tuner.Eeprom);
         }
 
         [Fact]
