@@ -100,9 +100,10 @@ namespace Tests.Tuners
                     DeviceConnect = Hook("DeviceConnect");
                     DeviceDisconnect = Hook("DeviceDisconnect");
                     Listen();
-                    // The program's device takes as long as a real one to reboot (2 s, the
-                    // stand-in's default): DeviceWrapper's jobs run across those reboots.
-                    Tuner(DeviceSerial).RebootMilliseconds = 2000;
+                    // The program's device takes as long as a real one to reboot: DeviceWrapper's
+                    // jobs run across those reboots. 2.5 s, longer than the 2 s the handshake waits
+                    // before it writes, so that write does not race the device's return.
+                    Tuner(DeviceSerial).RebootMilliseconds = 2500;
                 }
             Assert.True(Until(() => device.IsConnected), "The device did not connect");
             return device;
