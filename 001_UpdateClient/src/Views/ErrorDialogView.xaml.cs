@@ -7,11 +7,9 @@ namespace UpdateClient.Views
     /// </summary>
     public partial class ErrorDialogView : UserControl
     {
-        /// <summary>
-        /// InitializeComponent is never called, so the XAML content is not loaded.
-        /// </summary>
         public ErrorDialogView()
         {
+            InitializeComponent();
         }
     }
 }
