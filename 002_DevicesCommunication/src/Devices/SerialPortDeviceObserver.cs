@@ -48,8 +48,8 @@ namespace Devices.Communication.Devices
 
     public void Open(ILog logger)
     {
-      // Handlers run only between Open and Close; Close stops data handling but leaves any
-      // scheduled NoActivity timer running.
+      // Handlers run only between Open and Close; Close stops data handling and the NoActivity
+      // timer.
       this.DataReceivedObserver = DataReceivedObservable.ObserveOn(CurrentThreadScheduler.Instance).Subscribe(
           args =>
           {
@@ -86,6 +86,14 @@ namespace Devices.Communication.Devices
         this.DataReceivedObserver.Dispose();
         this.DataReceivedObserver = null;
       }
+      lock (locker)
+      {
+        if (this.NoDataCounter != null)
+        {
+          this.NoDataCounter.Dispose();
+          this.NoDataCounter = null;
+        }
+      }
     }
 
     protected void RaiseDataAvailable()
@@ -102,6 +110,9 @@ namespace Devices.Communication.Devices
         
         // Rearm a one-shot timer so NoActivity fires if no further data arrives within
         // MAX_WAIT_BETWEEN_POLLS ms; the DataReceived handler disposes it when bytes come in.
+        // One that RaiseNoActivity set again while these bytes came in is disposed here.
+        if (this.NoDataCounter != null)
+          this.NoDataCounter.Dispose();
         this.NoDataCounter = Scheduler.Schedule(DefaultScheduler.Instance, TimeSpan.FromMilliseconds(MAX_WAIT_BETWEEN_POLLS), this.RaiseNoActivity);
       }
     }
@@ -115,8 +126,12 @@ namespace Devices.Communication.Devices
           del.Invoke();
 
         // Rescheduling from inside the callback makes NoActivity repeat every 50 ms until data
-        // arrives, rather than firing once.
-        this.NoDataCounter = Scheduler.Schedule(DefaultScheduler.Instance, TimeSpan.FromMilliseconds(MAX_WAIT_BETWEEN_POLLS), this.RaiseNoActivity);
+        // arrives or Close, rather than firing once. The handle it replaces (one that
+        // RaiseDataAvailable set while this call waited for the lock) is disposed.
+        if (this.NoDataCounter != null)
+          this.NoDataCounter.Dispose();
+        if (this.DataReceivedObserver != null)
+          this.NoDataCounter = Scheduler.Schedule(DefaultScheduler.Instance, TimeSpan.FromMilliseconds(MAX_WAIT_BETWEEN_POLLS), this.RaiseNoActivity);
       }
     }
 
