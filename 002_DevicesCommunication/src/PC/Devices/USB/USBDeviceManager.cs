@@ -197,9 +197,6 @@ namespace Devices.Communication.PC.Devices.USB
 
             WpfDetector.Dispose();
 
-            //Release the device graveyard (it holds references to devices so they can be resurrected)
-            Graveyard?.Dispose();
-
             // Stopping is set before the signal so the woken thread sees it at its post-wait check
             // and leaves the loop.
             var joinsTime = LogExecutionTime.For(() =>
@@ -213,6 +210,10 @@ namespace Devices.Communication.PC.Devices.USB
                         Thread.Yield();
             });
             Log.Diag("Device.Connections", "Device thread join() took {0:F6} seconds", joinsTime.TotalSeconds);
+
+            //Release the device graveyard (it holds references to devices so they can be resurrected)
+            //once the polling thread, which ticks it and tracks protocols in it, has ended
+            Graveyard?.Dispose();
 
             //Close all devices
             lock(lastKnownLock)
@@ -368,10 +369,10 @@ namespace Devices.Communication.PC.Devices.USB
                 //that don't implement IWriterdownerWithPriority so it is tough to track it down.  Fortunately the
                 //device should be responsible for endurance of closures (through repeated calls to Close()) and the
                 //externals get a second chance.  So we close the port first then call DisconnectCallback, then close again
-                newDev.Data.Dispose();                
                 // The disconnect callback files the protocol it returns in the graveyard. That
                 // lets a device that comes back within the graveyard's lifetime be reinstated.
                 DisconnectCallback(newDev);
+                newDev.Data.Dispose();                
             }
             // The list is local, so clearing it only releases its references early.
             devicesToClose.Clear();
