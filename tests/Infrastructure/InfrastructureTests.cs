@@ -26,6 +26,18 @@ namespace Tests.Infrastructure
             public int Height { get; set; }
         }
 
+        public enum DockSide { Left, Right }
+
+        public class PanelSettings
+        {
+            public string Caption { get; set; } = "Log";
+            public int? Rows { get; set; } = 5;
+            public bool Docked { get; set; }
+            public DockSide Side { get; set; }
+            public long Ticks { get; set; }
+            public WindowSettings Window { get; set; } = new WindowSettings();
+        }
+
         /// <summary>Runs the UI-thread calls inline, as there is no WPF dispatcher here.</summary>
         private class InlineAsync : IAsyncStub
         {
@@ -60,6 +72,43 @@ namespace Tests.Infrastructure
 
             Assert.Throws<SettingsException>(() => reloaded.Load(new MemoryStream(Encoding.UTF8.GetBytes("<Settings><SettingsGroup"))));
             Assert.Equal("800", reloaded.GetSetting("Window.Size.Width").Value);
+        }
+
+        [Fact]
+        public void SettingsWriteNewGroupsAndObjectsToANewFileAndReadThemBack()
+        {
+            var file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xml");
+            try
+            {
+                var settings = new SettingsManager(file);
+                Assert.Null(settings.GetSetting("Window.Size.Width"));
+                settings.ApplySetting("Window.Size.Width", "800");
+                Assert.Same(settings.GetGroup("Window"), settings.GetGroup("Window.Size").GetParent());
+
+                var panel = new PanelSettings { Caption = null, Rows = null, Docked = true, Side = DockSide.Right, Ticks = 5000000000 };
+                panel.Window.Title = "Output";
+                panel.Window.Size.Height = 120;
+                settings.GetSettings().ApplyObject("Panel", panel);
+                settings.GetSettings().ApplyObject("Panel", panel);
+                settings.Save();
+
+                var reloaded = new SettingsManager(file);
+                Assert.Equal("800", reloaded.GetSetting("Window.Size.Width").Value);
+                Assert.Single(reloaded.GetGroup("Panel").GetGroups());
+                var read = reloaded.GetSettingObject<PanelSettings>(reloaded.GetSettings(), "Panel");
+                Assert.Null(read.Caption);
+                Assert.Null(read.Rows);
+                Assert.True(read.Docked);
+                Assert.Equal(DockSide.Right, read.Side);
+                Assert.Equal(5000000000, read.Ticks);
+                Assert.Equal("Output", read.Window.Title);
+                Assert.Equal(120, read.Window.Size.Height);
+                Assert.Equal("Log", reloaded.GetSettingObject<PanelSettings>(reloaded.GetSettings(), "Missing").Caption);
+            }
+            finally
+            {
+                File.Delete(file);
+            }
         }
 
         [Fact]

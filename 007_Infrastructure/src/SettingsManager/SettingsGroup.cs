@@ -56,6 +56,7 @@ namespace Infrastructure.SettingsManager
 		public ISettingsGroup AddGroup(string groupName)
 		{
 			var subGroup = new SettingsGroup(groupName);
+			subGroup.Parent = this;
 			// No check for duplicate names; lookups return the first group whose name matches.
 			SettingsGroups.Add( subGroup);
 			return subGroup;
@@ -140,7 +141,9 @@ namespace Infrastructure.SettingsManager
 
 			var group = GetGroup(groupPath, delimiter);
 			
-			// Throws NullReferenceException when the group path does not exist.
+			// A group path that does not exist holds no setting.
+			if (group == null)
+				return null;
 			return group.GetSetting(settingName);
 		}
 
@@ -171,19 +174,23 @@ namespace Infrastructure.SettingsManager
 			var groupNamePath = settingPath.Substring(0, ix);
 			var settingName = settingPath.Substring(ix + 1);
 
-			var group = GetGroup(groupNamePath, delimiter);
-			// A missing setting is created, but a missing group is not created; a missing group
-			// causes a NullReferenceException here.
+			// A missing setting is created, and so is each missing group on its path.
+			ISettingsGroup group = this;
+			foreach (var groupName in groupNamePath.Split(delimiter.Value))
+				group = group.GetGroup(groupName) ?? group.AddGroup(groupName);
 			group.ApplySetting(settingName, value);
 		}
 
 		/// <summary>
 		/// Copies the properties of value into settings. Properties that carry any attribute are
 		/// skipped. Nested objects become child groups, and everything else is stored as its
-		/// ToString() text.
+		/// ToString() text, or with no value when null.
 		/// </summary>
 		public void ApplyObject<T>(string settingPath, T value)
 		{
+			// A missing group at settingPath is added first.
+			if (!string.IsNullOrEmpty(settingPath) && GetGroup(settingPath) == null)
+				AddGroup(settingPath);
 			foreach (var obj in value.GetType().GetProperties())
 			{
 				if( obj.GetCustomAttributesData().Count() > 0)
@@ -194,9 +201,9 @@ namespace Infrastructure.SettingsManager
 				if (obj.GetType().GetProperties().Count() > 0 && typeof(string) != obj.PropertyType &&
 					typeof(ValueType) != obj.PropertyType.BaseType && typeof(Enum) != obj.PropertyType.BaseType)
 				{
-					// The child group is looked up and added only among direct children or under
-					// settingPath. The recursive call then resolves obj.Name against this group.
-					var subGroup = GetGroup(obj.Name);
+					// The child group is looked up and added under settingPath, or among direct
+					// children when it is empty. The recursive call then fills that child group.
+					var subGroup = string.IsNullOrEmpty(settingPath) ? GetGroup(obj.Name) : GetGroup(settingPath).GetGroup(obj.Name);
 
 					if (subGroup == null)
 					{
@@ -211,13 +218,13 @@ namespace Infrastructure.SettingsManager
 						}
 					}
 					
-					var method1 = GetType().GetMethod("ApplyObject");
+					var method1 = subGroup.GetType().GetMethod("ApplyObject");
 					var method2 = method1.MakeGenericMethod(new Type[] { obj.PropertyType });
 					var subValue = obj.GetValue(value, null);
-					// Null nested objects are skipped, but a null simple value throws when
-					// ToString() is called below.
+					// Null nested objects are skipped; a null simple value below is stored with no
+					// value.
 					if (subValue != null)
-						method2.Invoke(this, new object[] { obj.Name, subValue });
+						method2.Invoke(subGroup, new object[] { string.Empty, subValue });
 				}
 				else
 				{
@@ -225,11 +232,11 @@ namespace Infrastructure.SettingsManager
 					{
 						var subGroup = GetGroup(settingPath);
 
-						subGroup.ApplySetting(obj.Name, obj.GetValue(value, null).ToString());
+						subGroup.ApplySetting(obj.Name, obj.GetValue(value, null)?.ToString());
 					}
 					else
 					{
-						ApplySetting(obj.Name, obj.GetValue(value, null).ToString());
+						ApplySetting(obj.Name, obj.GetValue(value, null)?.ToString());
 					}
 				}
 			}

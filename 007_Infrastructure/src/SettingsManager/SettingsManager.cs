@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.ComponentModel.Composition;
 using System.Configuration;
 using System.IO;
@@ -223,9 +224,9 @@ namespace Infrastructure.SettingsManager
         /// </summary>
         public void Save()
         {
-            // Truncate keeps the file so it can be rewritten in place. It throws if
-            // LastLoadLocation is null or the file no longer exists.
-            using (var output = File.Open(LastLoadLocation, FileMode.Truncate))
+            // Create rewrites the file in place, or creates it when it does not exist yet. It
+            // throws if LastLoadLocation is null.
+            using (var output = File.Open(LastLoadLocation, FileMode.Create))
             {
                 Save(output);
             }
@@ -262,6 +263,9 @@ namespace Infrastructure.SettingsManager
 
 
             var groupSettings = group.GetGroup(groupPath, pathDelimiter);
+            // A group that was never stored leaves the object as it was created.
+            if (groupSettings == null)
+                return value;
 
             foreach (var setting in groupSettings.GetSettings())
             {
@@ -298,6 +302,13 @@ namespace Infrastructure.SettingsManager
                             prop.SetValue(value, float.Parse(setting.Value), null);
                             break;
                         default:
+                            // Other value types (bool, long, enums, nullables...), which ApplyObject
+                            // stores as their text, are converted back from it.
+                            if (prop.PropertyType.IsValueType)
+                            {
+                                prop.SetValue(value, TypeDescriptor.GetConverter(prop.PropertyType).ConvertFromString(setting.Value), null);
+                                break;
+                            }
                             // Any other property type is treated as a nested settings object at
                             // path groupPath + "." + name. The call fills the existing property
                             // instance in place, and a null property value would fail.
