@@ -125,6 +125,10 @@ namespace Tests.Infrastructure
             var b = Path.Combine(dir, "b.log");
             try
             {
+                Assert.Throws<FileNotFoundException>(() => files.Open(Path.Combine(dir, "missing.txt"), FileMode.Open));
+                Assert.Empty(files.OpenFiles);
+                Assert.Equal(new[] { "second.txt", "first.txt" }, files.RecentFiles);
+
                 var handle = files.Open(a, FileMode.Create);
                 Assert.IsType<NotifyingStream>(handle.Stream);
                 handle.Stream.WriteByte(7);

@@ -134,7 +134,21 @@ namespace Infrastructure.FileManager
             if (alreadyOpen)
                 return null;
 
-            FileStream stream = System.IO.File.Open(filepath, mode);
+            FileStream stream;
+            try
+            {
+                stream = System.IO.File.Open(filepath, mode);
+            }
+            catch
+            {
+                // No file was opened, so the path is neither open nor recent.
+                Async.SyncExecute(() =>
+                {
+                    OpenFiles.Remove(filepath);
+                    RecentFiles.Remove(filepath);
+                });
+                throw;
+            }
             NotifyingStream notStream = ServiceLocator.GetInstance<NotifyingStream>();
             notStream.Stream = stream;
             // Each GetInstance returns a fresh NonShared wrapper, so this key is never a
