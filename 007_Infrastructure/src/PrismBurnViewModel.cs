@@ -222,7 +222,7 @@ namespace Infrastructure
                 string msg = string.Empty;
                 var results = new List<ValidationResult>();
                 var succeeded = Validator.TryValidateProperty(
-                                                value ?? string.Empty,
+                                                value,
                                                 new ValidationContext(this, null, null)
                                                 {
                                                     MemberName = columnName
