@@ -24,6 +24,7 @@ namespace Infrastructure
                 evt.Set();
             }));
             evt.WaitOne();
+            evt.Dispose();
             return result;
         }
         public static FrameworkElement NewView<T>(T inst) where T : PrismBurnViewModel
@@ -36,6 +37,7 @@ namespace Infrastructure
                 evt.Set();
             }));
             evt.WaitOne();
+            evt.Dispose();
             return result;
         }
         public static FrameworkElement NewView<T>(T inst, bool show) where T : PrismBurnViewModel
@@ -48,6 +50,7 @@ namespace Infrastructure
                 evt.Set();
             }));
             evt.WaitOne();
+            evt.Dispose();
             return result;
         }
 

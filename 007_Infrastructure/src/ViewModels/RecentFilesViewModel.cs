@@ -108,7 +108,7 @@ namespace Infrastructure.ViewModels{
             // The prefix length is added to the start position, so the tail is shortened by the
             // prefix's length. The whole result is then about MaxFileLength characters.
             var traillingPosition = file.Length - MaxFileLength + sb.Length;
-            var trailling = file.Substring(traillingPosition);
+            var trailling = file.Substring(Math.Min(traillingPosition, file.Length));
 
             sb.Append(trailling);
 
