@@ -166,6 +166,13 @@ namespace Tests.Communication
             Assert.Equal("HD CRTX V1.07", Assert.IsType<BootLoaderMessage>(messages[1]).InnerMessage);
             Assert.IsType<BootLoaderProgrammingCompleteMessage>(messages[2]);
 
+            // Garbage outside ASCII is reported whole, by its bytes, before the banner.
+            messages.Clear();
+            var noisy = new byte[] { 0xC3, 0xA9, 0xE2, 0x82, 0xAC };
+            device.Send(Join(noisy, Encoding.ASCII.GetBytes("*****    HD CRTX V1.07 ***** !!! Programming Complete !!! ")));
+            Assert.Equal(noisy, Assert.IsType<UnknownMessage>(messages[0]).RawContent);
+            Assert.Equal("HD CRTX V1.07", Assert.IsType<BootLoaderMessage>(messages[1]).InnerMessage);
+
             // Without any banner, the bytes that cannot begin one are reported once and dropped.
             var noise = Stream(Enumerable.Range(0, 58).Select(i => (byte)('a' + i % 26)).ToArray());
             var unknown = new BootLoaderPacketParser().Parse(noise, null);
@@ -193,6 +200,14 @@ namespace Tests.Communication
             Assert.Equal(0x1234, Assert.IsType<UShortMessage>(Assert.Single(messages)).ID);
             collector.Preconfigure(null, typeof(SerialAckMessage), 1000);
             Assert.IsType<SerialAckMessage>(messages[1]);
+
+            // In another mode a result host is filled all the same.
+            collector.ModeHint = 1;
+            var host = new GuiMessage(new byte[12]);
+            collector.Preconfigure(host, typeof(GuiMessage), 1000);
+            device.Send(Gui('S', 7, 0x55AA));
+            Assert.Same(host, messages[2]);
+            Assert.Equal(0x55AA, host.Type2);
         }
     }
 }

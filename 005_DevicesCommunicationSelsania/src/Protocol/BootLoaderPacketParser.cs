@@ -84,11 +84,12 @@ namespace Devices.Communication.Selsania.Protocol
             Buffer.BlockCopy(buffer, 0, incompleteResult, 0, packetSize);
             bytes += device.Read(incompleteResult, packetSize, packetSize);
 
-            // Digits become 'X', so a banner such as "V2.50" matches the "VX.XX" templates. Only
-            // digits change, so each index still lines up with a byte in incompleteResult.
+            // Digits become 'X', so a banner such as "V2.50" matches the "VX.XX" templates. ASCII
+            // gives one character per byte and only digits change, so each index still lines up
+            // with a byte in incompleteResult.
             boot =
                 Regex.Replace(
-                Encoding.UTF8.GetString(incompleteResult),"[0-9]", "X");
+                Encoding.ASCII.GetString(incompleteResult),"[0-9]", "X");
             // The first template in this list found anywhere wins, not the banner nearest the
             // start, so the order of these checks decides which index is used.
             var index = boot.IndexOf(BOOT_READY_MESSAGE);
@@ -169,7 +170,7 @@ namespace Devices.Communication.Selsania.Protocol
                 // The search pattern is 7 characters, so fewer bytes can't contain it.
                 if (read >= 5 + 2)//need another 2 to get atleast one of the '*'
                 {
-                    var boot = Encoding.UTF8.GetString(bytes);
+                    var boot = Encoding.ASCII.GetString(bytes);
                     var index = boot.IndexOf("***** *");//show the string has sort of jumbled with garbage inbetween
                     if (index != -1)
                     {

@@ -79,9 +79,9 @@ namespace Devices.Communication.Selsania.Protocol
                 }
             }
 
-            // Null is passed because any result host has already been set as the partial message
-            // above.
-            base.Preconfigure(null, expectedType, timeout);
+            // The base sets any result host as the partial message, in every mode (mode 2 has
+            // already done so above).
+            base.Preconfigure(resultHost, expectedType, timeout);
 
             // This runs after base configuration so the deferred data is read with the new
             // expected length in place.
