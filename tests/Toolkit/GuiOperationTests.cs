@@ -2,6 +2,8 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text;
+using System.Xml;
 using Common.Interfaces;
 using Devices.Common.Models;
 using Devices.Communication;
@@ -10,8 +12,10 @@ using Devices.Communication.Protocol;
 using Devices.Communication.Selsania.Protocol.Message;
 using Devices.Communication.Selsania.Toolkit;
 using Devices.Communication.Selsania.Toolkit.DataAcquisition;
+using Tests.Communication;
 using Tests.Tuners;
 using Xunit;
+using static Tests.Communication.FakeDevice;
 using static Devices.Communication.Selsania.Toolkit.ProtocolGUICommBuildExt;
 using static Devices.Communication.Selsania.Toolkit.ProtocolGUICommClearDTCsExt;
 using static Devices.Communication.Selsania.Toolkit.ProtocolGUICommDeviceInfoExt;
@@ -229,6 +233,34 @@ namespace Tests.Toolkit
             Assert.Null(Call<GUICommResetContext>(cb => proto.Reset(cb)).Ex);
             Assert.True(TunerFixture.Until(() => CommunicationDriver.IsDeviceFrozen(proto)));
             Assert.Same(proto, Tuners.Protocol(serial));
+        }
+
+        [Fact]
+        public void AnErrorAnswerIsTakenByAnyAckAndAFailedBuildOrVehicleTextIsReported()
+        {
+            var device = new FakeDevice();
+            var proto = device.Connect();
+            // The answer to an error is taken by the device's ack, whatever type it names, or by a
+            // message of the error's type; an idle report before it is passed over.
+            device.Respond = sent => Join(Gui('S', 1, 0x5A5A), Gui('S', 0, 0x55AA));
+            Assert.Null(Call<GUICommErrorContext>(cb => proto.SendErrorResponse(cb, GuiPromptType.YesNo, GuiUserResponse.No)).Ex);
+            device.Respond = sent => Join(Gui('S', 1, 0x5A5A), Gui('P', sent[5], 2));
+            Assert.Null(Call<GUICommErrorContext>(cb => proto.SendErrorResponse(cb, GuiPromptType.YesNo, GuiUserResponse.No)).Ex);
+
+            // An error while the vehicle file is built ends the build, with one call back.
+            device.Respond = sent => sent[3] == 'F' ? Join(Gui('F', 3, 0x55AA), Gui('S', 3, 25), Gui('E', 3, 0x0E01), Gui('S', 3, 100), Gui('S', 3, 0x55DE)) : null;
+            var built = new BlockingCollection<string>();
+            proto.BuildVehicle(c => built.Add(c.Ex == null ? c.CompletionPercent.ToString() : c.Ex.Message));
+            Assert.Equal("25", Next(built));
+            Assert.Equal("Error state", Next(built));
+            string more;
+            Assert.False(built.TryTake(out more, 500));
+
+            // Vehicle text that is not XML fails the read instead of passing as an empty one.
+            int acks = 0;
+            device.Respond = sent => sent[3] == 'F' ? Join(Gui('F', 10, 0x55AA), Gui('S', 10, 0x7000, 0, 0, 0, 8, 0, 1, 0x10, 0))
+                : ++acks == 1 ? Gui('S', 10, 0x7001, Encoding.ASCII.GetBytes("<VIN>1HD")) : acks == 2 ? Gui('S', 10, 0x55DE) : null;
+            Assert.IsType<XmlException>(Call<GUICommVehicleIdContext>(cb => proto.ReadVehicleIdXml(cb)).Ex);
         }
 
         /// <summary>

@@ -121,8 +121,8 @@ namespace Devices.Communication.Selsania.Toolkit
         }
 
         /// <summary>
-        /// Sends the user's answer to the prompt and waits for an ack; up to five unrelated
-        /// messages may arrive before it.
+        /// Sends the user's answer to the prompt and waits for an ack, or another message of the
+        /// prompt's type; up to five unrelated messages may arrive before it.
         /// </summary>
         static IEnumerator<AtomicCommand> SendErrorResponseSender(Object context)
         {
@@ -138,12 +138,12 @@ namespace Devices.Communication.Selsania.Toolkit
                 JunkMessageTolerance = 5,
                 DispositionOverride = (result, msg) =>
                     {
-                        if (result == CommandResult.Result && msg is GuiMessage)
+                        if (result == CommandResult.Processed && msg is GuiMessage)
                         {
                             if (((GuiMessage)msg).Type1 == (int)ctx.PromptType)
                                 result = CommandResult.Result;
                             else
-                                result = CommandResult.Unexpected_Result;
+                                result = CommandResult.JunkMessage;
                         }
 
                         return result;

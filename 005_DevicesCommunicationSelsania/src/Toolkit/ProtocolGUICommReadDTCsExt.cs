@@ -202,7 +202,7 @@ namespace Devices.Communication.Selsania.Toolkit
 			try
 			{
 				// With zero pages the string is empty, LoadXml throws, and the callback delivers
-				// an empty Xml with no error set.
+				// that error as Ex.
 				doc.LoadXml(xml);
 				
 				writer.Formatting = System.Xml.Formatting.Indented;
@@ -218,6 +218,7 @@ namespace Devices.Communication.Selsania.Toolkit
 			catch (XmlException e)
 			{
 				//CATCH: Invalid XML format received.
+				((GUICommReadDTCsContext)context).Ex = e;
 			}
 			//ASSIGN: Parsed XML with formatting.
 

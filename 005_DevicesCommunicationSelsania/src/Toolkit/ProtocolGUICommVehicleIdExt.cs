@@ -161,7 +161,7 @@ namespace Devices.Communication.Selsania.Toolkit
 
             String xml = string.Empty;
             // With zero pages the text stays empty; LoadXml then throws XmlException, which is
-            // caught, so Xml stays empty.
+            // caught and reported as Ex.
             for (Int32 xmlPageIndex = 0; xmlPageIndex < numXmlPages; ++xmlPageIndex)
             {
                 // Code after this yield runs only once the command has finished, so each page is
@@ -190,8 +190,8 @@ namespace Devices.Communication.Selsania.Toolkit
             xd.XmlResolver = null;
             try
             {
-                // A malformed page set also lands in the empty catch, so the callback still
-                // reports success, with empty Xml.
+                // A malformed page set also lands in the catch, so the callback reports it as
+                // Ex.
                 xd.LoadXml(xml);
                 tw.Formatting = System.Xml.Formatting.Indented;
 
@@ -206,8 +206,9 @@ namespace Devices.Communication.Selsania.Toolkit
                 StreamReader tr = new StreamReader(ms);
                 ((GUICommVehicleIdContext)context).Xml = tr.ReadToEnd();
             }
-            catch (XmlException)
+            catch (XmlException ex)
             {
+                ((GUICommVehicleIdContext)context).Ex = ex;
             }
 
             ((GUICommVehicleIdContext)context).Callback(((GUICommVehicleIdContext)context));
