@@ -224,8 +224,8 @@ namespace Devices.Communication.Selsania.Toolkit.DeviceProgrammer
         }
 
         /// <summary>
-        /// The flush happens immediately, before the blackout, whereas Execute flushes after it;
-        /// messages buffered during the blackout are therefore not discarded here.
+        /// The flush happens immediately and again when the blackout ends, as Execute flushes
+        /// after it; messages buffered during the blackout are therefore discarded here too.
         /// </summary>
         private static void WaitOnOpenChannelAsync(IProtocol protocol, IAsyncStub asyncServices,
             Action<Readiness> whenDone, float blackoutSeconds, float maxWaitSeconds,
@@ -247,6 +247,9 @@ namespace Devices.Communication.Selsania.Toolkit.DeviceProgrammer
             {
                 clockTime += delta;
                 pollTime += delta;
+                // remove what the device sent during the blackout; assumed to be garbage
+                if (blackoutTime > 0f && blackoutTime <= delta)
+                    protocol.FlushMostRecentMessage();
                 blackoutTime -= delta;
 
                 // Returning true keeps the loop alive without doing work; polling waits until the
@@ -416,6 +419,8 @@ namespace Devices.Communication.Selsania.Toolkit.DeviceProgrammer
                 {
                     log.Diag("Device.Programmer", "AttemptOpen SUCCESS");
                     result = true;
+                    // A success uses up a try too, as in AttemptOpen.
+                    attempts--;
                 }
             }
             log.Diag("Device.Programmer", "AttemptOpen exiting.");
