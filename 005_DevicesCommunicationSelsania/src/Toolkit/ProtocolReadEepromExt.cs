@@ -91,7 +91,8 @@ namespace Devices.Communication.Selsania.Toolkit
                 Result = ExpectedType.Is<SerialAckMessage>(),
                 OnExpectedResult = (result, msg) =>
                     {
-                        ctx.Decrypt.Synchronize();
+                        if (ctx.Decrypt != null)
+                            ctx.Decrypt.Synchronize();
                         ToolkitLogging.Log.Diag("dev_tkit", "Device encryption sync'ed with host");
                     }
             };
@@ -146,6 +147,8 @@ namespace Devices.Communication.Selsania.Toolkit
                             byte ackByte = devCRC == ((UShortMessage) msg).ID ? (byte) 120 : (byte) 130;
                             ctx.Proto.SendQuick(SerialCommand.Empty.AndVal(ackByte));
                             ackString = Encoding.UTF8.GetString(new [] { ackByte });
+                            if (ackByte != 120)
+                                throw new ProtocolException(string.Format("EEPROM CRC failed: Device={0}, Host={1}", ((UShortMessage) msg).ID, devCRC));
 
                             byte[] decrypted;
                             if (ctx.Decrypt != null)

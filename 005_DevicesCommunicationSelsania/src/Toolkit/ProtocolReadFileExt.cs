@@ -125,7 +125,8 @@ namespace Devices.Communication.Selsania.Toolkit
                 Result = ExpectedType.Is<SerialAckMessage>(),
                 OnExpectedResult = (result, msg) =>
                     {
-                        ctx.Decrypt.Synchronize();
+                        if (ctx.Decrypt != null)
+                            ctx.Decrypt.Synchronize();
                         ToolkitLogging.Log.Diag("dev_tkit", "Device encryption sync'ed with host");
                     }
             };
@@ -183,6 +184,8 @@ namespace Devices.Communication.Selsania.Toolkit
                                 if (readChksum != chksum)
                                 {
                                     ToolkitLogging.Log.Diag("dev_tkit", string.Format("Failed CRC: Device={0}, Host={1}", readChksum, chksum));
+                                    // The chunk is not acknowledged, and the read ends with this error.
+                                    throw new ProtocolException(string.Format("Failed CRC: Device={0}, Host={1}", readChksum, chksum));
                                 }
 
                                 ctx.Proto.SendQuick(new SerialCommand("x"));
