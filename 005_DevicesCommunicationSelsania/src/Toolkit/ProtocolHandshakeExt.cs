@@ -232,9 +232,9 @@ namespace Devices.Communication.Selsania.Toolkit
                         if (msg is BootLoaderMessage)
                         {
                             Context.BootloaderMode = true;
-                            // The runner's result is kept, and BootloaderMode still lets the
-                            // caller stop cleanly.
-                            return result;
+                            // Accepted, as for the NopCommand above, so the batch goes on and
+                            // the caller stops cleanly on BootloaderMode.
+                            return 0;
                         }
 
                         if (result == CommandResult.EarlyRetryFail && msg is GuiMessage)
@@ -411,9 +411,10 @@ namespace Devices.Communication.Selsania.Toolkit
 
 
             // RInterim has to reach the cipher before the key is sent. The flag is set whatever
-            // the callback reports.
+            // the callback reports; an error is kept in Ex, and the next read of the context
+            // ends the handshake with it.
             bool encryptionKeySent = false;
-            context.Decrypt.SenderEncryptionKey(context.RInterim, ex => encryptionKeySent = true);
+            context.Decrypt.SenderEncryptionKey(context.RInterim, ex => { context.Ex = ex; encryptionKeySent = true; });
             yield return AtomicCommand.WaitFor(() => encryptionKeySent);
 
 
@@ -427,7 +428,7 @@ namespace Devices.Communication.Selsania.Toolkit
                 {
                     // The exchange succeeds only when the runner reports Success and the ack has
                     // Pass set. A Success without Pass becomes Fatal.
-                    if (((SerialAckMessage)msg).Fail)
+                    if (msg is SerialAckMessage && ((SerialAckMessage)msg).Fail)
                         context.Ex = new KeyExchangeException();
 
                     if (result != CommandResult.Success)
