@@ -30,8 +30,7 @@ namespace Devices.Communication.Selsania.Toolkit.DeviceProgrammer
 
         /// <summary>
         /// Writes the EEPROM and blocks until the writer calls back. It returns the exception
-        /// caught in the callback, or null. It does not compare the bytes written with the input
-        /// length, unlike ImplementStepAsync.
+        /// caught in the callback, one when fewer bytes were written than given, or null.
         /// </summary>
         public static Exception ExecuteWrite(
             IProtocol protocol,
@@ -58,9 +57,12 @@ namespace Devices.Communication.Selsania.Toolkit.DeviceProgrammer
                     {
                         try
                         {
-                            // Reading BytesWritten serves only to surface an exception from the
-                            // context cast or from the property; the value is discarded.
+                            // Reading BytesWritten surfaces an exception from the context cast or
+                            // from the property; the whole buffer must have been written, as in
+                            // ImplementStepAsync.
                             var bytesWritten = ((ProtocolWriteEepromExt.EepromWriterContext)context).BytesWritten;
+                            if (bytesWritten != eeprom.Length)
+                                writeException = new BuildStepException("Bytes written did not match bytes read!", null);
                         }
                         catch (Exception any)
                         {
@@ -113,8 +115,7 @@ namespace Devices.Communication.Selsania.Toolkit.DeviceProgrammer
         protected override void ImplementStepAsync(IProgrammer programmer, Action<Exception> errorCallback)
         {
             programmer.PlannedDisconnect = false;
-            // Passes null where ExecuteWrite passes the checksum, so CheckSum is not used on this
-            // path.
+            // Passes CheckSum, as ExecuteWrite does.
             ProtocolWriteEepromExt.WriteEeprom(
                 programmer.Protocol,
                 (ushort) TunerID,
@@ -138,7 +139,7 @@ namespace Devices.Communication.Selsania.Toolkit.DeviceProgrammer
                         errorCallback(new BuildStepException("WriteEncryptedEeprom async write failed due to: " + except.Message, except));
                     }
                 },
-                null
+                CheckSum
             );
         }
     }
