@@ -11,6 +11,7 @@ using Devices.Communication.Selsania.Protocol.Message;
 using Devices.Communication.Selsania.Toolkit;
 using Devices.Communication.Selsania.Toolkit.DeviceProgrammer;
 using Devices.Communication.Toolkit.DeviceProgrammer;
+using Tests.Communication;
 using Tests.Tuners;
 using TunerSimulator;
 using Xunit;
@@ -166,6 +167,105 @@ namespace Tests.Toolkit
             var written = Await<ProtocolWriteFileExt.FileWriterContext>(done => Proto.WriteFile(8, Pattern(64, 1), Proto.Crypto, false, 0, done, null));
             Assert.NotNull(written.Ex);
             Assert.False(Tuner.Files.ContainsKey(8));
+        }
+
+        [Fact]
+        public void AHandshakeWithATunerInItsBootloaderEndsInBootloaderModeWithNoError()
+        {
+            Tuners.Unplug(Serial);
+            Tuner.ApplicationErased = true;
+            Tuner.Start();
+            try
+            {
+                // The banner came when the program opened the tuner; the handshake's serial ping
+                // gets it again.
+                var hello = Handshake(Tuners.Protocol(Serial));
+
+                Assert.Null(hello.Ex);
+                Assert.True(hello.BootloaderMode);
+            }
+            finally
+            {
+                Tuners.Unplug(Serial);
+                Tuner.ApplicationErased = false;
+                Tuner.Start();
+            }
+        }
+
+        [Fact]
+        public void AHandshakeWhoseKeyGetsNoAnswerEndsWithTheFailedCommand()
+        {
+            // A serial tuner that answers up to the seed, and not the key.
+            var device = new FakeDevice();
+            device.Respond = sent =>
+                sent[0] == 'S' ? new byte[] { 0x78 } :
+                sent[0] == '?' ? new byte[] { TunerFixture.TunerId >> 8, TunerFixture.TunerId & 0xFF } :
+                sent[0] == 'Q' ? new byte[] { 0x12, 0x34, 0x56, 0x78 } : null;
+
+            var hello = Handshake(device.Connect());
+            Assert.IsType<CommandBatchException>(hello.Ex);
+            Assert.Equal((byte)'K', device.Written.Last()[0]);
+        }
+
+        [Fact]
+        public void WaitForReadinessTakesNothingADeviceSentDuringItsBlackoutForAnAnswer()
+        {
+            // The device, back from a reboot, sends a status during its blackout and answers no
+            // ping yet.
+            var device = new FakeDevice();
+            var proto = device.Connect();
+            var readiness = new ManualResetEventSlim();
+            var result = WaitForReadinessBuildStep.Readiness.SUCCESS;
+
+            WaitForReadinessBuildStep.ExecuteAsync(proto, r => { result = r; readiness.Set(); }, 500, 1500, 100);
+            device.Send(FakeDevice.Gui('S', 1, 0x0E01));
+            Assert.True(readiness.Wait(5000));
+            Assert.Equal(WaitForReadinessBuildStep.Readiness.FAILED_DID_NOT_RECEIVE_FEEDBACK, result);
+        }
+
+        [Fact]
+        public void ADeviceWithoutSerialEncryptionIsReadWithNoCipher()
+        {
+            var eeprom = Pattern(4096, 7);
+            var file = Pattern(64, 9);
+            var proto = PlainTuner(eeprom, file, 0).Connect();
+
+            var read = Await<ProtocolReadEepromExt.ReadEepromContext>(done => proto.ReadEeprom(TunerFixture.TunerId, null, done));
+            Assert.Null(read.Ex);
+            Assert.Equal(eeprom, read.RawData);
+
+            var readFile = Await<ProtocolReadFileExt.FileReaderContext>(done => proto.ReadFile(7, null, done, null));
+            Assert.Null(readFile.Ex);
+            Assert.Equal(file, readFile.RawData);
+        }
+
+        [Fact]
+        public void AReadWhoseChecksumDoesNotMatchTheDataFails()
+        {
+            var proto = PlainTuner(Pattern(4096, 7), Pattern(64, 9), 1).Connect();
+
+            Assert.IsType<ProtocolException>(Await<ProtocolReadEepromExt.ReadEepromContext>(done => proto.ReadEeprom(TunerFixture.TunerId, null, done)).Ex);
+            Assert.IsType<ProtocolException>(Await<ProtocolReadFileExt.FileReaderContext>(done => proto.ReadFile(7, null, done, null)).Ex);
+        }
+
+        /// <summary>
+        /// A serial tuner without serial encryption: it sends its EEPROM and file 7 in plain text,
+        /// in one chunk, each followed by the 16-bit sum of its bytes plus sumError.
+        /// </summary>
+        private static FakeDevice PlainTuner(byte[] eeprom, byte[] file, int sumError)
+        {
+            Func<byte[], byte[]> withSum = data =>
+            {
+                var sum = (ushort)(CRCStream.CalculateChecksum16(data, 0, data.Length) + sumError);
+                return FakeDevice.Join(data, new[] { (byte)(sum >> 8), (byte)sum });
+            };
+            var device = new FakeDevice();
+            device.Respond = sent =>
+                sent[0] == 'V' || sent[0] == 'S' ? new byte[] { 0x78 } :
+                sent[0] == 'R' ? withSum(eeprom) :
+                sent[0] == 'M' && sent[1] == 'P' ? FakeDevice.Join(new byte[] { 0, 0, (byte)file.Length, 0, (byte)file.Length }, withSum(file)) :
+                sent[0] == 'M' && sent[1] == 'H' ? new byte[] { 0, 0 } : null;
+            return device;
         }
 
         private static byte[] Pattern(int length, int seed)
