@@ -124,7 +124,13 @@ namespace Common
 			this.StringResult(url, populateRequest, (result, exception) => 
 				{
 					if (responseCallback != null)
-						responseCallback(result == null ? null : BinaryHelper.Base64URLDecode(result), exception);
+					{
+						// Text that is not Base64URL gives null with the decoding failure.
+						byte[] bytes = null;
+						try { bytes = result == null ? null : BinaryHelper.Base64URLDecode(result); }
+						catch (Exception ex) { exception = exception ?? ex; }
+						responseCallback(bytes, exception);
+					}
 				});
 		}
 
@@ -203,7 +209,11 @@ namespace Common
 						catch (Exception ex)
 						{
 							// A failed request (an HTTP error status or a network error) reaches the
-							// callback as its exception.
+							// callback as its exception. An error status's response is closed, which
+							// releases its connection.
+							var webException = ex as WebException;
+							if (webException != null && webException.Response != null)
+								webException.Response.Close();
 							failure = ex;
 						}
 						requestHasFinished = true;
@@ -223,6 +233,8 @@ namespace Common
 						}
 						catch (Exception ex)
 						{
+							// Aborting releases the request stream and the connection.
+							webRequest.Abort();
 							failure = ex;
 							requestHasFinished = true;
 						}
@@ -260,7 +272,9 @@ namespace Common
 						if (elapsedTime > seconds && responseCallback != null)
 						{
 							isActive = false;
-							// On timeout the callback gets empty text with an exception.
+							// On timeout the request is aborted, and the callback gets empty text
+							// with an exception.
+							request.Abort();
 							responseCallback(string.Empty, new Exception("Login response timeout"));
 						}
 
@@ -300,10 +314,10 @@ namespace Common
 				if (result != null && responseCallback != null)
 				{
 					long ret = 0;
-					// Text that does not parse, including empty text after a timeout, yields 0.
-					// The transport exception is still passed along.
+					// Text that does not parse, including empty text after a timeout, yields 0 with
+					// the transport exception, or else with the parse failure.
 					try { ret = Convert.ToInt64(result); }
-					catch { ret = 0;}
+					catch (Exception ex) { ret = 0; exception = exception ?? ex; }
 					
 					responseCallback(Convert.ToInt64(ret), exception);
 				}

@@ -96,6 +96,15 @@ namespace Tests.Common
 
             Assert.Null(Await<List<Item>>(cb => session.JSON(url + "notjson", "x", cb), out error));
             Assert.NotNull(error);
+            Assert.Null(Await<byte[]>(cb => session.Bytes(url + "notjson", "x", cb), out error));
+            Assert.IsType<FormatException>(error);
+
+            var closed = new TcpListener(IPAddress.Loopback, 0);
+            closed.Start();
+            var refused = "http://127.0.0.1:" + ((IPEndPoint)closed.LocalEndpoint).Port + "/";
+            closed.Stop();
+            Assert.Equal(0L, Await<long>(cb => session.NumberResult(refused + "number", "", cb), out error));
+            Assert.IsType<WebException>(error);
         }
     }
 }
