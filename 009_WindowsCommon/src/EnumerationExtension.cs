@@ -29,14 +29,14 @@ namespace WindowsCommon
                 if (this._enumType == value)
                     return;
 
-                // Nullable enum types are accepted. The underlying type is checked, but the type
-                // as given is what gets stored.
+                // Nullable enum types are accepted. The underlying type is checked and stored, so
+                // ProvideValue lists the enum's members.
                 var enumType = Nullable.GetUnderlyingType(value) ?? value;
 
                 if (enumType.IsEnum == false)
                     throw new ArgumentException("Type must be an Enum.");
 
-                this._enumType = value;
+                this._enumType = enumType;
             }
         }
 

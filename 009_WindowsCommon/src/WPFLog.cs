@@ -73,16 +73,19 @@ namespace WindowsCommon
         //------------------------------------------------------------------------------------------
         public void Diag(string category, string msg, params object[] args)
         {
-            if (DiagSectionEnables.ContainsKey(category) == false)
+            lock (DiagSectionEnables)
             {
-                // reads setting from App.Settings.  If 1 then the category is logged
-                string categoryEnabled =
-                    ConfigurationManager.AppSettings["Diag_" + category];
-                DiagSectionEnables[category] = (categoryEnabled != null) && (categoryEnabled == "1");
-            }
+                if (DiagSectionEnables.ContainsKey(category) == false)
+                {
+                    // reads setting from App.Settings.  If 1 then the category is logged
+                    string categoryEnabled =
+                        ConfigurationManager.AppSettings["Diag_" + category];
+                    DiagSectionEnables[category] = (categoryEnabled != null) && (categoryEnabled == "1");
+                }
 
-            if (DiagSectionEnables[category] == false)
-                return;
+                if (DiagSectionEnables[category] == false)
+                    return;
+            }
 
             // Diag lines reach the window only when ShowAllDiags is true, while Warn and Debug
             // always do.

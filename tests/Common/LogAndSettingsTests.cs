@@ -1,4 +1,6 @@
 using System;
+using System.Linq;
+using System.Threading;
 using Common;
 using Common.Interfaces;
 using WindowsCommon;
@@ -48,6 +50,36 @@ namespace Tests.Common
             Assert.Equal("2", settings.GetSetting("Saved"));
             Assert.Equal("a|b=c", settings.GetSetting("SavedBar"));
             Assert.Null(settings.GetSetting("Save"));
+        }
+
+        [Fact]
+        public void WpfLogTakesNewDiagCategoriesFromSeveralThreadsAtOnce()
+        {
+            var log = new WPFLog(null);
+            Exception failure = null;
+            var threads = Enumerable.Range(0, 4).Select(t => new Thread(() =>
+            {
+                try
+                {
+                    for (int i = 0; i < 10000; i++)
+                        log.Diag("Tests.Thread" + t + "." + i, "line {0}", i);
+                }
+                catch (Exception ex) { failure = ex; }
+            }) { IsBackground = true }).ToList();
+            threads.ForEach(t => t.Start());
+            Assert.True(threads.All(t => t.Join(60000)));
+            Assert.Null(failure);
+        }
+
+        [Fact]
+        public void EnumerationExtensionListsTheMembersOfANullableEnum()
+        {
+            // Called as XAML would, through the markup extension's ProvideValue (System.Xaml,
+            // which the tests do not reference).
+            dynamic extension = new EnumerationExtension(typeof(MouseButtons?));
+            var members = (EnumerationExtension.EnumerationMember[])extension.ProvideValue(null);
+            Assert.Equal(new[] { "LEFT", "RIGHT", "MIDDLE" }, members.Select(m => m.Description));
+            Assert.Equal(MouseButtons.RIGHT, members[1].Value);
         }
     }
 }
