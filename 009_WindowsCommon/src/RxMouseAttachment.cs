@@ -38,10 +38,10 @@ namespace WindowsCommon
 						(d.EventArgs.RightButton == MouseButtonState.Pressed ? MouseDragButtons.MouseDragRight : 0 )| 
 						(d.EventArgs.MiddleButton == MouseButtonState.Pressed ? MouseDragButtons.MouseDragCenter : 0)  )} );
 			
-			// Buffer(2) pairs moves without overlap: moves 1-2, 3-4 and so on. For points (10,5)
-			// then (14,3) the delta is X=14, Y=3, DeltaX=4, DeltaY=-2; buttons come from the first
-			// move. A trailing single move makes a one-element buffer, which fails indexing.
-			MouseDragDeltas = es.Buffer(2).Select(pair => new { pair, array = pair.ToArray() }).Select(a => new { a, p2 = new System.Windows.Point(a.array[0].X, a.array[0].Y) }).Select(a =>
+			// Within each drag, Buffer(2, 1) pairs every move with the one before it: moves 1-2, 2-3
+			// and so on. For points (10,5) then (14,3) the delta is X=14, Y=3, DeltaX=4, DeltaY=-2;
+			// buttons come from the first move. The single move left at a drag's end is no pair.
+			MouseDragDeltas = Observable.Repeat(es.TakeUntil(Ups).Buffer(2, 1).Where(pair => pair.Count == 2)).Select(pair => new { pair, array = pair.ToArray() }).Select(a => new { a, p2 = new System.Windows.Point(a.array[0].X, a.array[0].Y) }).Select(a =>
 				new { a, p1 = new System.Windows.Point(a.a.pair.ToArray()[1].X, a.a.pair.ToArray()[1].Y) }).Select(a => new DragDelta() {
 					X=(int)a.p1.X,Y=(int)a.p1.Y,DeltaX=(int)(a.p1.X-a.a.p2.X),DeltaY=(int)(a.p1.Y-a.a.p2.Y),
 					Buttons=a.a.a.array[0].Buttons});

@@ -186,9 +186,9 @@ namespace WindowsCommon.WpfControls
 
                 // Sizes that resolve to the defaults, even when set explicitly, are replaced by
                 // the Viewbox size. A Viewbox of 0,0,200,100 renders 200 by 100, while the
-                // relative default 0,0,1,1 renders 1 by 1.
-                width = (int)(tileBrush.Viewbox.Right - tileBrush.Viewbox.Left);
-                height = (int)(tileBrush.Viewbox.Bottom - tileBrush.Viewbox.Top);
+                // relative default 0,0,1,1 renders 1 by 1, as does a side below one unit.
+                width = Math.Max(1, (int)(tileBrush.Viewbox.Right - tileBrush.Viewbox.Left));
+                height = Math.Max(1, (int)(tileBrush.Viewbox.Bottom - tileBrush.Viewbox.Top));
             }
 
             // Make sure we haven't rastorized a brush of curesponding dimensions already.
