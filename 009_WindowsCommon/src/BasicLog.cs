@@ -124,25 +124,28 @@ namespace WindowsCommon
             // Each category is checked once against its "Diag_" + category setting, and the result
             // is cached in the two sets. A missing value or "0" turns the category off, and later
             // changes to the configuration are not seen.
-            if (DiagSkips.Contains(category))
+            lock (DiagSections)
             {
-                return;
-            }
-
-            if (!DiagSections.Contains(category))
-            {
-                var logLevel = ConfigurationManager.AppSettings["Diag_" + category];
-
-                if (logLevel != null && logLevel != "0")
+                if (DiagSkips.Contains(category))
                 {
-                    DiagSections.Add(category);
-                }
-                else
-                {
-                    DiagSkips.Add(category);
                     return;
                 }
 
+                if (!DiagSections.Contains(category))
+                {
+                    var logLevel = ConfigurationManager.AppSettings["Diag_" + category];
+
+                    if (logLevel != null && logLevel != "0")
+                    {
+                        DiagSections.Add(category);
+                    }
+                    else
+                    {
+                        DiagSkips.Add(category);
+                        return;
+                    }
+
+                }
             }
 
             var line = Prefix + "<" + category + ">" + string.Format(msg, args);

@@ -250,19 +250,19 @@ namespace WindowsCommon.WpfControls
 
         private void UpdateCompletedBlocks()
         {
-            // Blocks 0 through maxFillBlocks inclusive are filled: 50% of 10 blocks gives 5,
-            // colouring blocks 0 to 5.
+            // Blocks 0 up to maxFillBlocks, not included, are filled: 50% of 10 blocks gives 5,
+            // colouring blocks 0 to 4.
             int maxFillBlocks = (int)(((float)PercentFill / 100.0)*DataBlocks.Count);
             for (int i = 0; i<DataBlocks.Count; i++)
             {
                 Rectangle block = DataBlocks.ElementAt(i);
-                if ((i <= maxFillBlocks) && ((bool)block.Tag == false))
+                if ((i < maxFillBlocks) && ((bool)block.Tag == false))
                 {
                     block.Fill = BlockForground;
                     block.Tag = true;
                 }
 
-                if ((i > maxFillBlocks) && ((bool)block.Tag == true))
+                if ((i >= maxFillBlocks) && ((bool)block.Tag == true))
                 {
                     block.Fill = BlockBackground;
                     block.Tag = false;
