@@ -183,13 +183,16 @@ namespace DevicesModule.Models
         public void PauseUpdate()
         {
             IsPaused = true;
+            // Each pause takes a resume of its own.
+            Initing = false;
             // GUI devices drop off the bus when the session ends. PlannedDisconnect keeps
             // ModuleInit's disconnect handler from cancelling the update, and the next connect
-            // clears it again.
+            // clears it again. The handler of an earlier pause goes first.
             if (BootLoaderPacketParser.IsGuiDevice((int)FuilID))
             {
                 PlannedDisconnect = true;
                 DoReConnect = false;
+                Device.OnConnected -= ReconnectHandler;
                 Device.OnConnected += ReconnectHandler = (state) => {
                     PlannedDisconnect = false;
                     // Reconnects here only if ResumeUpdate was called while no channel object was
