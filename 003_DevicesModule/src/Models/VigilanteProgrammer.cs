@@ -63,7 +63,7 @@ namespace DevicesModule.Models
             string sku, string model, ushort tunerId,
             IAsyncStub asyncServices,
             IApplicationSettingsReader settingsReader)
-            : base((device as DeviceWrapper).Proto,
+            : base((device as DeviceWrapper)?.Proto,
                   sku, model, tunerId,
                   IxravoCloudSessionsRequired.BasicUpdateMetadata,
                   asyncServices, settingsReader)
