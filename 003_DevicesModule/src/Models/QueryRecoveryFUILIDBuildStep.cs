@@ -37,11 +37,19 @@ namespace DevicesModule.Models
                        ReportFailure("GetRecoveryFUILID failed!", ex);
                        return;
                    }
-                   // Parsed as bare hex with no 0x prefix: "1A2B" gives 6699. Values above FFFF or
-                   // non-hex text throw.
-                   programmer.FuilID = ushort.Parse(
-                       responseString,
-                       NumberStyles.HexNumber);
+                   // Parsed as bare hex with no 0x prefix: "1A2B" gives 6699. Values above FFFF,
+                   // empty or non-hex text fail the step.
+                   try
+                   {
+                       programmer.FuilID = ushort.Parse(
+                           responseString,
+                           NumberStyles.HexNumber);
+                   }
+                   catch (Exception x)
+                   {
+                       ReportFailure("GetRecoveryFUILID failed!", x);
+                       return;
+                   }
                    ReportSuccess();
                });
         }
