@@ -22,10 +22,15 @@ namespace Vigilante
             switch (promptType)
             {
                 case GuiPromptType.OK_prompt:
-                // Retry prompts offer only OK, so they always answer Yes.
+                    msgresult = MessageBox.Show(guiMessage, string.Empty, MessageBoxButton.OK);
+                    break;
+
+                // Retry prompts offer OK, to retry (Yes), and Cancel (No).
                 case GuiPromptType.Retry_Cancel:
                 case GuiPromptType.Retry_Ignore_Cancel:
-                    msgresult = MessageBox.Show(guiMessage, string.Empty, MessageBoxButton.OK);
+                    msgresult = MessageBox.Show(guiMessage, string.Empty, MessageBoxButton.OKCancel);
+                    if (msgresult == MessageBoxResult.Cancel)
+                        msgresult = MessageBoxResult.No;
                     break;
 
                 case GuiPromptType.YesNo:
