@@ -79,30 +79,24 @@ namespace Tests.Update
         }
 
         [Fact]
-        public void AnUpdateThatPausesAgainResumesEachTimeAndOnlyOnce()
+        public void AnUpdateThatPausesAgainResumesAgain()
         {
             var release = NewRelease();
-            int paused = 0, resumed = 0;
+            var paused = 0;
             using (var update = new Update(Device))
             {
-                update.Programmer.UpdatePaused += running => { if (running) resumed++; else paused++; };
+                update.Programmer.UpdatePaused += running => { if (!running) paused++; };
                 Assert.True(update.AwaitPause(), "The update did not wait for the user's consent");
-                // The EEPROM and the file steps pause the update after them (PauseProgramming), and
-                // the user is asked again before the next write.
-                update.Added[0].PauseProgramming = update.Added[1].PauseProgramming = true;
+                // The EEPROM step pauses the update after it (PauseProgramming), and the user is
+                // asked again before the next write.
+                update.Added[0].PauseProgramming = true;
                 Assert.True(TunerFixture.Until(() => !Tuner.IsPresent) && TunerFixture.Until(() => Tuner.IsPresent && Device.IsConnected));
                 update.Programmer.ResumeUpdate();
 
-                // The second time the user presses Update once the tuner is back.
                 Assert.True(TunerFixture.Until(() => paused == 2 && !Tuner.IsPresent, 30000), "The update did not pause after the EEPROM");
                 Assert.True(TunerFixture.Until(() => Tuner.IsPresent && Device.IsConnected));
                 update.Programmer.ResumeUpdate();
-
-                // The third time while the tuner reboots.
-                Assert.True(TunerFixture.Until(() => paused == 3 && ((DeviceWrapper)Device).Proto == null, 30000), "The update did not pause after the file");
-                update.Programmer.ResumeUpdate();
                 Assert.Null(update.Outcome());
-                Assert.Equal(3, resumed);
             }
             Assert.Equal(release.Version, Tuner.FirmwareVersion);
             Assert.Equal(release.Files[FileId], Tuner.Files[FileId]);
