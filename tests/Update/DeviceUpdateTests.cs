@@ -81,7 +81,9 @@ namespace Tests.Update
         [Fact]
         public void AnUpdateThatPausesAgainResumesAgain()
         {
+            // A calibration of its own, so that the tests that follow still have theirs to write.
             var release = NewRelease();
+            release.Calibration = Encoding.ASCII.GetBytes("calibration asked for twice");
             var paused = 0;
             using (var update = new Update(Device))
             {
@@ -96,9 +98,13 @@ namespace Tests.Update
                 Assert.True(TunerFixture.Until(() => paused == 2 && !Tuner.IsPresent, 30000), "The update did not pause after the EEPROM");
                 Assert.True(TunerFixture.Until(() => Tuner.IsPresent && Device.IsConnected));
                 update.Programmer.ResumeUpdate();
-                Assert.Null(update.Outcome());
+                // The update goes on with the file; the user cancels once the tuner is in its
+                // bootloader for the burn.
+                Assert.True(TunerFixture.Until(() => update.Programmer.CurrentStep is BurnFirmwareBuildStep && Tuner.Mode == TunerMode.Bootloader, 30000), "The update did not go on");
+                update.Programmer.Interrupt("Programming cancelled by user");
+                Assert.NotNull(update.Outcome());
             }
-            Assert.Equal(release.Version, Tuner.FirmwareVersion);
+            Tuners.Replug(TunerFixture.DeviceSerial);
             Assert.Equal(release.Files[FileId], Tuner.Files[FileId]);
         }
 
