@@ -79,6 +79,36 @@ namespace Tests.Update
         }
 
         [Fact]
+        public void AnUpdateThatPausesAgainResumesAgain()
+        {
+            // A calibration of its own, so that the tests that follow still have theirs to write.
+            var release = NewRelease();
+            release.Calibration = Encoding.ASCII.GetBytes("calibration asked for twice");
+            var paused = 0;
+            using (var update = new Update(Device))
+            {
+                update.Programmer.UpdatePaused += running => { if (!running) paused++; };
+                Assert.True(update.AwaitPause(), "The update did not wait for the user's consent");
+                // The EEPROM step pauses the update after it (PauseProgramming), and the user is
+                // asked again before the next write.
+                update.Added[0].PauseProgramming = true;
+                Assert.True(TunerFixture.Until(() => !Tuner.IsPresent) && TunerFixture.Until(() => Tuner.IsPresent && Device.IsConnected));
+                update.Programmer.ResumeUpdate();
+
+                Assert.True(TunerFixture.Until(() => paused == 2 && !Tuner.IsPresent, 30000), "The update did not pause after the EEPROM");
+                Assert.True(TunerFixture.Until(() => Tuner.IsPresent && Device.IsConnected));
+                update.Programmer.ResumeUpdate();
+                // The update goes on with the file; the user cancels once the tuner is in its
+                // bootloader for the burn.
+                Assert.True(TunerFixture.Until(() => update.Programmer.CurrentStep is BurnFirmwareBuildStep && Tuner.Mode == TunerMode.Bootloader, 30000), "The update did not go on");
+                update.Programmer.Interrupt("Programming cancelled by user");
+                Assert.NotNull(update.Outcome());
+            }
+            Tuners.Replug(TunerFixture.DeviceSerial);
+            Assert.Equal(release.Files[FileId], Tuner.Files[FileId]);
+        }
+
+        [Fact]
         public void ACancelDuringTheFirmwareStepLeavesTheFirmwareUnchanged()
         {
             var firmware = Tuner.FirmwareVersion;
