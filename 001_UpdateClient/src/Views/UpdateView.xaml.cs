@@ -15,11 +15,11 @@ namespace UpdateClient.Views
     public partial class UpdateView : UserControl
     {
         /// <summary>
-        /// Loads the XAML: the named grids and the storyboard resources that UpdateViewModel runs.
+        /// InitializeComponent is never called, so the named grids and storyboard resources come
+        /// only from whatever loads this view.
         /// </summary>
         public UpdateView()
         {
-            InitializeComponent();
         }
     }
 }

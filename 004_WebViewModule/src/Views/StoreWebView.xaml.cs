@@ -9,7 +9,7 @@ namespace WebViewModule.Views
         /// </summary>
         public StoreWebView()
         {
-            InitializeComponent();
+            
         }
     }
 }
