@@ -529,7 +529,7 @@ namespace Devices.Communication.PC.Devices.USB
         {
             var buffered = dc.Data as SeekBufferingStream;
             if (buffered != null)
-                return (FtdiDeviceStream)(object)buffered.PipedStream;
+                return (FtdiDeviceStream)buffered.PipedStream;
             return null;
         }
 
