@@ -300,7 +300,7 @@ namespace Devices.Communication.PC.Devices.USB
                 // A node of unknown type or with a blank description forces another refresh on the
                 // next poll, even without a signal. Such nodes are also refused in
                 // DetectNewConnections, so they get another chance on that later pass.
-                if (newDeviceList.Any(node => node.Type == FTDI.FT_DEVICE.FT_DEVICE_UNKNOWN || !ValidSerialNumber(node)))
+                if (newDeviceList.Any(node => node.Type == FTDI.FT_DEVICE.FT_DEVICE_UNKNOWN || !HasDescription(node)))
                     LazyRefresh = true;
 
                 // The devices present both before and now, matched by the MakeIDString key.
@@ -318,10 +318,9 @@ namespace Devices.Communication.PC.Devices.USB
         }
 
         /// <summary>
-        /// Only Description is tested here, not SerialNumber. A node passes when its description
-        /// has any non-whitespace text.
+        /// True when the node's description has any non-whitespace text.
         /// </summary>
-        private static bool ValidSerialNumber(FTD2XX_NET.FTDI.FT_DEVICE_INFO_NODE node)
+        private static bool HasDescription(FTD2XX_NET.FTDI.FT_DEVICE_INFO_NODE node)
         {
             return !string.IsNullOrWhiteSpace(node.Description);
         }
@@ -396,7 +395,7 @@ namespace Devices.Communication.PC.Devices.USB
                     // A node is admitted only if it is new, has a non-blank description and has a
                     // non-zero ID. A refused node is neither opened nor tracked, so it is
                     // considered again on every later pass.
-                    if (!common.Any(n => mid(n) == mid(node)) && ValidSerialNumber(node) && node.ID != 0)
+                    if (!common.Any(n => mid(n) == mid(node)) && HasDescription(node) && node.ID != 0)
                     {
                         //Keep track of changes to log them all
                         lastConnections += string.Format("{0}, VID {1:X}, PID {2:X}, Location {3}, SN {4}, unique ID: {5}{6}", node.Description, FtdiDeviceStream.GetVID(node.ID), FtdiDeviceStream.GetPID(node.ID), node.LocId, node.SerialNumber, mid(node), Environment.NewLine);
