@@ -360,7 +360,7 @@ namespace Devices.Communication.PC.Devices.USB
 
             //Now call back any external actors.  In particular, GetStream in the DeviceMgr code adds disappeared
             //devices to a graveyard, making this order quite important.
-            foreach (var newDev in devicesToClose)
+            foreach (var oldDev in devicesToClose)
             {
                 //Externals get confused if we close the IDevice before calling DisconnectCallback, e.g. because
                 //the stream object is no longer functional and has nulled its collection of delegates.  In particular
@@ -370,8 +370,8 @@ namespace Devices.Communication.PC.Devices.USB
                 //externals get a second chance.  So we close the port first then call DisconnectCallback, then close again
                 // The disconnect callback files the protocol it returns in the graveyard. That
                 // lets a device that comes back within the graveyard's lifetime be reinstated.
-                DisconnectCallback(newDev);
-                newDev.Data.Dispose();                
+                DisconnectCallback(oldDev);
+                oldDev.Data.Dispose();                
             }
             // The list is local, so clearing it only releases its references early.
             devicesToClose.Clear();
