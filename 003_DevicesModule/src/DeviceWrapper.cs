@@ -56,7 +56,7 @@ namespace DevicesModule
             throw new NotImplementedException();
         }
 
-        public void WairForIdle(Action onNoIdle)
+        public void WaitForIdle(Action onNoIdle)
         {
             throw new NotImplementedException();
         }

@@ -16,7 +16,7 @@ namespace Devices.Common.Interfaces
         IDeviceInfoXml DeviceInfo { get; }
         IDeviceStatusXml DeviceStatus { get; }
         void ForceIdle(Action<DeviceResult, Exception> onIdle);
-        void WairForIdle(Action onNoIdle);
+        void WaitForIdle(Action onNoIdle);
         int VehicleCount { get; }
         IList<string> VehicleVins { get; }
         int CurrentVehicleNumber { get; set; }
