@@ -321,11 +321,11 @@ namespace Devices.Communication.Protocol
                 return true;
             }
 
-            var deadline = Stopwatch.StartNew();
+            var clock = Stopwatch.StartNew();
             int junk = 0;
             while (true)
             {
-                var message = Take(timeout - deadline.ElapsedMilliseconds, cancels);
+                var message = Take(timeout - clock.ElapsedMilliseconds, cancels);
                 CommandResult result;
                 if (message == null)
                 {
