@@ -51,7 +51,7 @@ namespace Devices.Communication.PC.Devices.USB
         /// <summary>
         /// Signals the polling thread to refresh the device list
         /// </summary>
-        private global::Common.Interfaces.IBlockingSignaller RefreshEvent;
+        private IBlockingSignaller RefreshEvent;
         
         /// <summary>
         /// Polls for new USB devices
