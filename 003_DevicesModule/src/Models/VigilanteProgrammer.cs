@@ -125,7 +125,7 @@ namespace DevicesModule.Models
                         Device is DeviceWrapper &&
                         !(Device as DeviceWrapper).Proto.IsChannelOpen)
                     {
-                        Log.Diag("vglnt_prg", "Beginning attempt to open device, up to {0} seconds", MaxReopenTime);
+                        Log.Diag(DevModuleLoggingDiagnosticCategories.VigilanteProgrammer, "Beginning attempt to open device, up to {0} seconds", MaxReopenTime);
                     }
                 });
         }
