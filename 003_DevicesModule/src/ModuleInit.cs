@@ -48,7 +48,6 @@ namespace DevicesModule
         public void Initialize()
         {
             UpdateDeviceViewModel updateVm = null;
-            UpdateDeviceView updateView = null;
             var device = +DeviceFactory;
 
             RegionManager.RegisterViewWithRegion(RegionNames.RibbonRegion, () => PrismBurn.NewView<IdentifyDeviceButtonViewModel>());
@@ -59,11 +58,7 @@ namespace DevicesModule
                 updateVm = DI.New<UpdateDeviceViewModel>();
             }));
 
-            RegionManager.RegisterViewWithRegion(RegionNames.MainDocumentRegion, () =>
-            {
-                updateView = (UpdateDeviceView)PrismBurn.NewView<UpdateDeviceViewModel>(updateVm);
-                return updateView;
-            });
+            RegionManager.RegisterViewWithRegion(RegionNames.MainDocumentRegion, () => (UpdateDeviceView)PrismBurn.NewView<UpdateDeviceViewModel>(updateVm));
 
             Eventor.GetEvent<CheckForUpdatesRequest>().Subscribe(_ =>
             {

@@ -96,8 +96,7 @@ namespace DevicesModule.ViewModels
         {
             if (ConnectedDevice.IsConnected)
             {
-                var evtOutput = Eventor.GetEvent<PublishOutputEvent>();
-                evtOutput.Publish(string.Format("Device {0} (SN {1}) connected AND authenticated/unlocked on USB.", ConnectedDevice.Name, ConnectedDevice.SerialNumber));
+                Eventor.GetEvent<PublishOutputEvent>().Publish(string.Format("Device {0} (SN {1}) connected AND authenticated/unlocked on USB.", ConnectedDevice.Name, ConnectedDevice.SerialNumber));
 
                 // Force the view to be visible (by publishing  "check for updates"  event)
                 Eventor.GetEvent<CheckForUpdatesRequest>().Publish(null);

@@ -507,9 +507,7 @@ namespace DevicesModule.ViewModels
             int num;
             // A valid part number is four or five characters that int.TryParse accepts. A null
             // PartNumber throws here.
-            var isValid = PartNumber.Length >= 4 && PartNumber.Length <= 5 && int.TryParse(PartNumber, out num);
-
-            return isValid;
+            return PartNumber.Length >= 4 && PartNumber.Length <= 5 && int.TryParse(PartNumber, out num);
         }
 
         #region IDisposable Members
