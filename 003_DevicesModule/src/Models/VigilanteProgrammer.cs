@@ -188,7 +188,7 @@ namespace DevicesModule.Models
             // GUI devices drop off the bus when the session ends. PlannedDisconnect keeps
             // ModuleInit's disconnect handler from cancelling the update, and the next connect
             // clears it again. The handler of an earlier pause goes first.
-            if (BootLoaderPacketParser.IsGuiDevice((int)FuilID))
+            if (BootLoaderPacketParser.IsGuiDevice(FuilID))
             {
                 PlannedDisconnect = true;
                 DoReConnect = false;
