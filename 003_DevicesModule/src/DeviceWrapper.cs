@@ -387,7 +387,7 @@ namespace DevicesModule
                     (context) => {
                         try
                         {
-                            var bootLoader = context.BootloaderMode ? DeviceResult.DeviceIsInBootloader : DeviceResult.OK;
+                            var result = context.BootloaderMode ? DeviceResult.DeviceIsInBootloader : DeviceResult.OK;
                             TunerID = context.TunerID;
                             Name = context.Proto.DeviceDetails.PrettyName;
                             // Falls back to the serial number when the device reports no display
@@ -396,7 +396,7 @@ namespace DevicesModule
                                 Name = context.Proto.DeviceDetails.SerialNumber.ToString();
 
                             SerialNumber = context.Proto.DeviceDetails.SerialNumber;
-                            onIdentified(bootLoader);
+                            onIdentified(result);
                         }
                         catch (Exception x)
                         {
@@ -588,7 +588,7 @@ namespace DevicesModule
 
             Identify(dr =>
             {
-                bool succeeded = false;
+                bool waitingForReconnect = false;
                 // A device that went away during the handshake (DeviceDisconnect cleared Proto) is
                 // waited for as one that was not connected.
                 var proto = Proto;
@@ -644,12 +644,12 @@ namespace DevicesModule
                             waiterObserver.Dispose();
                         }
                     });
-                    // This does not mean the device answered. It marks that the callback now
-                    // belongs to the reconnect waiter, so the code below must not also invoke it.
-                    succeeded = true;
+                    // The callback now belongs to the reconnect waiter, so the code below must not
+                    // also invoke it.
+                    waitingForReconnect = true;
                 }
 
-                if (!succeeded)
+                if (!waitingForReconnect)
                 {
                     if (Programmer != null)
                         Programmer.PlannedDisconnect = false;
