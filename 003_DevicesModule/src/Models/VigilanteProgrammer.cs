@@ -40,7 +40,7 @@ namespace DevicesModule.Models
         public event StepsAdded BuildStepsAdded;
         public event UpdatePause UpdatePaused;
         bool DoReConnect;
-        bool Initing;
+        bool Resumed;
         DeviceEventDelegate ReconnectHandler;
 
         public void SetNotificationEmail(string email)
@@ -184,7 +184,7 @@ namespace DevicesModule.Models
         {
             IsPaused = true;
             // Each pause takes a resume of its own.
-            Initing = false;
+            Resumed = false;
             // GUI devices drop off the bus when the session ends. PlannedDisconnect keeps
             // ModuleInit's disconnect handler from cancelling the update, and the next connect
             // clears it again. The handler of an earlier pause goes first.
@@ -227,17 +227,17 @@ namespace DevicesModule.Models
         {
             if (Device is DeviceWrapper)
             {
-                if ((Device as DeviceWrapper).Proto != null && !Initing)
+                if ((Device as DeviceWrapper).Proto != null && !Resumed)
                 {
                     // The check is repeated inside the lock so that fast repeated clicks reconnect
                     // only once.
                     lock (clickLock)
                     {
-                        if (!Initing)
+                        if (!Resumed)
                         {
                             ReconnectDevice();
                         }
-                        Initing = true;
+                        Resumed = true;
                     }
                 }
                 else
