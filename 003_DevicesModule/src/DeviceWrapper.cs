@@ -728,7 +728,7 @@ namespace DevicesModule
             this.EndSession(followUp);
             return currentDeviceId;
         }
-        #region CommunicationDispatcher.Communcication.Hook...
+        #region CommunicationDriver hooks
         /// <summary>
         /// Called by the communication driver when a device connects
         /// </summary>

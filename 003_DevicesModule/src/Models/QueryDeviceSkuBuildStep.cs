@@ -40,8 +40,8 @@ namespace DevicesModule.Models
                        WaitTo.GetCleanup(r, ex, token, clos, Log);
                    });
             });
-            // A null, empty or whitespace-only response keeps the part number as the SKU, e.g. "
-            // " gives Sku = Model.
+            // A null, empty or whitespace-only response keeps the part number as the SKU: " "
+            // gives Sku = Model.
             programmer.Sku = string.IsNullOrWhiteSpace(result)
                 ? programmer.Model
                 : result;
