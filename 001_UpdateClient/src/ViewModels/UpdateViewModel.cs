@@ -197,7 +197,7 @@ namespace UpdateClient.ViewModels
 
             // Runs on every check result, so Updater.Version must be set here even after a failed
             // check.
-            VersionNumber = ((Version)Updater.Version).ToString();
+            VersionNumber = Updater.Version.ToString();
         }
 
         void RunAnimations()
@@ -206,9 +206,9 @@ namespace UpdateClient.ViewModels
             CallStoryboard("FadeOut", "UpdateGrid");
 
             // Guards the fade-in so the version grid stays hidden when no version is known.
-            if ((Version)Updater.Version != null)
+            if (Updater.Version != null)
             {
-                VersionNumber = ((Version)Updater.Version).ToString();
+                VersionNumber = Updater.Version.ToString();
                 CallStoryboard("FadeIn", "VersionGrid");
             }
         }
