@@ -16,7 +16,7 @@ namespace UpdateClient.Views
     public partial class ShellView : Window
     {
         private readonly IEventAggregator Eventor;
-        private readonly IResourceProvider Resources;
+        private readonly IResourceProvider ResourceProvider;
 
         /// <summary>
         /// Services come from the Caliburn.Micro IoC container, so it must be configured before
@@ -27,7 +27,7 @@ namespace UpdateClient.Views
             InitializeComponent();
 
             this.Eventor = Caliburn.Micro.IoC.Get<IEventAggregator>();
-            this.Resources = Caliburn.Micro.IoC.Get<IResourceProvider>();
+            this.ResourceProvider = Caliburn.Micro.IoC.Get<IResourceProvider>();
 
             //Setup resizer
             var resizer = new WindowResizer(this);
