@@ -42,10 +42,10 @@ namespace WebViewModule.ViewModels
 
 			ViewDatabound += RegistrationWebViewModel_ViewDatabound;
 
-			Eventor.GetEvent<RequestNavigateAndAttachToRegistration>().Subscribe((obj) =>
+			Eventor.GetEvent<RequestNavigateAndAttachToRegistration>().Subscribe((request) =>
 			{
-				Web.Load(obj.URL);
-				Web.ExecuteScript(obj.JavaScript);
+				Web.Load(request.URL);
+				Web.ExecuteScript(request.JavaScript);
 				ShowDevTools();
 			});
 
@@ -75,7 +75,7 @@ namespace WebViewModule.ViewModels
 
 			// Readiness is announced only when IsBrowserInitialized changes, so the published
 			// browser can already take loads and scripts.
-			Web.PropertyChanged += (obj, args) =>
+			Web.PropertyChanged += (sender, args) =>
 			{
 				if (args.PropertyName == "IsBrowserInitialized")
 				{

@@ -57,7 +57,7 @@ namespace WebViewModule.ViewModels
 
 			ViewDatabound += StoreWebViewModel_ViewDatabound;
 
-			PropertyChanged += (obj, args) =>
+			PropertyChanged += (sender, args) =>
 			{
 				// Checking the field rather than the property avoids a view lookup before binding.
 				// A Site set before the browser is ready is loaded later by the handler below.
@@ -103,7 +103,7 @@ namespace WebViewModule.ViewModels
 		{
 			web = UIHelper.FindChild<WebView>(View, "Web");
 
-			web.PropertyChanged += (obj, args) =>
+			web.PropertyChanged += (sender, args) =>
 			{
 				// Loads the Site that was set before initialization. An empty or whitespace Site
 				// is skipped.
