@@ -64,7 +64,7 @@ namespace Infrastructure
             var view = (FrameworkElement)ViewLocator.LocateForModel(inst, null, null);
             view.DataContext = inst;
             if (inst != null)
-                (inst as PrismBurnViewModel).AttachView(view);
+                inst.AttachView(view);
 
             // InitializeComponent and Show are not FrameworkElement members, so they are found by
             // reflection and called through dynamic.
@@ -72,7 +72,7 @@ namespace Infrastructure
             {
                 dynamic v = view;
                 v.InitializeComponent();
-                ((PrismBurnViewModel)inst).NotifyViewInitialized();
+                inst.NotifyViewInitialized();
                 if (show && view.GetType().GetMethod("Show") != null)
                 {
                     dynamic v2 = view;
@@ -80,7 +80,7 @@ namespace Infrastructure
                 }
             }
             Bind(view, inst);
-            ((PrismBurnViewModel)inst).NotifyViewDatabound();
+            inst.NotifyViewDatabound();
             return view;
         }
 
