@@ -26,7 +26,7 @@ namespace Infrastructure
         {
             get
             {
-                return dialogWindow;
+                return attachedView;
             }
         }
         #region Events
@@ -61,13 +61,13 @@ namespace Infrastructure
             }
         }
 
-        private FrameworkElement dialogWindow;
+        private FrameworkElement attachedView;
 
         public void AttachView(object view, object context = null)
         {
             // A view that is not a FrameworkElement is stored as null, though the event still
             // passes the original object.
-            dialogWindow = view as FrameworkElement;
+            attachedView = view as FrameworkElement;
 
             if (ViewAttached != null)
             {
@@ -94,7 +94,7 @@ namespace Infrastructure
         /// </summary>
         public object GetView(object context = null)
         {
-            return dialogWindow;
+            return attachedView;
         }
 
         /// <summary>
