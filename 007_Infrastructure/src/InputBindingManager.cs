@@ -139,11 +139,11 @@ namespace Infrastructure
         {
             CommandNamesToInputBindings = new Dictionary<string, string>();
             // No settings group leaves the map empty, so no binding receives a command.
-            var t = SettingsManager.GetGroup(settingGroupName);
-            if (t == null)
+            var group = SettingsManager.GetGroup(settingGroupName);
+            if (group == null)
                 return;
-            foreach (var s in t.GetSettings())
-                AddCommandMapping(s.Name, s.Value);
+            foreach (var setting in group.GetSettings())
+                AddCommandMapping(setting.Name, setting.Value);
         }
 
         #region Exceptions
