@@ -101,8 +101,7 @@ namespace Infrastructure
                     // Strings such as "Ctrl+S" become a gesture. A bare letter like "A" is not a
                     // valid KeyGesture, so it throws NotSupportedException and is parsed as a Key
                     // name below.
-                    KeyGesture kg = (KeyGesture)new KeyGestureConverter().ConvertFrom(input);
-                    inputBinding.Gesture = kg;
+                    inputBinding.Gesture = (KeyGesture)new KeyGestureConverter().ConvertFrom(input);
                 }
                 catch (NotSupportedException)
                 {
@@ -125,8 +124,7 @@ namespace Infrastructure
                 try
                 {
                     // Accepts forms such as "LeftClick" or "Ctrl+LeftClick".
-                    MouseGesture ms = (MouseGesture)new MouseGestureConverter().ConvertFrom(input);
-                    inputBinding.Gesture = ms;
+                    inputBinding.Gesture = (MouseGesture)new MouseGestureConverter().ConvertFrom(input);
                 }
                 catch (Exception e)
                 {
