@@ -149,13 +149,13 @@ namespace Infrastructure.FileManager
                 });
                 throw;
             }
-            NotifyingStream notStream = ServiceLocator.GetInstance<NotifyingStream>();
-            notStream.Stream = stream;
+            NotifyingStream notifyingStream = ServiceLocator.GetInstance<NotifyingStream>();
+            notifyingStream.Stream = stream;
             // Each GetInstance returns a fresh NonShared wrapper, so this key is never a
             // duplicate.
-            this.StreamDictionary.Add(notStream, filepath);
+            this.StreamDictionary.Add(notifyingStream, filepath);
 
-            return new FileHandle(this, notStream, filepath);
+            return new FileHandle(this, notifyingStream, filepath);
         }
 
         /// <summary>
