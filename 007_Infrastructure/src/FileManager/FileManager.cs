@@ -118,8 +118,7 @@ namespace Infrastructure.FileManager
                     RecentFiles.Insert(0, filepath);
                 else if (!OpenFiles.Contains(filepath))
                 {
-                    int idx = RecentFiles.IndexOf(filepath);
-                    RecentFiles.Move(idx, 0);
+                    RecentFiles.Move(RecentFiles.IndexOf(filepath), 0);
                 }
                 else
                 {
