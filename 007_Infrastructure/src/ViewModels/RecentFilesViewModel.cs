@@ -81,8 +81,7 @@ namespace Infrastructure.ViewModels{
             //Convert files
             foreach (var file in OriginalFiles)
             {
-               var TruncatedFile = Truncate(file);
-               TruncatedFiles.Add(TruncatedFile);
+               TruncatedFiles.Add(Truncate(file));
             }
         }
 
