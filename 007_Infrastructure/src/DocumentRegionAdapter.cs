@@ -63,8 +63,7 @@ namespace Infrastructure
                             {
                                 // The TabName may be a full path; the title shows only the file
                                 // name while the tooltip keeps the full text.
-                                var shortName = Path.GetFileName(dockable.TabName);
-                                documentContent.Title = shortName;
+                                documentContent.Title = Path.GetFileName(dockable.TabName);
                                 documentContent.ToolTip = dockable.TabName;
                                 // Hidden rather than Collapsed, so the tab remains in the pane and
                                 // can be shown later by SetTabVisibility.
