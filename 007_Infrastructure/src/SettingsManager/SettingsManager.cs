@@ -312,8 +312,7 @@ namespace Infrastructure.SettingsManager
                             // Any other property type is treated as a nested settings object at
                             // path groupPath + "." + name. The call fills the existing property
                             // instance in place, and a null property value would fail.
-                            var method = GetType().GetMethod("GetSettingObjectGeneric");
-                            var generic = method.MakeGenericMethod(prop.PropertyType);
+                            var generic = GetType().GetMethod("GetSettingObjectGeneric").MakeGenericMethod(prop.PropertyType);
                             generic.Invoke(this, new object[] {group, groupPath + "." + setting.Name, prop.GetValue(value, null)});
                             break;
                     }
