@@ -191,40 +191,40 @@ namespace Infrastructure.SettingsManager
 			// A missing group at settingPath is added first.
 			if (!string.IsNullOrEmpty(settingPath) && GetGroup(settingPath) == null)
 				AddGroup(settingPath);
-			foreach (var obj in value.GetType().GetProperties())
+			foreach (var property in value.GetType().GetProperties())
 			{
-				if( obj.GetCustomAttributesData().Count() > 0)
+				if( property.GetCustomAttributesData().Count() > 0)
 					continue;
 
-				// obj.GetType() is the PropertyInfo's own type, which always has properties, so
+				// property.GetType() is the PropertyInfo's own type, which always has properties, so
 				// the test effectively depends only on the PropertyType checks.
-				if (obj.GetType().GetProperties().Count() > 0 && typeof(string) != obj.PropertyType &&
-					typeof(ValueType) != obj.PropertyType.BaseType && typeof(Enum) != obj.PropertyType.BaseType)
+				if (property.GetType().GetProperties().Count() > 0 && typeof(string) != property.PropertyType &&
+					typeof(ValueType) != property.PropertyType.BaseType && typeof(Enum) != property.PropertyType.BaseType)
 				{
 					// The child group is looked up and added under settingPath, or among direct
 					// children when it is empty. The recursive call then fills that child group.
-					var subGroup = string.IsNullOrEmpty(settingPath) ? GetGroup(obj.Name) : GetGroup(settingPath).GetGroup(obj.Name);
+					var subGroup = string.IsNullOrEmpty(settingPath) ? GetGroup(property.Name) : GetGroup(settingPath).GetGroup(property.Name);
 
 					if (subGroup == null)
 					{
 						if (!string.IsNullOrEmpty(settingPath))
 						{
 							var subGroupLevel1 = GetGroup(settingPath);
-							subGroup = subGroupLevel1.AddGroup(obj.Name);
+							subGroup = subGroupLevel1.AddGroup(property.Name);
 						}
 						else
 						{
-							subGroup = AddGroup(obj.Name);
+							subGroup = AddGroup(property.Name);
 						}
 					}
 					
-					var method1 = subGroup.GetType().GetMethod("ApplyObject");
-					var method2 = method1.MakeGenericMethod(new Type[] { obj.PropertyType });
-					var subValue = obj.GetValue(value, null);
+					var method = subGroup.GetType().GetMethod("ApplyObject");
+					var genericMethod = method.MakeGenericMethod(new Type[] { property.PropertyType });
+					var subValue = property.GetValue(value, null);
 					// Null nested objects are skipped; a null simple value below is stored with no
 					// value.
 					if (subValue != null)
-						method2.Invoke(subGroup, new object[] { string.Empty, subValue });
+						genericMethod.Invoke(subGroup, new object[] { string.Empty, subValue });
 				}
 				else
 				{
@@ -232,11 +232,11 @@ namespace Infrastructure.SettingsManager
 					{
 						var subGroup = GetGroup(settingPath);
 
-						subGroup.ApplySetting(obj.Name, obj.GetValue(value, null)?.ToString());
+						subGroup.ApplySetting(property.Name, property.GetValue(value, null)?.ToString());
 					}
 					else
 					{
-						ApplySetting(obj.Name, obj.GetValue(value, null)?.ToString());
+						ApplySetting(property.Name, property.GetValue(value, null)?.ToString());
 					}
 				}
 			}
