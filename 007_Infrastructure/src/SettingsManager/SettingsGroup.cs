@@ -209,8 +209,7 @@ namespace Infrastructure.SettingsManager
 					{
 						if (!string.IsNullOrEmpty(settingPath))
 						{
-							var subGroupLevel1 = GetGroup(settingPath);
-							subGroup = subGroupLevel1.AddGroup(property.Name);
+							subGroup = GetGroup(settingPath).AddGroup(property.Name);
 						}
 						else
 						{
