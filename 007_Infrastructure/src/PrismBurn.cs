@@ -19,8 +19,7 @@ namespace Infrastructure
             // returning. An exception in the delegate surfaces from Invoke.
             Application.Current.Dispatcher.Invoke(new Action(() =>
             {
-                var inst = IoC.Get<T>();
-                result = NewViewImpl(inst, true);
+                result = NewViewImpl(IoC.Get<T>(), true);
                 evt.Set();
             }));
             evt.WaitOne();
