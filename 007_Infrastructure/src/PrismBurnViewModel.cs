@@ -232,7 +232,7 @@ namespace Infrastructure
                     // For example, failures "Name is required" and "Too long" give "Name is
                     // required, Too long". It returns an empty string when valid.
                     msg = string.Join(", ",
-                                      results.Select(a => a.ErrorMessage));
+                                      results.Select(result => result.ErrorMessage));
                 }
                 return msg;
             }
