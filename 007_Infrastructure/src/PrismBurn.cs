@@ -19,8 +19,7 @@ namespace Infrastructure
             // returning. An exception in the delegate surfaces from Invoke.
             Application.Current.Dispatcher.Invoke(new Action(() =>
             {
-                var inst = IoC.Get<T>();
-                result = NewViewImpl(inst, true);
+                result = NewViewImpl(IoC.Get<T>(), true);
                 evt.Set();
             }));
             evt.WaitOne();
@@ -64,7 +63,7 @@ namespace Infrastructure
             var view = (FrameworkElement)ViewLocator.LocateForModel(inst, null, null);
             view.DataContext = inst;
             if (inst != null)
-                (inst as PrismBurnViewModel).AttachView(view);
+                inst.AttachView(view);
 
             // InitializeComponent and Show are not FrameworkElement members, so they are found by
             // reflection and called through dynamic.
@@ -72,7 +71,7 @@ namespace Infrastructure
             {
                 dynamic v = view;
                 v.InitializeComponent();
-                ((PrismBurnViewModel)inst).NotifyViewInitialized();
+                inst.NotifyViewInitialized();
                 if (show && view.GetType().GetMethod("Show") != null)
                 {
                     dynamic v2 = view;
@@ -80,7 +79,7 @@ namespace Infrastructure
                 }
             }
             Bind(view, inst);
-            ((PrismBurnViewModel)inst).NotifyViewDatabound();
+            inst.NotifyViewDatabound();
             return view;
         }
 

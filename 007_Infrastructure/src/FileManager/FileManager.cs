@@ -118,8 +118,7 @@ namespace Infrastructure.FileManager
                     RecentFiles.Insert(0, filepath);
                 else if (!OpenFiles.Contains(filepath))
                 {
-                    int idx = RecentFiles.IndexOf(filepath);
-                    RecentFiles.Move(idx, 0);
+                    RecentFiles.Move(RecentFiles.IndexOf(filepath), 0);
                 }
                 else
                 {
@@ -149,13 +148,13 @@ namespace Infrastructure.FileManager
                 });
                 throw;
             }
-            NotifyingStream notStream = ServiceLocator.GetInstance<NotifyingStream>();
-            notStream.Stream = stream;
+            NotifyingStream notifyingStream = ServiceLocator.GetInstance<NotifyingStream>();
+            notifyingStream.Stream = stream;
             // Each GetInstance returns a fresh NonShared wrapper, so this key is never a
             // duplicate.
-            this.StreamDictionary.Add(notStream, filepath);
+            this.StreamDictionary.Add(notifyingStream, filepath);
 
-            return new FileHandle(this, notStream, filepath);
+            return new FileHandle(this, notifyingStream, filepath);
         }
 
         /// <summary>
