@@ -161,8 +161,8 @@ namespace Devices.Communication.Selsania.Protocol
                 byte[] bytes = new byte[MinimumBytesNeededToInfer];
                 var read = device.Read(bytes, 0, MinimumBytesNeededToInfer);
                 // Five '*' (0x2A) at the start means a banner is already aligned.
-                if (read >= 5 && bytes[0] == (byte) 0x2A && bytes[1] == (byte) 0x2A && bytes[2] == (byte) 0x2A &&
-                    bytes[3] == (byte) 0x2A && bytes[4] == (byte) 0x2A)
+                if (read >= 5 && bytes[0] == 0x2A && bytes[1] == 0x2A && bytes[2] == 0x2A &&
+                    bytes[3] == 0x2A && bytes[4] == 0x2A)
                 {
                     device.Seek(-read, SeekOrigin.Current);//rollback so next Parse will have all the bytes available
                     return true;

@@ -125,7 +125,7 @@ namespace Devices.Communication.Selsania.Toolkit
             var Context = (GUICommPromptContext)context;
             // A response index other than -1 takes precedence over PromptResponse; e.g. index 2
             // sends 2 whatever PromptResponse holds.
-            var prompt = (ushort)(Context.PromptResponseIndex == -1 ? (ushort)Context.PromptResponse : (ushort)Context.PromptResponseIndex);
+            var prompt = Context.PromptResponseIndex == -1 ? (ushort)Context.PromptResponse : (ushort)Context.PromptResponseIndex;
             var GuiPromptCommand = GuiCommand.PromptResponse((ushort)Context.PromptType, prompt);
             yield return new AtomicCommand
             {

@@ -82,7 +82,7 @@ namespace Devices.Communication.Selsania.Toolkit
                     {
                         // Not a Selsania message...
                         return CommandResult.WrongMessageException;
-                    }if(((GuiMessage)msg).Type2 != (ushort)0x55DE)
+                    }if(((GuiMessage)msg).Type2 != 0x55DE)
                     {
                         // Code differs
                         return CommandResult.WrongMessageException;

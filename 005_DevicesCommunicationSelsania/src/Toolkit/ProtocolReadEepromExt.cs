@@ -141,7 +141,7 @@ namespace Devices.Communication.Selsania.Toolkit
                             var len = ctx.RawData.Length;
                             for (int i = 0; i < len; ++i)
                             {
-                                devCRC += (ushort) ctx.RawData[i];
+                                devCRC += ctx.RawData[i];
                             }
                             ToolkitLogging.Log.Diag("dev_tkit", string.Format("EEPROM CRC:Device={0}, Host={1}", ((UShortMessage) msg).ID, devCRC));
                             byte ackByte = devCRC == ((UShortMessage) msg).ID ? (byte) 120 : (byte) 130;

@@ -79,7 +79,7 @@ namespace Devices.Communication.Selsania.Toolkit.DataAcquisition
                                                        MessagePreview = msg => info.SuccessCallback(),
                                                        OnExpectedResult = (result, msg) =>
                                                                           {
-                                                                              info.Proto.SendQuick((ProtocolCommand)GuiCommand.Ack(GuiMessageCategory.GA_Category
+                                                                              info.Proto.SendQuick(GuiCommand.Ack(GuiMessageCategory.GA_Category
                                                                                   , ((GuiMessage)msg).Type1));
                                                                           }
                                                    };

@@ -184,7 +184,7 @@ namespace Devices.Communication.Selsania.Toolkit.DataAcquisition
             yield return req;
 
             // Acknowledge
-            c.Proto.SendQuick((ProtocolCommand)GuiCommand.Ack(category,
+            c.Proto.SendQuick(GuiCommand.Ack(category,
                                                               type));
 
             // Success path: Pids and PidsRaw have been filled by the reply handler.

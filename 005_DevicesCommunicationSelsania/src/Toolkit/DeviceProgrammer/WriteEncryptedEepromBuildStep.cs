@@ -57,10 +57,10 @@ namespace Devices.Communication.Selsania.Toolkit.DeviceProgrammer
                     {
                         try
                         {
-                            // Reading BytesWritten surfaces an exception from the context cast or
+                            // Reading BytesWritten surfaces an exception from the context or
                             // from the property; the whole buffer must have been written, as in
                             // ImplementStepAsync.
-                            var bytesWritten = ((ProtocolWriteEepromExt.EepromWriterContext)context).BytesWritten;
+                            var bytesWritten = context.BytesWritten;
                             if (bytesWritten != eeprom.Length)
                                 writeException = new BuildStepException("Bytes written did not match bytes read!", null);
                         }
@@ -126,7 +126,7 @@ namespace Devices.Communication.Selsania.Toolkit.DeviceProgrammer
                 {
                     try
                     {
-                        var bytesWritten = ((ProtocolWriteEepromExt.EepromWriterContext)context).BytesWritten;
+                        var bytesWritten = context.BytesWritten;
                         // Success requires that the whole buffer was written; a null EepromData
                         // throws here and is reported through errorCallback.
                         if (bytesWritten == EepromData.Length)

@@ -15,7 +15,7 @@ namespace Devices.Communication.Selsania.Protocol.Parser.Factory
         {
             this.Category = category;
             this.BufferOffset = 0;
-            this.AndMask = (ulong)0xFF00000000ul;
+            this.AndMask = 0xFF00000000ul;
             this.Shift = 0;
         }
 

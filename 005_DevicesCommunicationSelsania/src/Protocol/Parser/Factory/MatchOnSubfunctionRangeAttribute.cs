@@ -10,7 +10,7 @@ namespace Devices.Communication.Selsania.Protocol.Parser.Factory
         public MatchOnSubfunctionRangeAttribute()
             : base()
         {
-            this.UshortOffset = (int)GuiHelper.PACKET_TYPE2_OFFSET;
+            this.UshortOffset = GuiHelper.PACKET_TYPE2_OFFSET;
         }
     }
 }
