@@ -141,7 +141,7 @@ namespace Devices.Communication.Selsania.Toolkit
                         cmdXmlPage = new AtomicCommand
                         {
                             Command = _ => i == 0
-                                ? (ProtocolCommand)GuiCommand.Ack((GuiMessageCategory)0x53, 0x0D)
+                                ? (ProtocolCommand)GuiCommand.Ack(GuiMessageCategory.XML, GuiCommand.ReadVehicleOptionsAndSettings.Function)
                                 : new NopCommand(),
                             JunkMessageTolerance = 2,
                             Result = ExpectedType.Is<GuiXmlPageMessage>(),
@@ -157,7 +157,7 @@ namespace Devices.Communication.Selsania.Toolkit
 
                         // Every page needs an acknowledgement before the device moves on; this
                         // uses the same category and code as the header acknowledgement above.
-                        Context.Proto.SendQuick(GuiCommand.Ack((GuiMessageCategory)0x53, 0x0D));
+                        Context.Proto.SendQuick(GuiCommand.Ack(GuiMessageCategory.XML, GuiCommand.ReadVehicleOptionsAndSettings.Function));
                     }
                 }
 
@@ -174,7 +174,7 @@ namespace Devices.Communication.Selsania.Toolkit
                         Result = ExpectedType.Is<GuiFunctionCompleteMessage>(),
                         OnExpectedResult = (result, msg) =>
                         {
-                            Context.Proto.SendQuick(GuiCommand.Ack((GuiMessageCategory)0x53, 0x0D));
+                            Context.Proto.SendQuick(GuiCommand.Ack(GuiMessageCategory.Complete, GuiCommand.ReadVehicleOptionsAndSettings.Function));
                         },
                         RecoverOnFailure = (result, msg) => true
                     };

@@ -108,7 +108,7 @@ namespace Devices.Communication.Selsania.Toolkit
             // Acknowledges the header before any page is requested. Each page below gets the same
             // acknowledgement after it is read.
             _context.Proto.SendQuick(GuiCommand.Ack(
-                GuiMessageCategory.PAS, 15));
+                GuiMessageCategory.PAS, GuiXmlHeaderMessage.GUI_MESSAGE_CODE));
 
             for (int i = 0; i < numXmlPages; i++)
             {
@@ -130,7 +130,7 @@ namespace Devices.Communication.Selsania.Toolkit
                     };
 
                 _context.Proto.SendQuick(GuiCommand.Ack(
-                    GuiMessageCategory.PAS, 15));
+                    GuiMessageCategory.PAS, GuiXmlHeaderMessage.GUI_MESSAGE_CODE));
             }
 
             MemoryStream stream = new MemoryStream();
@@ -181,7 +181,7 @@ namespace Devices.Communication.Selsania.Toolkit
                                 Result = ExpectedType.Is<GuiFunctionCompleteMessage>(),
                                 OnExpectedResult = (a, msg) =>
                                                    _context.Proto.SendQuick(GuiCommand.Ack(
-                                                       GuiMessageCategory.PAS, 15)),
+                                                       GuiMessageCategory.PAS, GuiXmlHeaderMessage.GUI_MESSAGE_CODE)),
                                 RecoverOnFailure = (a, msg) =>
                                                    {
                                                        GuiMessage message = msg as GuiMessage;

@@ -120,7 +120,7 @@ namespace Devices.Communication.Selsania.Toolkit
                                               // IsComplete is set. The final callback below is the
                                               // only one where IsComplete is true.
                                               _context.Proto.SendQuick(
-                                                  GuiCommand.Ack(GuiMessageCategory.PAS, 4));
+                                                  GuiCommand.Ack(GuiMessageCategory.PAS, GuiCommand.ProgramVehicle.Function));
                                               _context.IsComplete = true;
                                           }
                     };

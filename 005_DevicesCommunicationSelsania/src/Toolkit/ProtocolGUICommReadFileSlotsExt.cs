@@ -137,7 +137,7 @@ namespace Devices.Communication.Selsania.Toolkit
                         cmdXmlPage = new AtomicCommand
                         {
                             Command = _ => i == 0
-                                ? (ProtocolCommand)GuiCommand.Ack((GuiMessageCategory)0x53, 0x10)
+                                ? (ProtocolCommand)GuiCommand.Ack(GuiMessageCategory.XML, GuiCommand.ReadFileSlots.Function)
                                 : new NopCommand(),
                             JunkMessageTolerance = 2,
                             Result = ExpectedType.Is<GuiXmlPageMessage>(),
@@ -153,7 +153,7 @@ namespace Devices.Communication.Selsania.Toolkit
 
                         // Each page must be acknowledged before the device sends the next one, and
                         // the final acknowledgement precedes the function complete message.
-                        Context.Proto.SendQuick(GuiCommand.Ack((GuiMessageCategory)0x53, 0x10));
+                        Context.Proto.SendQuick(GuiCommand.Ack(GuiMessageCategory.XML, GuiCommand.ReadFileSlots.Function));
                     }
                 }
 
@@ -170,7 +170,7 @@ namespace Devices.Communication.Selsania.Toolkit
                         Result = ExpectedType.Is<GuiFunctionCompleteMessage>(),
                         OnExpectedResult = (result, msg) =>
                         {
-                            Context.Proto.SendQuick(GuiCommand.Ack((GuiMessageCategory)0x53, 0x10));
+                            Context.Proto.SendQuick(GuiCommand.Ack(GuiMessageCategory.Complete, GuiCommand.ReadFileSlots.Function));
                         },
                         RecoverOnFailure = (result, msg) => true
                     };

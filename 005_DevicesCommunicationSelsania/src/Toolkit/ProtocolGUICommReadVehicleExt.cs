@@ -101,7 +101,7 @@ namespace Devices.Communication.Selsania.Toolkit
                 {
                     // The ack code 0x0002 is specific to read vehicle; the other sequences send
                     // their own codes.
-                    gUICommReadVehicleContext.Proto.SendQuick(GuiCommand.Ack(GuiMessageCategory.Mode, (ushort)0x0002));
+                    gUICommReadVehicleContext.Proto.SendQuick(GuiCommand.Ack(GuiMessageCategory.Mode, GuiCommand.ReadVehicle.Function));
                     gUICommReadVehicleContext.IsComplete = true;
                 }
             };

@@ -84,7 +84,7 @@ namespace Devices.Communication.Selsania.Toolkit
                 OnExpectedResult = delegate(CommandResult dummy, ProtocolMessage msg)
                 {
                     // Ack code 0x0006 is specific to recover vehicle.
-                    gUICommRecoverVehicleContext.Proto.SendQuick(GuiCommand.Ack(GuiMessageCategory.Mode, (ushort)0x0006));
+                    gUICommRecoverVehicleContext.Proto.SendQuick(GuiCommand.Ack(GuiMessageCategory.Mode, GuiCommand.RecoverVehicle.Function));
                     gUICommRecoverVehicleContext.IsComplete = true;
                 }
             };

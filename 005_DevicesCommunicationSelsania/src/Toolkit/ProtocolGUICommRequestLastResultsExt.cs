@@ -72,7 +72,7 @@ namespace Devices.Communication.Selsania.Toolkit
             // batch as a wrong message.
             AtomicCommand Step3 = new AtomicCommand()
             {
-                Command = (dummy) => GuiCommand.Ack(GuiMessageCategory.Mode, (ushort)0x000B),
+                Command = (dummy) => GuiCommand.Ack(GuiMessageCategory.Mode, GuiCommand.ReadDongleLastFunctionAndResult.Function),
                 Result = ExpectedType.Is<GuiMessage>(),
                 DispositionOverride = (dummy, msg) => 
                 {
@@ -93,7 +93,7 @@ namespace Devices.Communication.Selsania.Toolkit
                 {
                     // The device's reply is acknowledged again with the same 0x000B code to close
                     // the exchange.
-                    gUICommRequestLastResultsContext.Proto.SendQuick(GuiCommand.Ack(GuiMessageCategory.Mode, (ushort)0x000B));
+                    gUICommRequestLastResultsContext.Proto.SendQuick(GuiCommand.Ack(GuiMessageCategory.Mode, GuiCommand.ReadDongleLastFunctionAndResult.Function));
                 }
             };
             yield return Step3;

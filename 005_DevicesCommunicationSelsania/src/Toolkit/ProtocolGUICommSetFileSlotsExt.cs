@@ -205,7 +205,7 @@ namespace Devices.Communication.Selsania.Toolkit
 				                    // The completion message must be acked with type 0x0010, the
 				                    // same data type used in the header and page commands.
 				                    Context.Proto.SendQuick(
-                                    GuiCommand.Ack((GuiMessageCategory)'S', 0x0010));
+                                    GuiCommand.Ack(GuiMessageCategory.Complete, 0x0010));
 				                }
 				            , RecoverOnFailure = (result, msg) =>
                                 {

@@ -152,7 +152,7 @@ namespace Devices.Communication.Selsania.Toolkit
 				                    // The final message is acked with the options data type
 				                    // 0x000D.
 				                    Context.Proto.SendQuick(
-                                    GuiCommand.Ack((GuiMessageCategory)'S', 0x000D));
+                                    GuiCommand.Ack(GuiMessageCategory.Complete, 0x000D));
 				                }
 				                
 			        };

@@ -156,7 +156,7 @@ namespace Devices.Communication.Selsania.Toolkit
 
             }
             //  This is superfluous according to the actual Snap-On Tuner dump.
-            ((GUICommVehicleIdContext)context).Proto.SendQuick(GuiCommand.Ack(GuiMessageCategory.S, 10));
+            ((GUICommVehicleIdContext)context).Proto.SendQuick(GuiCommand.Ack(GuiMessageCategory.S, GuiCommand.ReadVehicleInformation.Function));
             //  We are in "flashing the dash" phase 1.  Read all the XML pages.
 
             String xml = string.Empty;
@@ -173,14 +173,14 @@ namespace Devices.Communication.Selsania.Toolkit
                     JunkMessageTolerance = 5,
                     OnExpectedResult = (r, msg) => xml += ((GuiXmlPageMessage)msg).Xml
                 };
-                ((GUICommVehicleIdContext)context).Proto.SendQuick(GuiCommand.Ack(GuiMessageCategory.S, 10));
+                ((GUICommVehicleIdContext)context).Proto.SendQuick(GuiCommand.Ack(GuiMessageCategory.S, GuiCommand.ReadVehicleInformation.Function));
             }
             //  This command is also superfluous according to the actual Snap-On Tuner dump.
             yield return new AtomicCommand
             {
                 Command = _ => new NopCommand(),
                 Result = ExpectedType.Is<GuiFunctionCompleteMessage>(),
-                OnExpectedResult = (a, msg) => ((GUICommVehicleIdContext)context).Proto.SendQuick(GuiCommand.Ack(GuiMessageCategory.S, 10))
+                OnExpectedResult = (a, msg) => ((GUICommVehicleIdContext)context).Proto.SendQuick(GuiCommand.Ack(GuiMessageCategory.S, GuiCommand.ReadVehicleInformation.Function))
             };
             MemoryStream ms = new MemoryStream();
             XmlTextWriter tw = new XmlTextWriter(ms, Encoding.Unicode);
