@@ -156,7 +156,7 @@ namespace Devices.Communication.Selsania.Toolkit
                             if (msg is BootLoaderMessage)
                             {
                                 Context.BootloaderMode = true;
-                                return 0;
+                                return CommandResult.Success;
                             }
 
                             if (msg is GuiMessage)
@@ -165,7 +165,7 @@ namespace Devices.Communication.Selsania.Toolkit
                                 if (gmsg.Type2 == 0x55FF)
                                     return CommandResult.NonFatalFail;
                                 else
-                                    return 0;
+                                    return CommandResult.Success;
                             }
 
                             return result;
@@ -191,13 +191,13 @@ namespace Devices.Communication.Selsania.Toolkit
                         var gmsg = (GuiMessage)msg;
                         switch (result)
                         {
-                            case 0:
+                            case CommandResult.Success:
                                 // An acknowledgement only counts as success when Type1 is 7, which
                                 // is the same value the serial-mode check above uses.
                                 if (0x07 == gmsg.Type1)
                                 {
                                     Context.SerialMode = true;
-                                    return 0;
+                                    return CommandResult.Success;
                                 }
                                 return CommandResult.NonFatalFail;
 
@@ -208,7 +208,7 @@ namespace Devices.Communication.Selsania.Toolkit
                                 {
                                     Log.Diag("dev_tkit2", "EnsureSerial: GUI Error spam detected.");
                                     repeatMethod = true;
-                                    return 0;
+                                    return CommandResult.Success;
                                 }
                                 return result;
 
@@ -234,24 +234,24 @@ namespace Devices.Communication.Selsania.Toolkit
                             Context.BootloaderMode = true;
                             // Accepted, as for the NopCommand above, so the batch goes on and
                             // the caller stops cleanly on BootloaderMode.
-                            return 0;
+                            return CommandResult.Success;
                         }
 
                         if (result == CommandResult.EarlyRetryFail && msg is GuiMessage)
                         {
                             Log.Diag("dev_tkit2", "EnsureSerial: GUI message seen after Serial ping send.");
                             repeatMethod = true;
-                            return 0;
+                            return CommandResult.Success;
                         }
 
                         if (result == CommandResult.Timeout)
                         {
                             Log.Diag("dev_tkit2", "EnsureSerial: No response after Serial ping send, trying again.");
                             repeatMethod = true;
-                            return 0;
+                            return CommandResult.Success;
                         }
 
-                        if (0 == result)
+                        if (result == CommandResult.Success)
                             Context.SerialMode = true;
 
                         return result;
