@@ -1,4 +1,5 @@
 using Common;
+using Devices.Communication.Protocol;
 
 namespace Devices.Communication.Selsania.Protocol
 {
@@ -57,7 +58,7 @@ namespace Devices.Communication.Selsania.Protocol
 
         public static int WritePacketHeaderToBuffer(byte[] Dest, ushort MessageIndex, GuiMessageCategory MessageType, ushort Function, ushort SubFunction, ushort PayloadLength)
         {
-            Dest[0] = 0xB5;
+            Dest[0] = (byte)ProtocolMagicBytes.GuiHeader;
             Dest.WriteBigEndianShort(MESSAGE_INDEX_OFFSET, MessageIndex);
             Dest[PACKET_CATEGORY_OFFSET] = (byte)MessageType;
             Dest.WriteBigEndianShort(PACKET_TYPE1_OFFSET, Function);

@@ -144,10 +144,10 @@ namespace Devices.Communication.Selsania.Toolkit
                                 devCRC += ctx.RawData[i];
                             }
                             ToolkitLogging.Log.Diag("dev_tkit", string.Format("EEPROM CRC:Device={0}, Host={1}", ((UShortMessage) msg).ID, devCRC));
-                            byte ackByte = devCRC == ((UShortMessage) msg).ID ? (byte) 120 : (byte) 130;
+                            byte ackByte = devCRC == ((UShortMessage) msg).ID ? (byte)ProtocolMagicBytes.ACK : (byte) 130;
                             ctx.Proto.SendQuick(SerialCommand.Empty.AndVal(ackByte));
                             ackString = Encoding.UTF8.GetString(new [] { ackByte });
-                            if (ackByte != 120)
+                            if (ackByte != (byte)ProtocolMagicBytes.ACK)
                                 throw new ProtocolException(string.Format("EEPROM CRC failed: Device={0}, Host={1}", ((UShortMessage) msg).ID, devCRC));
 
                             byte[] decrypted;

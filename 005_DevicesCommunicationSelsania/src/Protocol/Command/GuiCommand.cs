@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Text;
+using Devices.Communication.Protocol;
 using Devices.Communication.Protocol.Command;
 using Common;
 using Devices.Communication.Selsania.Protocol.Message;
@@ -160,7 +161,7 @@ namespace Devices.Communication.Selsania.Protocol.Command
         {
             // Rejects any packet that does not start with the B5 sync byte, before any header
             // field is read.
-            if (fromPacket[0] != 0xB5)
+            if (fromPacket[0] != (byte)ProtocolMagicBytes.GuiHeader)
                 throw new GuiMessageFormatException("Packet does not begin with B5!");
             Category = (GuiMessageCategory)fromPacket[GuiHelper.PACKET_CATEGORY_OFFSET];
             Function = fromPacket.ReadBigEndianShort(GuiHelper.PACKET_TYPE1_OFFSET);

@@ -1,3 +1,4 @@
+using Devices.Communication.Protocol;
 using Devices.Communication.Protocol.Message;
 
 namespace Devices.Communication.Selsania.Protocol.Message
@@ -15,12 +16,12 @@ namespace Devices.Communication.Selsania.Protocol.Message
         /// The default acknowledgment byte is 0x78, and a caller may replace it before checking.
         /// </summary>
         public SerialAckMessage() : base(new byte[1]){
-            AckCharacter = 0x78;
+            AckCharacter = (byte)ProtocolMagicBytes.ACK;
         }
 
         public SerialAckMessage(byte[] buffer) : base(buffer)
         {
-            AckCharacter = 0x78;
+            AckCharacter = (byte)ProtocolMagicBytes.ACK;
         }
 
         public bool Pass

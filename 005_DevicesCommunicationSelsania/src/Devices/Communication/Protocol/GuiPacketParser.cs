@@ -69,7 +69,7 @@ namespace Devices.Communication.Protocol
 
             // A leading 0xB5 marks a standard packet. Anything else is tried as DAQ; if that
             // fails, it is unread and null is returned.
-            var isStandard = head[0] == 0xB5;
+            var isStandard = head[0] == (byte)ProtocolMagicBytes.GuiHeader;
             if (!isStandard)
             {
                 var daq = ParseDaq(device, head, bytes);
@@ -172,7 +172,7 @@ namespace Devices.Communication.Protocol
             {
                 byte[] header = new byte[12];
                 var read = device.Read(header, 0, 12);
-                if (read >= 4 && header[0] == 0xB5)
+                if (read >= 4 && header[0] == (byte)ProtocolMagicBytes.GuiHeader)
                 {
                     var validHeaders = new byte[] {0x46, 0x53, 0x4D, 0x45, 0x50};//F-Flash, S-Read,M-mem,E-erase,P-poke
                     if (validHeaders.Contains(header[3]))
@@ -216,7 +216,7 @@ namespace Devices.Communication.Protocol
             while (remainingSpace() > 0)
             {
                 int oldOffset = offset;
-                if (bytes[offset] == 0xB5)
+                if (bytes[offset] == (byte)ProtocolMagicBytes.GuiHeader)
                 {
                     var payloadLength = GuiHelper.ParsePayloadLength(bytes, offset, remainingSpace());
                     if (payloadLength != null)
@@ -301,7 +301,7 @@ namespace Devices.Communication.Protocol
             // is not found here.
             for (int i = 0; i < read-3; i++)
             {
-                if ((header[i] == 0xB5 && validHeaders.Contains(header[i + 3]))||(header[i]=='D' && header[i+1] =='A'))
+                if ((header[i] == (byte)ProtocolMagicBytes.GuiHeader && validHeaders.Contains(header[i + 3]))||(header[i]=='D' && header[i+1] =='A'))
                 {
                     // Leaves the stream on the packet start, dropping the garbage bytes before it.
                     device.Seek(-(read - i), SeekOrigin.Current);
