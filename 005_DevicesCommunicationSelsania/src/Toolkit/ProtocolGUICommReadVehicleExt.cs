@@ -43,7 +43,7 @@ namespace Devices.Communication.Selsania.Toolkit
         /// </summary>
         static IEnumerator<AtomicCommand> ReadVehicleIterator(object context)
         {
-            GUICommReadVehicleContext gUICommReadVehicleContext = (GUICommReadVehicleContext)context;
+            GUICommReadVehicleContext ctx = (GUICommReadVehicleContext)context;
             AtomicCommand Step1 = new AtomicCommand()
             {
                 Command = (dummy) => GuiCommand.ReadVehicle,
@@ -80,15 +80,15 @@ namespace Devices.Communication.Selsania.Toolkit
                         // The loop condition reads this value, so it must be set here before the
                         // iterator resumes.
                         completionPercent = ackMessage.PercentComplete;
-                        gUICommReadVehicleContext.CompletionPercent = completionPercent;
+                        ctx.CompletionPercent = completionPercent;
                         // The callback runs on every progress update, so callers see it several
                         // times with IsComplete still false.
-                        gUICommReadVehicleContext.Callback(gUICommReadVehicleContext);
+                        ctx.Callback(ctx);
                     }
                 };
                 yield return Step2;
 
-                var lastMessage = gUICommReadVehicleContext.Proto.MostRecentMessage;
+                var lastMessage = ctx.Proto.MostRecentMessage;
             };
             // The longer 30-second wait and higher junk tolerance give the device time to finish
             // after reporting 100 percent.
@@ -101,14 +101,14 @@ namespace Devices.Communication.Selsania.Toolkit
                 {
                     // The ack code 0x0002 is specific to read vehicle; the other sequences send
                     // their own codes.
-                    gUICommReadVehicleContext.Proto.SendQuick(GuiCommand.Ack(GuiMessageCategory.Mode, GuiCommand.ReadVehicle.Function));
-                    gUICommReadVehicleContext.IsComplete = true;
+                    ctx.Proto.SendQuick(GuiCommand.Ack(GuiMessageCategory.Mode, GuiCommand.ReadVehicle.Function));
+                    ctx.IsComplete = true;
                 }
             };
             yield return Step3;
             // Final callback with IsComplete set; on failure the error handler calls back instead
             // and this line is not reached.
-            gUICommReadVehicleContext.Callback(gUICommReadVehicleContext);
+            ctx.Callback(ctx);
         }        
         #endregion
 

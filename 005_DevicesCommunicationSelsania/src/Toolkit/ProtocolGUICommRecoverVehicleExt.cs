@@ -45,7 +45,7 @@ namespace Devices.Communication.Selsania.Toolkit
 
         static IEnumerator<AtomicCommand> RecoverVehicleIterator(object context)
         {
-            GUICommRecoverVehicleContext gUICommRecoverVehicleContext = (GUICommRecoverVehicleContext)context;
+            GUICommRecoverVehicleContext ctx = (GUICommRecoverVehicleContext)context;
             AtomicCommand Step1 = new AtomicCommand()
             {
                 Command = (dummy) => GuiCommand.RecoverVehicle,
@@ -68,8 +68,8 @@ namespace Devices.Communication.Selsania.Toolkit
                         // The cast depends on Result having matched GuiPercentCompleteMessage, so
                         // the two must be changed together.
                         completionPercent = ((GuiPercentCompleteMessage)msg).PercentComplete;
-                        gUICommRecoverVehicleContext.CompletionPercent = completionPercent;
-                        gUICommRecoverVehicleContext.Callback(gUICommRecoverVehicleContext);
+                        ctx.CompletionPercent = completionPercent;
+                        ctx.Callback(ctx);
                     }
                 };
                 yield return Step2;
@@ -84,12 +84,12 @@ namespace Devices.Communication.Selsania.Toolkit
                 OnExpectedResult = delegate(CommandResult dummy, ProtocolMessage msg)
                 {
                     // Ack code 0x0006 is specific to recover vehicle.
-                    gUICommRecoverVehicleContext.Proto.SendQuick(GuiCommand.Ack(GuiMessageCategory.Mode, GuiCommand.RecoverVehicle.Function));
-                    gUICommRecoverVehicleContext.IsComplete = true;
+                    ctx.Proto.SendQuick(GuiCommand.Ack(GuiMessageCategory.Mode, GuiCommand.RecoverVehicle.Function));
+                    ctx.IsComplete = true;
                 }
             };
             yield return Step3;
-            gUICommRecoverVehicleContext.Callback(gUICommRecoverVehicleContext);
+            ctx.Callback(ctx);
         }        
         #endregion
 

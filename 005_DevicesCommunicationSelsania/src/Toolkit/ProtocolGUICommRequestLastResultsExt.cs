@@ -42,7 +42,7 @@ namespace Devices.Communication.Selsania.Toolkit
         /// </summary>
         static IEnumerator<AtomicCommand> RequestLastResultsIterator(object context)
         {
-            GUICommRequestLastResultsContext gUICommRequestLastResultsContext = (GUICommRequestLastResultsContext)context;
+            GUICommRequestLastResultsContext ctx = (GUICommRequestLastResultsContext)context;
             AtomicCommand Step1 = new AtomicCommand()
             {
                 Command = (dummy) => GuiCommand.ReadDongleLastFunctionAndResult,
@@ -61,9 +61,9 @@ namespace Devices.Communication.Selsania.Toolkit
                     // zero.
                     if(result == CommandResult.Success)
                     {
-                        gUICommRequestLastResultsContext.LastFunction = ((GuiLastResultsMessage)msg).LastFunctionRan;
-                        gUICommRequestLastResultsContext.LastSubFunction = ((GuiLastResultsMessage)msg).LastSubfunction;
-                        gUICommRequestLastResultsContext.LastResult = ((GuiLastResultsMessage)msg).LastResult;
+                        ctx.LastFunction = ((GuiLastResultsMessage)msg).LastFunctionRan;
+                        ctx.LastSubFunction = ((GuiLastResultsMessage)msg).LastSubfunction;
+                        ctx.LastResult = ((GuiLastResultsMessage)msg).LastResult;
                     }
                 }
             };
@@ -93,13 +93,13 @@ namespace Devices.Communication.Selsania.Toolkit
                 {
                     // The device's reply is acknowledged again with the same 0x000B code to close
                     // the exchange.
-                    gUICommRequestLastResultsContext.Proto.SendQuick(GuiCommand.Ack(GuiMessageCategory.Mode, GuiCommand.ReadDongleLastFunctionAndResult.Function));
+                    ctx.Proto.SendQuick(GuiCommand.Ack(GuiMessageCategory.Mode, GuiCommand.ReadDongleLastFunctionAndResult.Function));
                 }
             };
             yield return Step3;
             // Single final callback; unlike the other sequences there are no progress calls and no
             // IsComplete flag.
-            gUICommRequestLastResultsContext.Callback(gUICommRequestLastResultsContext);
+            ctx.Callback(ctx);
         }        
         #endregion
 

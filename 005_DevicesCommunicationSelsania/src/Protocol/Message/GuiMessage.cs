@@ -18,10 +18,10 @@ namespace Devices.Communication.Selsania.Protocol.Message
         /// </summary>
         public static readonly ushort GUI_MESSAGE_CODE_SLEEP = GuiCommand.PutDongleIntoSleepMode.Function;
 
-        public string Category { get { return lt(4) ? string.Empty : Encoding.UTF8.GetString(RawContent, GuiHelper.PACKET_CATEGORY_OFFSET, 1); } }
-        public ushort Type1 { get { return lt(6) ? (ushort)0 : RawContent.ReadBigEndianShort(GuiHelper.PACKET_TYPE1_OFFSET); } }
-        public ushort Type2 { get { return lt(8) ? (ushort)0 : RawContent.ReadBigEndianShort(GuiHelper.PACKET_TYPE2_OFFSET); } }
-        public ushort PayloadLength { get { return lt(GuiHelper.PAYLOAD_LENGTH_OFFSET + 2) ? (ushort)0 : RawContent.ReadBigEndianShort(GuiHelper.PAYLOAD_LENGTH_OFFSET); } }
+        public string Category { get { return IsShorterThan(4) ? string.Empty : Encoding.UTF8.GetString(RawContent, GuiHelper.PACKET_CATEGORY_OFFSET, 1); } }
+        public ushort Type1 { get { return IsShorterThan(6) ? (ushort)0 : RawContent.ReadBigEndianShort(GuiHelper.PACKET_TYPE1_OFFSET); } }
+        public ushort Type2 { get { return IsShorterThan(8) ? (ushort)0 : RawContent.ReadBigEndianShort(GuiHelper.PACKET_TYPE2_OFFSET); } }
+        public ushort PayloadLength { get { return IsShorterThan(GuiHelper.PAYLOAD_LENGTH_OFFSET + 2) ? (ushort)0 : RawContent.ReadBigEndianShort(GuiHelper.PAYLOAD_LENGTH_OFFSET); } }
 
         /// <summary>
         /// A payload length of 20 gives an expected length of 32 bytes.
@@ -45,7 +45,7 @@ namespace Devices.Communication.Selsania.Protocol.Message
                 base.VirtualToString());
         }
 
-        protected bool lt(int bytes)
+        protected bool IsShorterThan(int bytes)
         {
             return (RawContent == null) || RawContent.Length < bytes;
         }

@@ -119,7 +119,7 @@ namespace Devices.Communication.Selsania.Toolkit.DataAcquisition
 
         static IEnumerator<AtomicCommand> QueryPidsAndGroupsSequence(object context)
         {
-            var c = (QuerySAEPidsAndOEMGroupContext)context;
+            var ctx = (QuerySAEPidsAndOEMGroupContext)context;
             var req = new AtomicCommand()
                 {
                     Command = _ => GuiCommand.DAQRequestAvailablePIDs.Timeout(100000),
@@ -156,7 +156,7 @@ namespace Devices.Communication.Selsania.Toolkit.DataAcquisition
                     },
                     OnExpectedResult = (result, msg) =>
                     {
-                        c.PidsRaw = new ArraySegment<byte>(msg.RawContent, 0x0A, 12).ToArray();
+                        ctx.PidsRaw = new ArraySegment<byte>(msg.RawContent, 0x0A, 12).ToArray();
 
                         uint SAEPids1, SAEPids2, SAEPids3, OEMGroupId;
                         // Fields are read big-endian from RawContent: three uints at 0x0A, 0x0E
@@ -166,7 +166,7 @@ namespace Devices.Communication.Selsania.Toolkit.DataAcquisition
                         SAEPids2 = msg.RawContent.ReadBigEndianUInt(0x0E);
                         SAEPids3 = msg.RawContent.ReadBigEndianUInt(0x12);
                         OEMGroupId = msg.RawContent.ReadBigEndianShort(0x16);
-                        c.Pids = new AvailablePidsField()
+                        ctx.Pids = new AvailablePidsField()
                         {
                             SAEPids1 = SAEPids1,
                             SAEPids2 = SAEPids2,
@@ -184,11 +184,11 @@ namespace Devices.Communication.Selsania.Toolkit.DataAcquisition
             yield return req;
 
             // Acknowledge
-            c.Proto.SendQuick(GuiCommand.Ack(category,
+            ctx.Proto.SendQuick(GuiCommand.Ack(category,
                                                               type));
 
             // Success path: Pids and PidsRaw have been filled by the reply handler.
-            c.Callback(c);
+            ctx.Callback(ctx);
         }
     }
 }

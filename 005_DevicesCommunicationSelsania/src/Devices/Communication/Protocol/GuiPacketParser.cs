@@ -144,11 +144,11 @@ namespace Devices.Communication.Protocol
                 message.BytesReadFromStream = bytesToRead;
                 Buffer.BlockCopy(header, 0, message.RawContent, 0, bytesToRead);
 
-                var l = (int)device.Length;
-                if (message.IsPartial && l > 0)
+                var bytesQueued = (int)device.Length;
+                if (message.IsPartial && bytesQueued > 0)
                 {
                     int remaining = message.RawContent.Length - message.BytesReadFromStream;
-                    int bytesNeeded = Math.Min(remaining, l);
+                    int bytesNeeded = Math.Min(remaining, bytesQueued);
                     int bytesRead = device.Read(message.RawContent, message.BytesReadFromStream, bytesNeeded);
                     message.BytesReadFromStream += bytesRead;
                     return message;
