@@ -119,27 +119,27 @@ namespace Devices.Communication.Selsania.Protocol
             this.OmitBuffersInToString = true;
         }
 
-        public SerialCommand AndVal(ushort pred)
+        public SerialCommand AndVal(ushort value)
         {
             if (Arguments == null) Arguments = new List<Tuple<int, uint, byte[]>>();
-            Arguments.Add(Tuple.Create(2, (uint)pred, (byte[])null));
+            Arguments.Add(Tuple.Create(2, (uint)value, (byte[])null));
             return this;
         }
 
-        public SerialCommand AndVal(uint pred, int bytes)
+        public SerialCommand AndVal(uint value, int bytes)
         {
             // Only a three-byte width is accepted here; any other width is ignored and nothing is
             // added.
             if (bytes != 3) return this;
             if (Arguments == null) Arguments = new List<Tuple<int, uint, byte[]>>();
-            Arguments.Add(Tuple.Create(3, pred, (byte[])null));
+            Arguments.Add(Tuple.Create(3, value, (byte[])null));
             return this;
         }
 
-        public SerialCommand AndVal(byte pred)
+        public SerialCommand AndVal(byte value)
         {
             if (Arguments == null) Arguments = new List<Tuple<int, uint, byte[]>>();
-            Arguments.Add(Tuple.Create(1, (uint)pred, (byte[])null));
+            Arguments.Add(Tuple.Create(1, (uint)value, (byte[])null));
             return this;
         }
 

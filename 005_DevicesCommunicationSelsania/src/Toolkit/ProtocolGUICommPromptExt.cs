@@ -55,7 +55,7 @@ namespace Devices.Communication.Selsania.Toolkit
             proto.ModeHint = 1;
             // On failure a missing exception is replaced by one naming the failed command, so the
             // callback always sees a non-null Ex.
-            proto.RunCommandList(AckpromptMessageSender, context, _ => true, (failedCmd, ex) =>
+            proto.RunCommandList(AckPromptMessageSender, context, _ => true, (failedCmd, ex) =>
             {
                 if (ex == null)
                     ex = new CommandBatchException(failedCmd);
@@ -64,7 +64,7 @@ namespace Devices.Communication.Selsania.Toolkit
             });
         }
 
-        private static IEnumerator<AtomicCommand> AckpromptMessageSender(object context)
+        private static IEnumerator<AtomicCommand> AckPromptMessageSender(object context)
         {
             var Context = (GUICommPromptContext) context;
             // The prompt type is sent as a ushort and later compared with the reply's Type1, so

@@ -112,9 +112,9 @@ namespace Devices.Communication.Selsania.Toolkit
         private static IEnumerator<AtomicCommand> EnsureSerial(HandshakeContext Context, int reentrancyCount, bool serialRequestSent)
         {
             bool repeatMethod = false;
-            var mostRecentIsGui = Context.Proto.MostRecentMessage as GuiMessage;
+            var mostRecentGui = Context.Proto.MostRecentMessage as GuiMessage;
             Log.Diag("dev_tkit2", "EnsureSerial: Begin (reentrancyCount={0}{1})", reentrancyCount, reentrancyCount > 3 ? ", last chance!" : "");
-            Log.Diag("dev_tkit2", "EnsureSerial: mostRecentIsGui={0}", mostRecentIsGui != null);
+            Log.Diag("dev_tkit2", "EnsureSerial: mostRecentIsGui={0}", mostRecentGui != null);
             // A bootloader message ends the check before anything is sent. The caller tests
             // BootloaderMode ahead of SerialMode.
             if (Context.Proto.MostRecentMessage is BootLoaderMessage)
@@ -122,9 +122,8 @@ namespace Devices.Communication.Selsania.Toolkit
                 Context.BootloaderMode = true;
                 yield break;
             }
-            else if (mostRecentIsGui != null)
+            else if (mostRecentGui != null)
             {
-                var mostRecentGui = mostRecentIsGui;
                 var errorGuard = ToolkitHelpers.ErrorGuard(Context.Proto);
                 if (errorGuard != null)
                     yield return errorGuard;

@@ -137,18 +137,18 @@ namespace Devices.Communication.Selsania.Toolkit
                     {
                         if (firstCrcLoop)
                         {
-                            ushort devCRC = 0;
+                            ushort hostCrc = 0;
                             var len = ctx.RawData.Length;
                             for (int i = 0; i < len; ++i)
                             {
-                                devCRC += ctx.RawData[i];
+                                hostCrc += ctx.RawData[i];
                             }
-                            ToolkitLogging.Log.Diag("dev_tkit", string.Format("EEPROM CRC:Device={0}, Host={1}", ((UShortMessage) msg).ID, devCRC));
-                            byte ackByte = devCRC == ((UShortMessage) msg).ID ? (byte)ProtocolMagicBytes.ACK : (byte) 130;
+                            ToolkitLogging.Log.Diag("dev_tkit", string.Format("EEPROM CRC:Device={0}, Host={1}", ((UShortMessage) msg).ID, hostCrc));
+                            byte ackByte = hostCrc == ((UShortMessage) msg).ID ? (byte)ProtocolMagicBytes.ACK : (byte) 130;
                             ctx.Proto.SendQuick(SerialCommand.Empty.AndVal(ackByte));
                             ackString = Encoding.UTF8.GetString(new [] { ackByte });
                             if (ackByte != (byte)ProtocolMagicBytes.ACK)
-                                throw new ProtocolException(string.Format("EEPROM CRC failed: Device={0}, Host={1}", ((UShortMessage) msg).ID, devCRC));
+                                throw new ProtocolException(string.Format("EEPROM CRC failed: Device={0}, Host={1}", ((UShortMessage) msg).ID, hostCrc));
 
                             byte[] decrypted;
                             if (ctx.Decrypt != null)

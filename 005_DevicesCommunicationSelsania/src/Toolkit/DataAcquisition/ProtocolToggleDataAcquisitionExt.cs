@@ -49,10 +49,10 @@ namespace Devices.Communication.Selsania.Toolkit.DataAcquisition
                                                            // Only a well-formed GuiAckMessage is forced to
                                                            // Accepted. A malformed ack, or any other message,
                                                            // keeps the default result.
-                                                           var pingResponse = msg as GuiAckMessage;
-                                                           if (pingResponse != null)
+                                                           var ack = msg as GuiAckMessage;
+                                                           if (ack != null)
                                                            {
-                                                               return pingResponse.IsWellFormed() ? CommandResult.Accepted : result;
+                                                               return ack.IsWellFormed() ? CommandResult.Accepted : result;
                                                            }
 
                                                            // Default behavior
