@@ -82,10 +82,6 @@ namespace Devices.Communication.Selsania.Toolkit
 		static System.Collections.Generic.IEnumerator<global::Devices.Communication.Protocol.AtomicCommand> SetFileSlotsIterator(object context)
 		{
 			global::Devices.Communication.Protocol.AtomicCommand resultGuiErrorCode;
-		    global::Devices.Communication.Protocol.AtomicCommand resultWriteFileSlotsResponse;
-		    global::Devices.Communication.Protocol.AtomicCommand resultXMLHeaderResponse;
-		    global::Devices.Communication.Protocol.AtomicCommand resultXMLPageResponse;
-		    global::Devices.Communication.Protocol.AtomicCommand resultGuiFunctionComplete;
 
 			// Cached on the first page so that every page command shares one recovery delegate
 			// instead of allocating a new one per page.
@@ -113,7 +109,7 @@ namespace Devices.Communication.Selsania.Toolkit
 				yield return resultGuiErrorCode;
 
 			// Announce the file slot data
-			yield return resultWriteFileSlotsResponse = 
+			yield return
 			    new AtomicCommand() { Command = _ => GuiCommand.WriteSelectedFileSlots(length).Timeout(10000)
 			            , JunkMessageTolerance = 0x04
 			            , Result = ExpectedType.Is<GuiAckMessage>()
@@ -141,7 +137,7 @@ namespace Devices.Communication.Selsania.Toolkit
 			BinaryHelper.WriteBigEndianShort(payload, 6, 0x1000);
 
 			// Send new image initial command
-			yield return resultXMLHeaderResponse = 
+			yield return
 			    new AtomicCommand() { Command = _ => GuiCommand.XMLHeaderMessage(0x10, payload).Timeout(10000)
 			            , JunkMessageTolerance = 5
 			            , Result = ExpectedType.Is<GuiAckMessage>()
@@ -175,7 +171,7 @@ namespace Devices.Communication.Selsania.Toolkit
 				System.Buffer.BlockCopy(xmlBytes, pos, xmlPage, 0, xmlPage.Length);
 				pos += xmlPage.Length;
 
-				yield return resultXMLPageResponse = 
+				yield return
 				    new AtomicCommand() { Command = _ => GuiCommand.XMLPageMessage(0x10, pageCount, xmlPage).Timeout(10000)
 				            , JunkMessageTolerance = 0x04
 				            , Result = ExpectedType.Is<GuiAckMessage>()
@@ -196,7 +192,7 @@ namespace Devices.Communication.Selsania.Toolkit
 			}
 
 			// All data written
-		    yield return resultGuiFunctionComplete = 
+		    yield return
 				new AtomicCommand() { Command = _ => new NopCommand().Timeout(10000)
 			            , JunkMessageTolerance = 5
 			            , Result = ExpectedType.Is<GuiFunctionCompleteMessage>()

@@ -73,9 +73,6 @@ namespace Devices.Communication.Selsania.Toolkit
 		static System.Collections.Generic.IEnumerator<global::Devices.Communication.Protocol.AtomicCommand> SetOptionsIterator(object context)
 		{
 			global::Devices.Communication.Protocol.AtomicCommand resultGuiErrorCode;
-		    global::Devices.Communication.Protocol.AtomicCommand resultXMLHeaderResponse;
-		    global::Devices.Communication.Protocol.AtomicCommand resultXMLPageResponse;
-		    global::Devices.Communication.Protocol.AtomicCommand resultGuiAck;
 
 			var Context = (GUICommSetOptionsContext)context;
 			var length = new byte[4];
@@ -96,7 +93,7 @@ namespace Devices.Communication.Selsania.Toolkit
 				yield return resultGuiErrorCode;
 
 			// Announce the option settings
-			yield return resultXMLHeaderResponse = 
+			yield return
 			    new AtomicCommand() { Command = _ => GuiCommand.WriteSelectedVehicleOptionSettings(length)
 			            , JunkMessageTolerance = 0x02
 			            , Result = ExpectedType.Is<GuiAckMessage>()
@@ -109,7 +106,7 @@ namespace Devices.Communication.Selsania.Toolkit
 			BinaryHelper.WriteBigEndianShort(payload, 6, 0x1000);
 
 			// Send new image initial command
-			yield return resultGuiAck = 
+			yield return
 			    new AtomicCommand() { Command = _ => GuiCommand.XMLHeaderMessage(0x0D, payload)
 			            , JunkMessageTolerance = 0x02
 			            , Result = ExpectedType.Is<GuiAckMessage>()
@@ -131,7 +128,7 @@ namespace Devices.Communication.Selsania.Toolkit
 				System.Buffer.BlockCopy(xmlBytes, pos, xmlPage, 0, xmlPage.Length);
 				pos += xmlPage.Length;
 
-				yield return resultXMLPageResponse = 
+				yield return
 				    new AtomicCommand() { Command = _ => GuiCommand.XMLPageMessage(0x0D, pageCount, xmlPage)
 				            , JunkMessageTolerance = 0x02
 				            , Result = ExpectedType.Is<GuiAckMessage>()
@@ -139,7 +136,7 @@ namespace Devices.Communication.Selsania.Toolkit
 			}
 
 			// All data written
-		    yield return resultGuiAck = 
+		    yield return
 				new AtomicCommand() { Command = _ => new NopCommand()
 			            , JunkMessageTolerance = 5
 			            , Result = ExpectedType.Is<GuiMessage>()
