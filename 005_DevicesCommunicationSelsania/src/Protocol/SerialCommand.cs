@@ -214,14 +214,11 @@ namespace Devices.Communication.Selsania.Protocol
                         switch (arg.Item1)
                         {
                             case 1:
-                                byte b1 = (byte)(arg.Item2 & 0xFF);
-                                sb.Append(string.Format("{1}{0:X}", b1, sep)); break;
+                                sb.Append(string.Format("{1}{0:X}", (byte)(arg.Item2 & 0xFF), sep)); break;
                             case 2:
-                                ushort b2 = (ushort)(arg.Item2 & 0xFFFF);
-                                sb.Append(string.Format("{1}{0:X}", b2, sep)); break;
+                                sb.Append(string.Format("{1}{0:X}", (ushort)(arg.Item2 & 0xFFFF), sep)); break;
                             case 3:
-                                uint b3 = arg.Item2 & 0xFFFFFF;
-                                sb.Append(string.Format("{1}{0:X}", b3, sep)); break;
+                                sb.Append(string.Format("{1}{0:X}", arg.Item2 & 0xFFFFFF, sep)); break;
                         }
                     }
                     // Sets the separator after the first argument so a command with no text still

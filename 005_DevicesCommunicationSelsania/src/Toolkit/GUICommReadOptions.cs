@@ -96,26 +96,19 @@ namespace Devices.Communication.Selsania.Toolkit
             {
                 // 1.  Instruct the vehicle to transmit its options.
                 {
-                    AtomicCommand cmd = null;
-
-
-                    cmd = new AtomicCommand
+                    yield return new AtomicCommand
                     {
                         Command = _ => GuiCommand.ReadVehicleOptionsAndSettings,
                         JunkMessageTolerance = 2,
                         Result = ExpectedType.Is<GuiAckMessage>()
                     };
-                    yield return cmd;
                 }
 
                 // 2.  Receive the number of XML pages in the options output, then receive and assemble the full xml.
                 {
-                    AtomicCommand cmdXmlHdr = null;
-
-
                     // The header can lag behind the request, so this wait is longer and allows
                     // more stray messages than the other steps.
-                    cmdXmlHdr = new AtomicCommand
+                    yield return new AtomicCommand
                     {
                         Command = _ => new NopCommand().Timeout(10000),
                         JunkMessageTolerance = 4,
@@ -128,9 +121,7 @@ namespace Devices.Communication.Selsania.Toolkit
                             }
                         }
                     };
-                    yield return cmdXmlHdr;
 
-                    AtomicCommand cmdXmlPage = null;
                     // The bound is read only after the header command finishes; without a header
                     // the count stays zero and the XML stays empty.
                     for (int i = 0; i < numXmlPages; i++)
@@ -138,7 +129,7 @@ namespace Devices.Communication.Selsania.Toolkit
                         // Acknowledging the header requests the first page; each later page
                         // follows the acknowledgement sent after the previous one, so a no-op
                         // suffices there.
-                        cmdXmlPage = new AtomicCommand
+                        yield return new AtomicCommand
                         {
                             Command = _ => i == 0
                                 ? (ProtocolCommand)GuiCommand.Ack(GuiMessageCategory.XML, GuiCommand.ReadVehicleOptionsAndSettings.Function)
@@ -153,7 +144,6 @@ namespace Devices.Communication.Selsania.Toolkit
                                 }
                             }
                         };
-                        yield return cmdXmlPage;
 
                         // Every page needs an acknowledgement before the device moves on; this
                         // uses the same category and code as the header acknowledgement above.
@@ -163,12 +153,9 @@ namespace Devices.Communication.Selsania.Toolkit
 
                 // 3.  Wait for the 'function complete' GUI message and acknowledge it.
                 {
-                    AtomicCommand cmd = null;
-
-
                     // Recovery is allowed here, so a missing function complete message does not
                     // discard pages already collected.
-                    cmd = new AtomicCommand
+                    yield return new AtomicCommand
                     {
                         Command = _ => new NopCommand(),
                         Result = ExpectedType.Is<GuiFunctionCompleteMessage>(),
@@ -178,8 +165,6 @@ namespace Devices.Communication.Selsania.Toolkit
                         },
                         RecoverOnFailure = (result, msg) => true
                     };
-
-                    yield return cmd;
                 }
 
                 // process the xml

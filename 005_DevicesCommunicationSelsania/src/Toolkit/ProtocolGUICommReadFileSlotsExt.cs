@@ -92,26 +92,19 @@ namespace Devices.Communication.Selsania.Toolkit
             {
                 // 1.  Instruct the device to transmit its file slots.
                 {
-                    AtomicCommand cmd = null;
-
-
-                    cmd = new AtomicCommand
+                    yield return new AtomicCommand
                     {
                         Command = _ => GuiCommand.ReadFileSlots,
                         JunkMessageTolerance = 2,
                         Result = ExpectedType.Is<GuiAckMessage>()
                     };
-                    yield return cmd;
                 }
 
                 // 2.  Receive the number of XML pages in the output, then receive and assemble the full xml.
                 {
-                    AtomicCommand cmdXmlHdr = null;
-
-
                     // The header may take a while to arrive after the request, hence the longer
                     // timeout and extra tolerance for unrelated messages.
-                    cmdXmlHdr = new AtomicCommand
+                    yield return new AtomicCommand
                     {
                         Command = _ => new NopCommand().Timeout(10000),
                         JunkMessageTolerance = 4,
@@ -124,9 +117,7 @@ namespace Devices.Communication.Selsania.Toolkit
                             }
                         }
                     };
-                    yield return cmdXmlHdr;
 
-                    AtomicCommand cmdXmlPage = null;
                     // This loop reads numXmlPages only after the header command has completed, so
                     // a header that fails to arrive gives zero pages and empty XML.
                     for (int i = 0; i < numXmlPages; i++)
@@ -134,7 +125,7 @@ namespace Devices.Communication.Selsania.Toolkit
                         // The first page is requested by acknowledging the header; later pages are
                         // prompted by the acknowledgement sent after each page, so only a no-op is
                         // needed here.
-                        cmdXmlPage = new AtomicCommand
+                        yield return new AtomicCommand
                         {
                             Command = _ => i == 0
                                 ? (ProtocolCommand)GuiCommand.Ack(GuiMessageCategory.XML, GuiCommand.ReadFileSlots.Function)
@@ -149,7 +140,6 @@ namespace Devices.Communication.Selsania.Toolkit
                                 }
                             }
                         };
-                        yield return cmdXmlPage;
 
                         // Each page must be acknowledged before the device sends the next one, and
                         // the final acknowledgement precedes the function complete message.
@@ -159,12 +149,9 @@ namespace Devices.Communication.Selsania.Toolkit
 
                 // 3.  Wait for the 'function complete' GUI message and acknowledge it.
                 {
-                    AtomicCommand cmd = null;
-
-
                     // A missing function complete message is tolerated, so the pages already
                     // collected are still processed.
-                    cmd = new AtomicCommand
+                    yield return new AtomicCommand
                     {
                         Command = _ => new NopCommand(),
                         Result = ExpectedType.Is<GuiFunctionCompleteMessage>(),
@@ -174,8 +161,6 @@ namespace Devices.Communication.Selsania.Toolkit
                         },
                         RecoverOnFailure = (result, msg) => true
                     };
-
-                    yield return cmd;
                 }
 
                 // process the xml

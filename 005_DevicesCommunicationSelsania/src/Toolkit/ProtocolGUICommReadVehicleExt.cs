@@ -44,19 +44,18 @@ namespace Devices.Communication.Selsania.Toolkit
         static IEnumerator<AtomicCommand> ReadVehicleIterator(object context)
         {
             GUICommReadVehicleContext ctx = (GUICommReadVehicleContext)context;
-            AtomicCommand Step1 = new AtomicCommand()
+            yield return new AtomicCommand()
             {
                 Command = (dummy) => GuiCommand.ReadVehicle,
                 JunkMessageTolerance = 10,
                 Result = ExpectedType.Is<GuiAckMessage>()
             };
-            yield return Step1;
             double completionPercent = 0;
             // Loops until the device reports 100 or more; a device that never reaches 100 keeps
             // this waiting one 20-second timeout at a time.
             while(completionPercent < 100)
             {
-                AtomicCommand Step2 = new AtomicCommand()
+                yield return new AtomicCommand()
                 {
                     Command = (dummy) => new NopCommand().Timeout(20000),
                     JunkMessageTolerance = 10,
@@ -86,13 +85,12 @@ namespace Devices.Communication.Selsania.Toolkit
                         ctx.Callback(ctx);
                     }
                 };
-                yield return Step2;
 
                 var lastMessage = ctx.Proto.MostRecentMessage;
             };
             // The longer 30-second wait and higher junk tolerance give the device time to finish
             // after reporting 100 percent.
-            AtomicCommand Step3 = new AtomicCommand()
+            yield return new AtomicCommand()
             {
                 Command = (dummy) => new NopCommand().Timeout(30000),
                 JunkMessageTolerance = 20,
@@ -105,7 +103,6 @@ namespace Devices.Communication.Selsania.Toolkit
                     ctx.IsComplete = true;
                 }
             };
-            yield return Step3;
             // Final callback with IsComplete set; on failure the error handler calls back instead
             // and this line is not reached.
             ctx.Callback(ctx);

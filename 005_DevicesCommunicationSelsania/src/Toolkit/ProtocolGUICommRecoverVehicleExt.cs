@@ -46,19 +46,18 @@ namespace Devices.Communication.Selsania.Toolkit
         static IEnumerator<AtomicCommand> RecoverVehicleIterator(object context)
         {
             GUICommRecoverVehicleContext ctx = (GUICommRecoverVehicleContext)context;
-            AtomicCommand Step1 = new AtomicCommand()
+            yield return new AtomicCommand()
             {
                 Command = (dummy) => GuiCommand.RecoverVehicle,
                 JunkMessageTolerance = 2,
                 Result = ExpectedType.Is<GuiAckMessage>()
             };
-            yield return Step1;
             double completionPercent = 0;
             // Unlike read vehicle, each update must already be a GuiPercentCompleteMessage; only
             // four junk messages are tolerated per update.
             while(completionPercent < 100)
             {
-                AtomicCommand Step2 = new AtomicCommand()
+                yield return new AtomicCommand()
                 {
                     Command = (dummy) => new NopCommand().Timeout(20000),
                     JunkMessageTolerance = 4,
@@ -72,11 +71,10 @@ namespace Devices.Communication.Selsania.Toolkit
                         ctx.Callback(ctx);
                     }
                 };
-                yield return Step2;
 
             };
             // The completion wait uses the default timeout, unlike read vehicle's 30-second wait.
-            AtomicCommand Step3 = new AtomicCommand()
+            yield return new AtomicCommand()
             {
                 Command = (dummy) => new NopCommand(),
                 JunkMessageTolerance = 2,
@@ -88,7 +86,6 @@ namespace Devices.Communication.Selsania.Toolkit
                     ctx.IsComplete = true;
                 }
             };
-            yield return Step3;
             ctx.Callback(ctx);
         }        
         #endregion

@@ -43,14 +43,13 @@ namespace Devices.Communication.Selsania.Toolkit
         static IEnumerator<AtomicCommand> RequestLastResultsIterator(object context)
         {
             GUICommRequestLastResultsContext ctx = (GUICommRequestLastResultsContext)context;
-            AtomicCommand Step1 = new AtomicCommand()
+            yield return new AtomicCommand()
             {
                 Command = (dummy) => GuiCommand.ReadDongleLastFunctionAndResult,
                 JunkMessageTolerance = 2,
                 Result = ExpectedType.Is<GuiAckMessage>()
             };
-            yield return Step1;
-            AtomicCommand Step2 = new AtomicCommand()
+            yield return new AtomicCommand()
             {
                 Command = (dummy) => new NopCommand(),
                 JunkMessageTolerance = 2,
@@ -67,10 +66,9 @@ namespace Devices.Communication.Selsania.Toolkit
                     }
                 }
             };
-            yield return Step2;
             // Sends an ack and expects a reply of type 0x55DE; any other GuiMessage fails the
             // batch as a wrong message.
-            AtomicCommand Step3 = new AtomicCommand()
+            yield return new AtomicCommand()
             {
                 Command = (dummy) => GuiCommand.Ack(GuiMessageCategory.Mode, GuiCommand.ReadDongleLastFunctionAndResult.Function),
                 Result = ExpectedType.Is<GuiMessage>(),
@@ -96,7 +94,6 @@ namespace Devices.Communication.Selsania.Toolkit
                     ctx.Proto.SendQuick(GuiCommand.Ack(GuiMessageCategory.Mode, GuiCommand.ReadDongleLastFunctionAndResult.Function));
                 }
             };
-            yield return Step3;
             // Single final callback; unlike the other sequences there are no progress calls and no
             // IsComplete flag.
             ctx.Callback(ctx);

@@ -69,10 +69,9 @@ namespace Devices.Communication.Selsania.Toolkit
 			int numXmlPages = 0;
 			string xml = string.Empty;
 
-			AtomicCommand error_gc;
 			// When ErrorGuard returns a command it runs first, before the menu wizard mode is
 			// entered.
-			error_gc = global::ToolkitHelpers.ErrorGuard( ctx.Proto );
+			AtomicCommand error_gc = global::ToolkitHelpers.ErrorGuard( ctx.Proto );
 			if( error_gc != null )
 			{
 				yield return error_gc;

@@ -48,8 +48,7 @@ namespace Devices.Communication.Protocol
                 return null;
             }
 
-            var message = ParseOneMessage(device, bytesAvailable);
-            return message;
+            return ParseOneMessage(device, bytesAvailable);
         }
 
         public ProtocolMessage ParseAs(Stream inputStream, Type expectedType)
@@ -88,8 +87,7 @@ namespace Devices.Communication.Protocol
             if (head[3] == 'F' || head[3] == 'S' || head[3] == 'E' || head[3] == 'P' || head[3] == 'M')
             {
                 var type = TypeFactory.FindTypeForPacket(head);
-                var message = InstantiateGuiMessage(type, head, bytes);
-                return message;
+                return InstantiateGuiMessage(type, head, bytes);
             }
 
             return null;
