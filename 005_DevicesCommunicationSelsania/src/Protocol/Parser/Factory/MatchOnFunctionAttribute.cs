@@ -21,7 +21,7 @@ namespace Devices.Communication.Selsania.Protocol.Parser.Factory
         {
             // A function of zero clears the function bits and sets bit 40 instead, so it forms a
             // key distinct from any nonzero function.
-            return Function != 0 ? (input | ((ulong)Function << 16)) : ((input & ~0xFFFF0000ul) | 0x10000000000ul);
+            return Function != 0 ? (input | ((ulong)Function << 16)) : ((input & ~0xFFFF0000ul) | BitFields.FUNCTION_FLAG);
         }
     }
 }

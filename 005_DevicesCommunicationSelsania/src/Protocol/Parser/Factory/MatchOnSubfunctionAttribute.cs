@@ -21,7 +21,7 @@ namespace Devices.Communication.Selsania.Protocol.Parser.Factory
         {
             // A subfunction of zero clears those bits and sets bit 41, keeping it separate from
             // the zero-function flag at bit 40.
-            return Subfunction != 0 ? (input | Subfunction) : ((input & ~0xFFFFul) | 0x20000000000ul);
+            return Subfunction != 0 ? (input | Subfunction) : ((input & ~0xFFFFul) | BitFields.SUBFUNCTION_FLAG);
         }
     }
 }
