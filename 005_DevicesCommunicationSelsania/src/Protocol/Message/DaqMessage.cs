@@ -52,7 +52,7 @@ namespace Devices.Communication.Selsania.Protocol.Message
         {
             // The hex payload starts at offset 12 and its length is taken from byte 6; an empty
             // payload adds nothing after the PID.
-            string val = PayloadLength == 0 ? string.Empty : ("," + BitConverter.ToString(RawContent, 12, RawContent[6]).Replace("-", ""));
+            string val = PayloadLength == 0 ? string.Empty : ("," + BitConverter.ToString(RawContent, DaqHelper.DAQ_PAYLOAD_BEGIN, RawContent[DaqHelper.DAQ_PAYLOAD_LENGTH_OFFSET]).Replace("-", ""));
             return string.Format("DA@{0},Md{1},Pid{2}{3}", Timestamp, PidMode, Pid, val);
         }
     }

@@ -11,7 +11,7 @@ namespace Devices.Communication.Selsania.Protocol.Message
         public string Message
         {
             // The text starts at offset 10 and spans PayloadLength bytes, decoded as UTF-8.
-            get { return Encoding.UTF8.GetString(RawContent, 10, PayloadLength); }
+            get { return Encoding.UTF8.GetString(RawContent, GuiHelper.PAYLOAD_BEGIN, PayloadLength); }
         }
 
         public GuiCustomTextMessage() : base(new byte[12], 0)

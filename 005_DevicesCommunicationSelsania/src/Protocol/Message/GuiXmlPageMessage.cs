@@ -11,7 +11,7 @@ namespace Devices.Communication.Selsania.Protocol.Message
         {
             // The text runs from offset 10 and leaves out the last 2 bytes; a 112-byte buffer
             // gives 100 bytes of XML.
-            get { return Encoding.UTF8.GetString(RawContent, 10, RawContent.Length - 12); }
+            get { return Encoding.UTF8.GetString(RawContent, GuiHelper.PAYLOAD_BEGIN, RawContent.Length - GuiHelper.MIN_PACKET_SIZE); }
         }
 
         public GuiXmlPageMessage() : base(new byte[12], 0)

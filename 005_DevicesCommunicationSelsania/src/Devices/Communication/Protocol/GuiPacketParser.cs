@@ -108,7 +108,7 @@ namespace Devices.Communication.Protocol
 
         private int ParsePayload(Stream device, ref byte[] header, int bytesRead)
         {
-            var payloadLength = BinaryHelper.ReadBigEndianShort(header, 8);
+            var payloadLength = BinaryHelper.ReadBigEndianShort(header, GuiHelper.PAYLOAD_LENGTH_OFFSET);
             var bytes = bytesRead;
             if (payloadLength > 0)
             {
@@ -135,7 +135,7 @@ namespace Devices.Communication.Protocol
             if (header != null && header.Length >= 2 && header[0] == 0x44 && header[1] == 0x41)
             {
                 // Byte 6 is the DAQ payload length, so a DAQ packet is 12 to 267 bytes long.
-                int payloadLength = header[6] + 12;
+                int payloadLength = header[DaqHelper.DAQ_PAYLOAD_LENGTH_OFFSET] + DaqHelper.DAQ_HEADER_SIZE;
                 var message =
                     new PartiallyReceivedMessage(new DaqMessage(new byte[payloadLength]));
                 var bytesToRead = Math.Min(bytes, payloadLength);
@@ -219,7 +219,7 @@ namespace Devices.Communication.Protocol
                     var payloadLength = GuiHelper.ParsePayloadLength(bytes, offset, remainingSpace());
                     if (payloadLength != null)
                     {
-                        int packetLength = 12 + payloadLength.Value;
+                        int packetLength = GuiHelper.MIN_PACKET_SIZE + payloadLength.Value;
                         // Only a packet fully inside the buffer can become the kept one. A
                         // trailing partial packet still moves offset past the end, which ends the
                         // loop.
@@ -237,7 +237,7 @@ namespace Devices.Communication.Protocol
                     var payloadLength = DaqHelper.ParsePayloadLength(bytes, offset, remainingSpace());
                     if (payloadLength != null)
                     {
-                        int packetLength = 12 + payloadLength.Value;
+                        int packetLength = DaqHelper.DAQ_HEADER_SIZE + payloadLength.Value;
                         if (remainingSpace() - packetLength >= 0)
                         {
                             last = offset;
