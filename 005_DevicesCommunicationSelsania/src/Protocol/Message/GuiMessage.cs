@@ -39,9 +39,9 @@ namespace Devices.Communication.Selsania.Protocol.Message
         {
             // The payload text is cut to the bytes actually read, so a packet that is still
             // partial does not read past its data.
-            string Payload = PayloadLength == 0 ? string.Empty : UTF8Encoding.UTF8.GetString(RawContent,
+            string payload = PayloadLength == 0 ? string.Empty : Encoding.UTF8.GetString(RawContent,
                 GuiHelper.PAYLOAD_BEGIN, Math.Min(PayloadLength, BytesReadFromStream - GuiHelper.PAYLOAD_BEGIN));
-            return string.Format("{5} => {4}: Fcn {0:X} Sfn {1:X} PLn {2} PL: {3}", Type1, Type2, PayloadLength, Payload, Category,
+            return string.Format("{5} => {4}: Fcn {0:X} Sfn {1:X} PLn {2} PL: {3}", Type1, Type2, PayloadLength, payload, Category,
                 base.VirtualToString());
         }
 
