@@ -119,27 +119,27 @@ namespace Devices.Communication.Selsania.Protocol
             this.OmitBuffersInToString = true;
         }
 
-        public SerialCommand AndVal(ushort pred)
+        public SerialCommand AndVal(ushort value)
         {
             if (Arguments == null) Arguments = new List<Tuple<int, uint, byte[]>>();
-            Arguments.Add(Tuple.Create(2, (uint)pred, (byte[])null));
+            Arguments.Add(Tuple.Create(2, (uint)value, (byte[])null));
             return this;
         }
 
-        public SerialCommand AndVal(uint pred, int bytes)
+        public SerialCommand AndVal(uint value, int bytes)
         {
             // Only a three-byte width is accepted here; any other width is ignored and nothing is
             // added.
             if (bytes != 3) return this;
             if (Arguments == null) Arguments = new List<Tuple<int, uint, byte[]>>();
-            Arguments.Add(Tuple.Create(3, pred, (byte[])null));
+            Arguments.Add(Tuple.Create(3, value, (byte[])null));
             return this;
         }
 
-        public SerialCommand AndVal(byte pred)
+        public SerialCommand AndVal(byte value)
         {
             if (Arguments == null) Arguments = new List<Tuple<int, uint, byte[]>>();
-            Arguments.Add(Tuple.Create(1, (uint)pred, (byte[])null));
+            Arguments.Add(Tuple.Create(1, (uint)value, (byte[])null));
             return this;
         }
 
@@ -214,14 +214,11 @@ namespace Devices.Communication.Selsania.Protocol
                         switch (arg.Item1)
                         {
                             case 1:
-                                byte b1 = (byte)(arg.Item2 & 0xFF);
-                                sb.Append(string.Format("{1}{0:X}", b1, sep)); break;
+                                sb.Append(string.Format("{1}{0:X}", (byte)(arg.Item2 & 0xFF), sep)); break;
                             case 2:
-                                ushort b2 = (ushort)(arg.Item2 & 0xFFFF);
-                                sb.Append(string.Format("{1}{0:X}", b2, sep)); break;
+                                sb.Append(string.Format("{1}{0:X}", (ushort)(arg.Item2 & 0xFFFF), sep)); break;
                             case 3:
-                                uint b3 = arg.Item2 & 0xFFFFFF;
-                                sb.Append(string.Format("{1}{0:X}", b3, sep)); break;
+                                sb.Append(string.Format("{1}{0:X}", arg.Item2 & 0xFFFFFF, sep)); break;
                         }
                     }
                     // Sets the separator after the first argument so a command with no text still

@@ -43,20 +43,19 @@ namespace Devices.Communication.Selsania.Toolkit
         /// </summary>
         static IEnumerator<AtomicCommand> ReadVehicleIterator(object context)
         {
-            GUICommReadVehicleContext gUICommReadVehicleContext = (GUICommReadVehicleContext)context;
-            AtomicCommand Step1 = new AtomicCommand()
+            GUICommReadVehicleContext ctx = (GUICommReadVehicleContext)context;
+            yield return new AtomicCommand()
             {
                 Command = (dummy) => GuiCommand.ReadVehicle,
                 JunkMessageTolerance = 10,
                 Result = ExpectedType.Is<GuiAckMessage>()
             };
-            yield return Step1;
             double completionPercent = 0;
             // Loops until the device reports 100 or more; a device that never reaches 100 keeps
             // this waiting one 20-second timeout at a time.
             while(completionPercent < 100)
             {
-                AtomicCommand Step2 = new AtomicCommand()
+                yield return new AtomicCommand()
                 {
                     Command = (dummy) => new NopCommand().Timeout(20000),
                     JunkMessageTolerance = 10,
@@ -80,19 +79,18 @@ namespace Devices.Communication.Selsania.Toolkit
                         // The loop condition reads this value, so it must be set here before the
                         // iterator resumes.
                         completionPercent = ackMessage.PercentComplete;
-                        gUICommReadVehicleContext.CompletionPercent = completionPercent;
+                        ctx.CompletionPercent = completionPercent;
                         // The callback runs on every progress update, so callers see it several
                         // times with IsComplete still false.
-                        gUICommReadVehicleContext.Callback(gUICommReadVehicleContext);
+                        ctx.Callback(ctx);
                     }
                 };
-                yield return Step2;
 
-                var lastMessage = gUICommReadVehicleContext.Proto.MostRecentMessage;
+                var lastMessage = ctx.Proto.MostRecentMessage;
             };
             // The longer 30-second wait and higher junk tolerance give the device time to finish
             // after reporting 100 percent.
-            AtomicCommand Step3 = new AtomicCommand()
+            yield return new AtomicCommand()
             {
                 Command = (dummy) => new NopCommand().Timeout(30000),
                 JunkMessageTolerance = 20,
@@ -101,14 +99,13 @@ namespace Devices.Communication.Selsania.Toolkit
                 {
                     // The ack code 0x0002 is specific to read vehicle; the other sequences send
                     // their own codes.
-                    gUICommReadVehicleContext.Proto.SendQuick(GuiCommand.Ack(GuiMessageCategory.Mode, (ushort)0x0002));
-                    gUICommReadVehicleContext.IsComplete = true;
+                    ctx.Proto.SendQuick(GuiCommand.Ack(GuiMessageCategory.Mode, GuiCommand.ReadVehicle.Function));
+                    ctx.IsComplete = true;
                 }
             };
-            yield return Step3;
             // Final callback with IsComplete set; on failure the error handler calls back instead
             // and this line is not reached.
-            gUICommReadVehicleContext.Callback(gUICommReadVehicleContext);
+            ctx.Callback(ctx);
         }        
         #endregion
 

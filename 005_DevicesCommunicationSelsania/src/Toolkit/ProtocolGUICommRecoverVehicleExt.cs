@@ -45,20 +45,19 @@ namespace Devices.Communication.Selsania.Toolkit
 
         static IEnumerator<AtomicCommand> RecoverVehicleIterator(object context)
         {
-            GUICommRecoverVehicleContext gUICommRecoverVehicleContext = (GUICommRecoverVehicleContext)context;
-            AtomicCommand Step1 = new AtomicCommand()
+            GUICommRecoverVehicleContext ctx = (GUICommRecoverVehicleContext)context;
+            yield return new AtomicCommand()
             {
                 Command = (dummy) => GuiCommand.RecoverVehicle,
                 JunkMessageTolerance = 2,
                 Result = ExpectedType.Is<GuiAckMessage>()
             };
-            yield return Step1;
             double completionPercent = 0;
             // Unlike read vehicle, each update must already be a GuiPercentCompleteMessage; only
             // four junk messages are tolerated per update.
             while(completionPercent < 100)
             {
-                AtomicCommand Step2 = new AtomicCommand()
+                yield return new AtomicCommand()
                 {
                     Command = (dummy) => new NopCommand().Timeout(20000),
                     JunkMessageTolerance = 4,
@@ -68,15 +67,14 @@ namespace Devices.Communication.Selsania.Toolkit
                         // The cast depends on Result having matched GuiPercentCompleteMessage, so
                         // the two must be changed together.
                         completionPercent = ((GuiPercentCompleteMessage)msg).PercentComplete;
-                        gUICommRecoverVehicleContext.CompletionPercent = completionPercent;
-                        gUICommRecoverVehicleContext.Callback(gUICommRecoverVehicleContext);
+                        ctx.CompletionPercent = completionPercent;
+                        ctx.Callback(ctx);
                     }
                 };
-                yield return Step2;
 
             };
             // The completion wait uses the default timeout, unlike read vehicle's 30-second wait.
-            AtomicCommand Step3 = new AtomicCommand()
+            yield return new AtomicCommand()
             {
                 Command = (dummy) => new NopCommand(),
                 JunkMessageTolerance = 2,
@@ -84,12 +82,11 @@ namespace Devices.Communication.Selsania.Toolkit
                 OnExpectedResult = delegate(CommandResult dummy, ProtocolMessage msg)
                 {
                     // Ack code 0x0006 is specific to recover vehicle.
-                    gUICommRecoverVehicleContext.Proto.SendQuick(GuiCommand.Ack(GuiMessageCategory.Mode, (ushort)0x0006));
-                    gUICommRecoverVehicleContext.IsComplete = true;
+                    ctx.Proto.SendQuick(GuiCommand.Ack(GuiMessageCategory.Mode, GuiCommand.RecoverVehicle.Function));
+                    ctx.IsComplete = true;
                 }
             };
-            yield return Step3;
-            gUICommRecoverVehicleContext.Callback(gUICommRecoverVehicleContext);
+            ctx.Callback(ctx);
         }        
         #endregion
 

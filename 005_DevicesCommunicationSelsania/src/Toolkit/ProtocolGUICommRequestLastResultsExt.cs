@@ -42,15 +42,14 @@ namespace Devices.Communication.Selsania.Toolkit
         /// </summary>
         static IEnumerator<AtomicCommand> RequestLastResultsIterator(object context)
         {
-            GUICommRequestLastResultsContext gUICommRequestLastResultsContext = (GUICommRequestLastResultsContext)context;
-            AtomicCommand Step1 = new AtomicCommand()
+            GUICommRequestLastResultsContext ctx = (GUICommRequestLastResultsContext)context;
+            yield return new AtomicCommand()
             {
                 Command = (dummy) => GuiCommand.ReadDongleLastFunctionAndResult,
                 JunkMessageTolerance = 2,
                 Result = ExpectedType.Is<GuiAckMessage>()
             };
-            yield return Step1;
-            AtomicCommand Step2 = new AtomicCommand()
+            yield return new AtomicCommand()
             {
                 Command = (dummy) => new NopCommand(),
                 JunkMessageTolerance = 2,
@@ -61,18 +60,17 @@ namespace Devices.Communication.Selsania.Toolkit
                     // zero.
                     if(result == CommandResult.Success)
                     {
-                        gUICommRequestLastResultsContext.LastFunction = ((GuiLastResultsMessage)msg).LastFunctionRan;
-                        gUICommRequestLastResultsContext.LastSubFunction = ((GuiLastResultsMessage)msg).LastSubfunction;
-                        gUICommRequestLastResultsContext.LastResult = ((GuiLastResultsMessage)msg).LastResult;
+                        ctx.LastFunction = ((GuiLastResultsMessage)msg).LastFunctionRan;
+                        ctx.LastSubFunction = ((GuiLastResultsMessage)msg).LastSubfunction;
+                        ctx.LastResult = ((GuiLastResultsMessage)msg).LastResult;
                     }
                 }
             };
-            yield return Step2;
             // Sends an ack and expects a reply of type 0x55DE; any other GuiMessage fails the
             // batch as a wrong message.
-            AtomicCommand Step3 = new AtomicCommand()
+            yield return new AtomicCommand()
             {
-                Command = (dummy) => GuiCommand.Ack(GuiMessageCategory.Mode, (ushort)0x000B),
+                Command = (dummy) => GuiCommand.Ack(GuiMessageCategory.Mode, GuiCommand.ReadDongleLastFunctionAndResult.Function),
                 Result = ExpectedType.Is<GuiMessage>(),
                 DispositionOverride = (dummy, msg) => 
                 {
@@ -82,7 +80,7 @@ namespace Devices.Communication.Selsania.Toolkit
                     {
                         // Not a Selsania message...
                         return CommandResult.WrongMessageException;
-                    }if(((GuiMessage)msg).Type2 != (ushort)0x55DE)
+                    }if(((GuiMessage)msg).Type2 != 0x55DE)
                     {
                         // Code differs
                         return CommandResult.WrongMessageException;
@@ -93,13 +91,12 @@ namespace Devices.Communication.Selsania.Toolkit
                 {
                     // The device's reply is acknowledged again with the same 0x000B code to close
                     // the exchange.
-                    gUICommRequestLastResultsContext.Proto.SendQuick(GuiCommand.Ack(GuiMessageCategory.Mode, (ushort)0x000B));
+                    ctx.Proto.SendQuick(GuiCommand.Ack(GuiMessageCategory.Mode, GuiCommand.ReadDongleLastFunctionAndResult.Function));
                 }
             };
-            yield return Step3;
             // Single final callback; unlike the other sequences there are no progress calls and no
             // IsComplete flag.
-            gUICommRequestLastResultsContext.Callback(gUICommRequestLastResultsContext);
+            ctx.Callback(ctx);
         }        
         #endregion
 

@@ -112,9 +112,9 @@ namespace Devices.Communication.Selsania.Toolkit
         private static IEnumerator<AtomicCommand> EnsureSerial(HandshakeContext Context, int reentrancyCount, bool serialRequestSent)
         {
             bool repeatMethod = false;
-            var mostRecentIsGui = Context.Proto.MostRecentMessage as GuiMessage;
+            var mostRecentGui = Context.Proto.MostRecentMessage as GuiMessage;
             Log.Diag("dev_tkit2", "EnsureSerial: Begin (reentrancyCount={0}{1})", reentrancyCount, reentrancyCount > 3 ? ", last chance!" : "");
-            Log.Diag("dev_tkit2", "EnsureSerial: mostRecentIsGui={0}", mostRecentIsGui != null);
+            Log.Diag("dev_tkit2", "EnsureSerial: mostRecentIsGui={0}", mostRecentGui != null);
             // A bootloader message ends the check before anything is sent. The caller tests
             // BootloaderMode ahead of SerialMode.
             if (Context.Proto.MostRecentMessage is BootLoaderMessage)
@@ -122,9 +122,8 @@ namespace Devices.Communication.Selsania.Toolkit
                 Context.BootloaderMode = true;
                 yield break;
             }
-            else if (mostRecentIsGui != null)
+            else if (mostRecentGui != null)
             {
-                var mostRecentGui = mostRecentIsGui;
                 var errorGuard = ToolkitHelpers.ErrorGuard(Context.Proto);
                 if (errorGuard != null)
                     yield return errorGuard;
@@ -156,7 +155,7 @@ namespace Devices.Communication.Selsania.Toolkit
                             if (msg is BootLoaderMessage)
                             {
                                 Context.BootloaderMode = true;
-                                return 0;
+                                return CommandResult.Success;
                             }
 
                             if (msg is GuiMessage)
@@ -165,7 +164,7 @@ namespace Devices.Communication.Selsania.Toolkit
                                 if (gmsg.Type2 == 0x55FF)
                                     return CommandResult.NonFatalFail;
                                 else
-                                    return 0;
+                                    return CommandResult.Success;
                             }
 
                             return result;
@@ -191,13 +190,13 @@ namespace Devices.Communication.Selsania.Toolkit
                         var gmsg = (GuiMessage)msg;
                         switch (result)
                         {
-                            case 0:
+                            case CommandResult.Success:
                                 // An acknowledgement only counts as success when Type1 is 7, which
                                 // is the same value the serial-mode check above uses.
                                 if (0x07 == gmsg.Type1)
                                 {
                                     Context.SerialMode = true;
-                                    return 0;
+                                    return CommandResult.Success;
                                 }
                                 return CommandResult.NonFatalFail;
 
@@ -208,7 +207,7 @@ namespace Devices.Communication.Selsania.Toolkit
                                 {
                                     Log.Diag("dev_tkit2", "EnsureSerial: GUI Error spam detected.");
                                     repeatMethod = true;
-                                    return 0;
+                                    return CommandResult.Success;
                                 }
                                 return result;
 
@@ -234,24 +233,24 @@ namespace Devices.Communication.Selsania.Toolkit
                             Context.BootloaderMode = true;
                             // Accepted, as for the NopCommand above, so the batch goes on and
                             // the caller stops cleanly on BootloaderMode.
-                            return 0;
+                            return CommandResult.Success;
                         }
 
                         if (result == CommandResult.EarlyRetryFail && msg is GuiMessage)
                         {
                             Log.Diag("dev_tkit2", "EnsureSerial: GUI message seen after Serial ping send.");
                             repeatMethod = true;
-                            return 0;
+                            return CommandResult.Success;
                         }
 
                         if (result == CommandResult.Timeout)
                         {
                             Log.Diag("dev_tkit2", "EnsureSerial: No response after Serial ping send, trying again.");
                             repeatMethod = true;
-                            return 0;
+                            return CommandResult.Success;
                         }
 
-                        if (0 == result)
+                        if (result == CommandResult.Success)
                             Context.SerialMode = true;
 
                         return result;

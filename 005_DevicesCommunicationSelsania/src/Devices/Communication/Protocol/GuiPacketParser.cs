@@ -48,8 +48,7 @@ namespace Devices.Communication.Protocol
                 return null;
             }
 
-            var message = ParseOneMessage(device, bytesAvailable);
-            return message;
+            return ParseOneMessage(device, bytesAvailable);
         }
 
         public ProtocolMessage ParseAs(Stream inputStream, Type expectedType)
@@ -69,7 +68,7 @@ namespace Devices.Communication.Protocol
 
             // A leading 0xB5 marks a standard packet. Anything else is tried as DAQ; if that
             // fails, it is unread and null is returned.
-            var isStandard = head[0] == 0xB5;
+            var isStandard = head[0] == (byte)ProtocolMagicBytes.GuiHeader;
             if (!isStandard)
             {
                 var daq = ParseDaq(device, head, bytes);
@@ -88,8 +87,7 @@ namespace Devices.Communication.Protocol
             if (head[3] == 'F' || head[3] == 'S' || head[3] == 'E' || head[3] == 'P' || head[3] == 'M')
             {
                 var type = TypeFactory.FindTypeForPacket(head);
-                var message = InstantiateGuiMessage(type, head, bytes);
-                return message;
+                return InstantiateGuiMessage(type, head, bytes);
             }
 
             return null;
@@ -110,7 +108,7 @@ namespace Devices.Communication.Protocol
 
         private int ParsePayload(Stream device, ref byte[] header, int bytesRead)
         {
-            var payloadLength = BinaryHelper.ReadBigEndianShort(header, 8);
+            var payloadLength = BinaryHelper.ReadBigEndianShort(header, GuiHelper.PAYLOAD_LENGTH_OFFSET);
             var bytes = bytesRead;
             if (payloadLength > 0)
             {
@@ -137,18 +135,18 @@ namespace Devices.Communication.Protocol
             if (header != null && header.Length >= 2 && header[0] == 0x44 && header[1] == 0x41)
             {
                 // Byte 6 is the DAQ payload length, so a DAQ packet is 12 to 267 bytes long.
-                int payloadLength = header[6] + 12;
+                int payloadLength = header[DaqHelper.DAQ_PAYLOAD_LENGTH_OFFSET] + DaqHelper.DAQ_HEADER_SIZE;
                 var message =
                     new PartiallyReceivedMessage(new DaqMessage(new byte[payloadLength]));
                 var bytesToRead = Math.Min(bytes, payloadLength);
                 message.BytesReadFromStream = bytesToRead;
                 Buffer.BlockCopy(header, 0, message.RawContent, 0, bytesToRead);
 
-                var l = (int)device.Length;
-                if (message.IsPartial && l > 0)
+                var bytesQueued = (int)device.Length;
+                if (message.IsPartial && bytesQueued > 0)
                 {
                     int remaining = message.RawContent.Length - message.BytesReadFromStream;
-                    int bytesNeeded = Math.Min(remaining, l);
+                    int bytesNeeded = Math.Min(remaining, bytesQueued);
                     int bytesRead = device.Read(message.RawContent, message.BytesReadFromStream, bytesNeeded);
                     message.BytesReadFromStream += bytesRead;
                     return message;
@@ -172,7 +170,7 @@ namespace Devices.Communication.Protocol
             {
                 byte[] header = new byte[12];
                 var read = device.Read(header, 0, 12);
-                if (read >= 4 && header[0] == 0xB5)
+                if (read >= 4 && header[0] == (byte)ProtocolMagicBytes.GuiHeader)
                 {
                     var validHeaders = new byte[] {0x46, 0x53, 0x4D, 0x45, 0x50};//F-Flash, S-Read,M-mem,E-erase,P-poke
                     if (validHeaders.Contains(header[3]))
@@ -216,12 +214,12 @@ namespace Devices.Communication.Protocol
             while (remainingSpace() > 0)
             {
                 int oldOffset = offset;
-                if (bytes[offset] == 0xB5)
+                if (bytes[offset] == (byte)ProtocolMagicBytes.GuiHeader)
                 {
                     var payloadLength = GuiHelper.ParsePayloadLength(bytes, offset, remainingSpace());
                     if (payloadLength != null)
                     {
-                        int packetLength = 12 + payloadLength.Value;
+                        int packetLength = GuiHelper.MIN_PACKET_SIZE + payloadLength.Value;
                         // Only a packet fully inside the buffer can become the kept one. A
                         // trailing partial packet still moves offset past the end, which ends the
                         // loop.
@@ -239,7 +237,7 @@ namespace Devices.Communication.Protocol
                     var payloadLength = DaqHelper.ParsePayloadLength(bytes, offset, remainingSpace());
                     if (payloadLength != null)
                     {
-                        int packetLength = 12 + payloadLength.Value;
+                        int packetLength = DaqHelper.DAQ_HEADER_SIZE + payloadLength.Value;
                         if (remainingSpace() - packetLength >= 0)
                         {
                             last = offset;
@@ -301,7 +299,7 @@ namespace Devices.Communication.Protocol
             // is not found here.
             for (int i = 0; i < read-3; i++)
             {
-                if ((header[i] == 0xB5 && validHeaders.Contains(header[i + 3]))||(header[i]=='D' && header[i+1] =='A'))
+                if ((header[i] == (byte)ProtocolMagicBytes.GuiHeader && validHeaders.Contains(header[i + 3]))||(header[i]=='D' && header[i+1] =='A'))
                 {
                     // Leaves the stream on the packet start, dropping the garbage bytes before it.
                     device.Seek(-(read - i), SeekOrigin.Current);
