@@ -175,8 +175,7 @@ namespace Common
         {
             if (!InhibitChksum)
             {
-                Byte CRC = CRC8(buffer, offset, count - 1);
-                buffer[offset + count - 1] = CRC;
+                buffer[offset + count - 1] = CRC8(buffer, offset, count - 1);
             }
 
             // With no wrapped stream the write only stamps the CRC into the caller's buffer.

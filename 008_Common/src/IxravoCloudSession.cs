@@ -319,7 +319,7 @@ namespace Common
 					try { ret = Convert.ToInt64(result); }
 					catch (Exception ex) { ret = 0; exception = exception ?? ex; }
 					
-					responseCallback(Convert.ToInt64(ret), exception);
+					responseCallback(ret, exception);
 				}
 			});
 		}
@@ -357,7 +357,7 @@ namespace Common
 		private void PutAuthCookieInJar(System.Collections.IEnumerable cookieCollection)
 		{
 			// Only the first cookie named "Auth" is taken.
-			var authCookie = cookieCollection.Cast<Cookie>().Where(c => c.Name == "Auth").Select(c => c).FirstOrDefault();
+			var authCookie = cookieCollection.Cast<Cookie>().Where(c => c.Name == "Auth").FirstOrDefault();
 			if(authCookie != null && this.CookieJar != null)
 			{
 				this.CookieJar.Add(authCookie);

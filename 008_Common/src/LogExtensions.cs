@@ -46,8 +46,7 @@ namespace Common
 		{
 			var commonApplicationData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
 			// The match is case-sensitive, so only the exact token "%Data%" is replaced.
-			var ret = pathString.Replace("%Data%", commonApplicationData);
-			return ret;
+			return pathString.Replace("%Data%", commonApplicationData);
 		}
 	}
 }
