@@ -56,13 +56,13 @@ namespace Common
 		public void JSON<T>(string url, string requestData, string contentType, Action<T, Exception> responseCallback)
 		{
 			byte[] bs = Encoding.UTF8.GetBytes(requestData);
-			Action<WebRequest, Stream> completion = (webRequest, stream) =>
+			Action<WebRequest, Stream> populateRequest = (webRequest, stream) =>
 			{
 				webRequest.ContentType = contentType;
 				stream.Write(bs, 0, bs.Length);
 			};
 
-			this.JSON(url, completion, responseCallback);
+			this.JSON(url, populateRequest, responseCallback);
 		}
 
 		public void JSON<T>(string url, Action<WebRequest, Stream> populateRequest, Action<T, Exception> responseCallback)
@@ -99,24 +99,24 @@ namespace Common
 		public void Bytes(string url, string requestData, Action<byte[], Exception> responseCallback)
 		{
 			byte[] bs = Encoding.UTF8.GetBytes(requestData);
-			Action<WebRequest, Stream> completion = (webRequest, stream) =>
+			Action<WebRequest, Stream> populateRequest = (webRequest, stream) =>
 			{
 				stream.Write(bs, 0, bs.Length);
 			};
 
-			this.Bytes(url, completion, responseCallback);
+			this.Bytes(url, populateRequest, responseCallback);
 		}
 
 		public void Bytes(string url, string requestData, string contentType, Action<byte[], Exception> responseCallback)
 		{
 			byte[] bs = Encoding.UTF8.GetBytes(requestData);
-			Action<WebRequest, Stream> completion = (webRequest, stream) =>
+			Action<WebRequest, Stream> populateRequest = (webRequest, stream) =>
 			{
 				webRequest.ContentType = contentType;
 				stream.Write(bs, 0, bs.Length);
 			};
 
-			this.Bytes(url, completion, responseCallback);
+			this.Bytes(url, populateRequest, responseCallback);
 		}
 
 		public void Bytes(string url, Action<WebRequest, Stream> populateRequest, Action<byte[], Exception> responseCallback)
@@ -137,24 +137,24 @@ namespace Common
 		public void StringResult(string url, string requestData, Action<string, Exception> responseCallback)
 		{
 			byte[] bs = Encoding.UTF8.GetBytes(requestData);
-			Action<WebRequest, Stream> completion = (webRequest, stream) =>
+			Action<WebRequest, Stream> populateRequest = (webRequest, stream) =>
 			{
 				stream.Write(bs, 0, bs.Length);
 			};
 
-			this.StringResult(url, completion, responseCallback);
+			this.StringResult(url, populateRequest, responseCallback);
 		}
 
 		public void StringResult(string url, string requestData, string contentType, Action<string, Exception> responseCallback)
 		{
 			byte[] bs = Encoding.UTF8.GetBytes(requestData);
-			Action<WebRequest, Stream> completion = (webRequest, stream) =>
+			Action<WebRequest, Stream> populateRequest = (webRequest, stream) =>
 			{
 				webRequest.ContentType = contentType;
 				stream.Write(bs, 0, bs.Length);
 			};
 
-			this.StringResult(url, completion, responseCallback);
+			this.StringResult(url, populateRequest, responseCallback);
 		}
 
 		public void StringResult(string url, Action<WebRequest, Stream> populateRequest, Action<string, Exception> responseCallback)
@@ -172,10 +172,10 @@ namespace Common
 			string responseText = string.Empty;
 			Exception failure = null;
 
-			Action<IAsyncResult> actionTillResponse = null;
-			Action<IAsyncResult> actionFromRequest = null;
+			Action<IAsyncResult> onResponse = null;
+			Action<IAsyncResult> onRequestStream = null;
 
-			actionTillResponse = asyncRequest =>
+			onResponse = asyncRequest =>
 					{
 						try
 						{
@@ -219,17 +219,17 @@ namespace Common
 						requestHasFinished = true;
 					};
 
-			actionFromRequest = asyncRequestFromMe =>
+			onRequestStream = asyncRequest =>
 					{
-						var webRequest = (HttpWebRequest) asyncRequestFromMe.AsyncState;
+						var webRequest = (HttpWebRequest) asyncRequest.AsyncState;
 						try
 						{
-							var stream = webRequest.EndGetRequestStream(asyncRequestFromMe);
+							var stream = webRequest.EndGetRequestStream(asyncRequest);
 							populateRequest(webRequest, stream);
 							stream.Close();
 							// The body must be fully written and closed before the response is
 							// requested.
-							webRequest.BeginGetResponse(actionTillResponse.Invoke, webRequest);
+							webRequest.BeginGetResponse(onResponse.Invoke, webRequest);
 						}
 						catch (Exception ex)
 						{
@@ -244,7 +244,7 @@ namespace Common
 
 			try
 			{
-				request.BeginGetRequestStream(actionFromRequest.Invoke, request);
+				request.BeginGetRequestStream(onRequestStream.Invoke, request);
 
 				float elapsedTime = 0;
 
