@@ -45,9 +45,7 @@ namespace WindowsCommon
             {
                 // The byte casts keep only the low 8 bits, so a value of 256 becomes 0. A new
                 // brush is built on each read.
-                SolidColorBrush theBrush = new SolidColorBrush(System.Windows.Media.Color.FromArgb((Byte)A, (Byte)R, (Byte)G, (Byte)B));
-
-                return theBrush;
+                return new SolidColorBrush(System.Windows.Media.Color.FromArgb((Byte)A, (Byte)R, (Byte)G, (Byte)B));
             }
         }
 

@@ -42,24 +42,17 @@ namespace WindowsCommon
 
         public object One(Type t)
         {
-            object svc = null;
-
-                {
-                    // First throws when the contract has no export.
-                    svc = Container.GetExports(new ContractBasedImportDefinition(AttributedModelServices.GetContractName(t), AttributedModelServices.GetTypeIdentity(t), null, ImportCardinality.ExactlyOne, 
-                        false, false, CreationPolicy.Shared)).First().Value;
-                }
-            return svc;
+            // First throws when the contract has no export.
+            return Container.GetExports(new ContractBasedImportDefinition(AttributedModelServices.GetContractName(t), AttributedModelServices.GetTypeIdentity(t), null, ImportCardinality.ExactlyOne, 
+                false, false, CreationPolicy.Shared)).First().Value;
         }
 
         public object New(Type t)
         {
-            object svc = null;
             // Export[(typeof(IService), CreationPolicy = CreationPolicy.NonShared)] <- Register with NonShared to receive a new instance for each request
-            svc = Container.GetExports(new ContractBasedImportDefinition(AttributedModelServices.GetContractName(t), AttributedModelServices.GetTypeIdentity(t), null, 
+            return Container.GetExports(new ContractBasedImportDefinition(AttributedModelServices.GetContractName(t), AttributedModelServices.GetTypeIdentity(t), null, 
                 ImportCardinality.ZeroOrMore,
                 false, false, CreationPolicy.NonShared)).First().Value;
-            return svc;
         }
 
         public IEnumerable<object> Many(Type t)
@@ -79,8 +72,7 @@ namespace WindowsCommon
             // Generic contracts are resolved through Many, taking the first exported value.
             if (typeof(T).IsGenericType)
             {
-                var list = Many<T>();
-                return System.Linq.Enumerable.First(list);
+                return Many<T>().First();
             }
 
             return (T)One(typeof(T));

@@ -193,9 +193,7 @@ namespace WindowsCommon.TypeConverters
 					{
 						string colorName = keyvaluepair[1].Substring(1);
 
-						SolidColorBrush brush = (SolidColorBrush)new BrushConverter().ConvertFromString(colorName);
-
-						return (brush);
+						return (SolidColorBrush)new BrushConverter().ConvertFromString(colorName);
 					}
 					else
 					{

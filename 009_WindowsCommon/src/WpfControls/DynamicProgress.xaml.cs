@@ -276,8 +276,7 @@ namespace WindowsCommon.WpfControls
         /// </summary>
         private object CalculateBlocksPerRow()
         {
-            int result = (int)Math.Floor(ContainerWidthConstraint/(BlockWidth + BlockMargin.Left + BlockMargin.Right));
-            return result;
+            return (int)Math.Floor(ContainerWidthConstraint/(BlockWidth + BlockMargin.Left + BlockMargin.Right));
         }
         #endregion  // Support Functions
 
