@@ -20,7 +20,7 @@ namespace WindowsCommon.TypeConverters
 				{
 					ColorType ct = (ColorType)value;
 					
-					returnValue = Color.FromArgb(((byte)((ct.A))),((byte)((ct.R))),((byte)((ct.G))),((byte)((ct.B))));
+					returnValue = Color.FromArgb((byte)ct.A, (byte)ct.R, (byte)ct.G, (byte)ct.B);
 
 				}
 
@@ -36,7 +36,7 @@ namespace WindowsCommon.TypeConverters
 				{
 					System.Windows.Media.Color c;
 					c = (System.Windows.Media.Color)value;
-					returnValue = new ColorType((int)c.R,(int)c.G,(int)c.B,(int)c.A);
+					returnValue = new ColorType(c.R, c.G, c.B, c.A);
 				}
 			
 				
