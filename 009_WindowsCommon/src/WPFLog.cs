@@ -92,14 +92,14 @@ namespace WindowsCommon
             AppendLine(IsShowDiagsInWindow, category + ": " + msg, args);
         }
         //------------------------------------------------------------------------------------------
-        protected virtual void AppendLine(bool updateWpfProperty, string line_, params object[] args)
+        protected virtual void AppendLine(bool updateWpfProperty, string msg, params object[] args)
         {
             Lock.EnterWriteLock();
             try
             {
                 // Arguments go through string.Format even when none are passed, so stray braces
                 // throw and the catch below drops the line.
-                string line = BasicLog.Prefix + string.Format(line_, args);
+                string line = BasicLog.Prefix + string.Format(msg, args);
 
                 // Write to file if user has setting file setup
                 if (string.IsNullOrWhiteSpace(ToFile) == false)
