@@ -33,7 +33,7 @@ namespace WindowsCommon
 			// resubscribes, so only moves made while a button is held are emitted.
 			MouseDrags = Observable.Repeat(Moves.SkipUntil(Downs).TakeUntil(Ups));
 			
-			var es = MouseDrags.Select(d => new DragDelta() { X =(int)d.EventArgs.GetPosition(view).X, Y = (int)d.EventArgs.GetPosition(view).Y,
+			var dragPoints = MouseDrags.Select(d => new DragDelta() { X =(int)d.EventArgs.GetPosition(view).X, Y = (int)d.EventArgs.GetPosition(view).Y,
 				Buttons = (int)((d.EventArgs.LeftButton == MouseButtonState.Pressed ? MouseDragButtons.MouseDragLeft : 0) |
 						(d.EventArgs.RightButton == MouseButtonState.Pressed ? MouseDragButtons.MouseDragRight : 0 )| 
 						(d.EventArgs.MiddleButton == MouseButtonState.Pressed ? MouseDragButtons.MouseDragCenter : 0)  )} );
@@ -41,10 +41,13 @@ namespace WindowsCommon
 			// Within each drag, Buffer(2, 1) pairs every move with the one before it: moves 1-2, 2-3
 			// and so on. For points (10,5) then (14,3) the delta is X=14, Y=3, DeltaX=4, DeltaY=-2;
 			// buttons come from the first move. The single move left at a drag's end is no pair.
-			MouseDragDeltas = Observable.Repeat(es.TakeUntil(Ups).Buffer(2, 1).Where(pair => pair.Count == 2)).Select(pair => new { pair, array = pair.ToArray() }).Select(a => new { a, p2 = new System.Windows.Point(a.array[0].X, a.array[0].Y) }).Select(a =>
-				new { a, p1 = new System.Windows.Point(a.a.pair.ToArray()[1].X, a.a.pair.ToArray()[1].Y) }).Select(a => new DragDelta() {
-					X=(int)a.p1.X,Y=(int)a.p1.Y,DeltaX=(int)(a.p1.X-a.a.p2.X),DeltaY=(int)(a.p1.Y-a.a.p2.Y),
-					Buttons=a.a.a.array[0].Buttons});
+			MouseDragDeltas = from pair in Observable.Repeat(dragPoints.TakeUntil(Ups).Buffer(2, 1).Where(pair => pair.Count == 2))
+				let array = pair.ToArray()
+				let p2 = new System.Windows.Point(array[0].X, array[0].Y)
+				let p1 = new System.Windows.Point(pair.ToArray()[1].X, pair.ToArray()[1].Y)
+				select new DragDelta() {
+					X=(int)p1.X,Y=(int)p1.Y,DeltaX=(int)(p1.X-p2.X),DeltaY=(int)(p1.Y-p2.Y),
+					Buttons=array[0].Buttons};
 			
 		}
 		
