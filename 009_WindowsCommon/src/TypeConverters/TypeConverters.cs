@@ -58,16 +58,16 @@ namespace WindowsCommon.TypeConverters
 			string[] p = parameter.ToString().Split(new char[] { ':', ';' });
 
 			// Parsed with the current thread culture, not the binding culture.
-			float lhs = float.Parse(p[1]);
+			float threshold = float.Parse(p[1]);
 			// Unboxing requires the value to be a boxed float. An int or double throws here.
-			float rhs = (float)value;
+			float number = (float)value;
 
 			// The operator name must match a ComparisonOperator member exactly, including case. An
 			// unknown name throws from Enum.Parse.
 			switch ((ComparisonOperator)Enum.Parse(typeof(ComparisonOperator), p[0])) 
 			{
 				case ComparisonOperator.GreaterThan:
-					if(rhs>lhs)
+					if(number>threshold)
 					{
 						return(p[2]);
 					}
@@ -77,7 +77,7 @@ namespace WindowsCommon.TypeConverters
 					}
 					
 				case ComparisonOperator.GreaterThanOrEqual:
-					if(rhs>=lhs)
+					if(number>=threshold)
 					{
 						return(p[2]);
 					}
@@ -87,7 +87,7 @@ namespace WindowsCommon.TypeConverters
 					}
 				
 				case ComparisonOperator.LessThan:
-					if(rhs<lhs)
+					if(number<threshold)
 					{
 						return(p[2]);
 					}
@@ -97,7 +97,7 @@ namespace WindowsCommon.TypeConverters
 					}
 
 				case ComparisonOperator.LessThanOrEqual:
-					if(rhs<=lhs)
+					if(number<=threshold)
 					{
 						return(p[2]);
 					}
