@@ -43,11 +43,11 @@ namespace WindowsCommon
         //------------------------------------------------------------------------------------------
         public WPFLog(Action uiUpdateAction)
         {
-            bool showAllDiagsInLog = false;
+            bool showAllDiags = false;
             // A missing or unparsable value leaves the window flag false.
             if (Boolean.TryParse(ConfigurationManager.AppSettings["ShowAllDiags"] ?? "false",
-                                out showAllDiagsInLog))
-                IsShowDiagsInWindow = showAllDiagsInLog;
+                                out showAllDiags))
+                IsShowDiagsInWindow = showAllDiags;
 
             string basicLog = System.Configuration.ConfigurationManager.AppSettings["BasicLog"];
             if (basicLog != null)
