@@ -43,11 +43,11 @@ namespace WindowsCommon
         //------------------------------------------------------------------------------------------
         public WPFLog(Action uiUpdateAction)
         {
-            bool showAllDiagsInLog = false;
+            bool showAllDiags = false;
             // A missing or unparsable value leaves the window flag false.
             if (Boolean.TryParse(ConfigurationManager.AppSettings["ShowAllDiags"] ?? "false",
-                                out showAllDiagsInLog))
-                IsShowDiagsInWindow = showAllDiagsInLog;
+                                out showAllDiags))
+                IsShowDiagsInWindow = showAllDiags;
 
             string basicLog = System.Configuration.ConfigurationManager.AppSettings["BasicLog"];
             if (basicLog != null)
@@ -92,14 +92,14 @@ namespace WindowsCommon
             AppendLine(IsShowDiagsInWindow, category + ": " + msg, args);
         }
         //------------------------------------------------------------------------------------------
-        protected virtual void AppendLine(bool updateWpfProperty, string line_, params object[] args)
+        protected virtual void AppendLine(bool updateWpfProperty, string msg, params object[] args)
         {
             Lock.EnterWriteLock();
             try
             {
                 // Arguments go through string.Format even when none are passed, so stray braces
                 // throw and the catch below drops the line.
-                string line = BasicLog.Prefix + string.Format(line_, args);
+                string line = BasicLog.Prefix + string.Format(msg, args);
 
                 // Write to file if user has setting file setup
                 if (string.IsNullOrWhiteSpace(ToFile) == false)

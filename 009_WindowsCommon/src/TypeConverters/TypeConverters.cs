@@ -20,7 +20,7 @@ namespace WindowsCommon.TypeConverters
 				{
 					ColorType ct = (ColorType)value;
 					
-					returnValue = Color.FromArgb(((byte)((ct.A))),((byte)((ct.R))),((byte)((ct.G))),((byte)((ct.B))));
+					returnValue = Color.FromArgb((byte)ct.A, (byte)ct.R, (byte)ct.G, (byte)ct.B);
 
 				}
 
@@ -36,7 +36,7 @@ namespace WindowsCommon.TypeConverters
 				{
 					System.Windows.Media.Color c;
 					c = (System.Windows.Media.Color)value;
-					returnValue = new ColorType((int)c.R,(int)c.G,(int)c.B,(int)c.A);
+					returnValue = new ColorType(c.R, c.G, c.B, c.A);
 				}
 			
 				
@@ -58,16 +58,16 @@ namespace WindowsCommon.TypeConverters
 			string[] p = parameter.ToString().Split(new char[] { ':', ';' });
 
 			// Parsed with the current thread culture, not the binding culture.
-			float lhs = float.Parse(p[1]);
+			float threshold = float.Parse(p[1]);
 			// Unboxing requires the value to be a boxed float. An int or double throws here.
-			float rhs = (float)value;
+			float number = (float)value;
 
 			// The operator name must match a ComparisonOperator member exactly, including case. An
 			// unknown name throws from Enum.Parse.
 			switch ((ComparisonOperator)Enum.Parse(typeof(ComparisonOperator), p[0])) 
 			{
 				case ComparisonOperator.GreaterThan:
-					if(rhs>lhs)
+					if(number>threshold)
 					{
 						return(p[2]);
 					}
@@ -77,7 +77,7 @@ namespace WindowsCommon.TypeConverters
 					}
 					
 				case ComparisonOperator.GreaterThanOrEqual:
-					if(rhs>=lhs)
+					if(number>=threshold)
 					{
 						return(p[2]);
 					}
@@ -87,7 +87,7 @@ namespace WindowsCommon.TypeConverters
 					}
 				
 				case ComparisonOperator.LessThan:
-					if(rhs<lhs)
+					if(number<threshold)
 					{
 						return(p[2]);
 					}
@@ -97,7 +97,7 @@ namespace WindowsCommon.TypeConverters
 					}
 
 				case ComparisonOperator.LessThanOrEqual:
-					if(rhs<=lhs)
+					if(number<=threshold)
 					{
 						return(p[2]);
 					}
@@ -193,9 +193,7 @@ namespace WindowsCommon.TypeConverters
 					{
 						string colorName = keyvaluepair[1].Substring(1);
 
-						SolidColorBrush brush = (SolidColorBrush)new BrushConverter().ConvertFromString(colorName);
-
-						return (brush);
+						return (SolidColorBrush)new BrushConverter().ConvertFromString(colorName);
 					}
 					else
 					{
