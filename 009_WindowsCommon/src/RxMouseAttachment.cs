@@ -44,7 +44,7 @@ namespace WindowsCommon
 			MouseDragDeltas = from pair in Observable.Repeat(dragPoints.TakeUntil(Ups).Buffer(2, 1).Where(pair => pair.Count == 2))
 				let array = pair.ToArray()
 				let p2 = new System.Windows.Point(array[0].X, array[0].Y)
-				let p1 = new System.Windows.Point(pair.ToArray()[1].X, pair.ToArray()[1].Y)
+				let p1 = new System.Windows.Point(array[1].X, array[1].Y)
 				select new DragDelta() {
 					X=(int)p1.X,Y=(int)p1.Y,DeltaX=(int)(p1.X-p2.X),DeltaY=(int)(p1.Y-p2.Y),
 					Buttons=array[0].Buttons};
